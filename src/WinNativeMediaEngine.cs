@@ -244,8 +244,8 @@ namespace SolneVo
         /// Native LibVLC instance and media player, created once by EnsureVlcInitialized and reused
         /// for every stream; read and written only under _vlcLock, except the quick zero checks.
         /// </summary>
-        private nint _vlcInst = nint.Zero;
-        private nint _mp = nint.Zero;
+        private nint _vlcInst = IntPtr.Zero;
+        private nint _mp = IntPtr.Zero;
         private readonly object _vlcLock = new object();
         /// <summary>
         /// Never null: starts as an empty request and is replaced on each Play or preview, so mode
@@ -568,7 +568,7 @@ namespace SolneVo
         {
             lock (_vlcLock)
             {
-                if (_vlcInitialized && _vlcInst != nint.Zero && _mp != nint.Zero) return true;
+                if (_vlcInitialized && _vlcInst != IntPtr.Zero && _mp != IntPtr.Zero) return true;
                 string dir = FindEngineCoreDir();
                 if (string.IsNullOrEmpty(dir)) return false;
                 try
@@ -592,9 +592,9 @@ namespace SolneVo
                     }.Select(LibVlcNative.ToUtf8Ptr).ToArray();
                     // The UTF-8 argument buffers are freed once libvlc_new returns or throws.
                     try { _vlcInst = LibVlcNative.libvlc_new(opts.Length, opts); } finally { foreach (var p in opts) Marshal.FreeHGlobal(p); }
-                    if (_vlcInst == nint.Zero) return false;
+                    if (_vlcInst == IntPtr.Zero) return false;
                     _mp = LibVlcNative.libvlc_media_player_new(_vlcInst);
-                    if (_mp == nint.Zero) return false;
+                    if (_mp == IntPtr.Zero) return false;
                     _vlcInitialized = true;
                     return true;
                 } catch { return false; }
@@ -1079,7 +1079,7 @@ namespace SolneVo
             _timelineRatio = ratio;
             UpdateScrubberVisual(ratio);
             long lenMs = 0;
-            lock (_vlcLock) { if (_mp != nint.Zero) lenMs = LibVlcNative.libvlc_media_player_get_length(_mp); }
+            lock (_vlcLock) { if (_mp != IntPtr.Zero) lenMs = LibVlcNative.libvlc_media_player_get_length(_mp); }
             if (lenMs > 0)
             {
                 long targetMs = (long)(lenMs * ratio);
@@ -1316,7 +1316,7 @@ namespace SolneVo
         {
             lock (_vlcLock)
             {
-                if (_mp == nint.Zero) return false;
+                if (_mp == IntPtr.Zero) return false;
                 LibVlcNative.MediaState s = LibVlcNative.libvlc_media_player_get_state(_mp);
                 return s == LibVlcNative.MediaState.Playing || s == LibVlcNative.MediaState.Buffering || s == LibVlcNative.MediaState.Opening;
             }
@@ -1355,7 +1355,7 @@ namespace SolneVo
             if (IsMiniPreview && !IsActive)
             {
                 SyncVideoAndOverlayBounds();
-                if (_miniVisibleFlag && _videoHost.VideoHwnd != nint.Zero && !string.IsNullOrWhiteSpace(_activeUrl) && !IsVlcLiveOrOpening())
+                if (_miniVisibleFlag && _videoHost.VideoHwnd != IntPtr.Zero && !string.IsNullOrWhiteSpace(_activeUrl) && !IsVlcLiveOrOpening())
                     StartMediaOnBackground(_currentReq);
             }
         }
@@ -1372,7 +1372,7 @@ namespace SolneVo
             int stopGen = Interlocked.Increment(ref _playGeneration);
             _tickTimer.Stop();
             if (_videoWindow != null) { try { _videoWindow.Hide(); } catch { } }
-            _ = Task.Run(() => { lock (_vlcLock) { if (stopGen != _playGeneration) return; try { if (_mp != nint.Zero) LibVlcNative.libvlc_media_player_stop(_mp); } catch { } } });
+            _ = Task.Run(() => { lock (_vlcLock) { if (stopGen != _playGeneration) return; try { if (_mp != IntPtr.Zero) LibVlcNative.libvlc_media_player_stop(_mp); } catch { } } });
         }
 
         public void Play(string url, string title, string subtitle, bool isLive, long startMs = 0)
@@ -1502,24 +1502,24 @@ namespace SolneVo
                 { if (!miniMode) RootLayer.Dispatcher.BeginInvoke(() => { SetBufferingSpinner(false); ShowErrorCard("ZaldaRex Native Engine runtime is missing. Please reinstall ZaldaRex Setup."); }); return; }
                 // Waits up to 25 x 20 ms = 500 ms for the video handle, reading it on the UI
                 // thread, and gives up early if a newer request arrives.
-                for (int i = 0; i < 25 && hwnd == nint.Zero && gen == _playGeneration; i++)
+                for (int i = 0; i < 25 && hwnd == IntPtr.Zero && gen == _playGeneration; i++)
                 { Thread.Sleep(20); try { hwnd = RootLayer.Dispatcher.Invoke(() => _videoHost.VideoHwnd); } catch { break; } }
-                if (hwnd == nint.Zero || gen != _playGeneration) return;
+                if (hwnd == IntPtr.Zero || gen != _playGeneration) return;
 
                 lock (_vlcLock)
                 {
                     // Rechecked under the lock because a stop or newer start may have won the race
                     // while this task waited.
-                    if (gen != _playGeneration || _mp == nint.Zero || _vlcInst == nint.Zero) return;
+                    if (gen != _playGeneration || _mp == IntPtr.Zero || _vlcInst == IntPtr.Zero) return;
                     try { LibVlcNative.libvlc_media_player_stop(_mp); } catch { }
-                    nint media = nint.Zero;
+                    nint media = IntPtr.Zero;
                     // Strings without a scheme that name an existing file open as local paths;
                     // everything else, such as an http URL, opens as a location.
                     bool local = !req.Url.Contains("://") && File.Exists(req.Url);
                     nint pathPtr = LibVlcNative.ToUtf8Ptr(req.Url);
                     try { media = local ? LibVlcNative.libvlc_media_new_path(_vlcInst, pathPtr) : LibVlcNative.libvlc_media_new_location(_vlcInst, pathPtr); }
                     finally { Marshal.FreeHGlobal(pathPtr); }
-                    if (media == nint.Zero) return;
+                    if (media == IntPtr.Zero) return;
 
                     // Per-media options override the instance-wide caching defaults with the
                     // selected buffer profile.
@@ -1541,7 +1541,7 @@ namespace SolneVo
 
                     // Previews always use default framing; the full player applies its aspect mode
                     // after play instead.
-                    if (miniMode) { LibVlcNative.libvlc_video_set_crop_geometry(_mp, nint.Zero); LibVlcNative.libvlc_video_set_aspect_ratio(_mp, nint.Zero); LibVlcNative.libvlc_video_set_scale(_mp, 0f); }
+                    if (miniMode) { LibVlcNative.libvlc_video_set_crop_geometry(_mp, IntPtr.Zero); LibVlcNative.libvlc_video_set_aspect_ratio(_mp, IntPtr.Zero); LibVlcNative.libvlc_video_set_scale(_mp, 0f); }
 
                     // The current volume and mute are pushed before play so a new stream starts at
                     // the user's level.
@@ -1564,12 +1564,12 @@ namespace SolneVo
         /// </summary>
         private void OnPlaybackTick(object? sender, EventArgs e)
         {
-            if ((!IsActive && !IsMiniPreview) || _mp == nint.Zero) return;
+            if ((!IsActive && !IsMiniPreview) || _mp == IntPtr.Zero) return;
             SyncVideoAndOverlayBounds();
 
             if (IsMiniPreview && !IsActive)
             {
-                LibVlcNative.MediaState mState; lock (_vlcLock) { if (_mp == nint.Zero) return; mState = LibVlcNative.libvlc_media_player_get_state(_mp); }
+                LibVlcNative.MediaState mState; lock (_vlcLock) { if (_mp == IntPtr.Zero) return; mState = LibVlcNative.libvlc_media_player_get_state(_mp); }
                 if (mState == LibVlcNative.MediaState.Playing) _retryCount = 0;
                 else if ((mState == LibVlcNative.MediaState.Error || mState == LibVlcNative.MediaState.Ended) && _retryCount < 2) { _retryCount++; StartMediaOnBackground(_currentReq); }
                 return;
@@ -1586,7 +1586,7 @@ namespace SolneVo
             long timeMs = 0, lenMs = 0; uint vidW = 0, vidH = 0; LibVlcNative.MediaState state;
             lock (_vlcLock)
             {
-                if (_mp == nint.Zero) return;
+                if (_mp == IntPtr.Zero) return;
                 state = LibVlcNative.libvlc_media_player_get_state(_mp);
                 // Time, length and size are read only while playing or paused; otherwise they stay
                 // zero.
@@ -1629,7 +1629,7 @@ namespace SolneVo
                     int audioTrackCount = 0; string activeAudioLabel = "";
                     // Ids below zero are dropped, which removes LibVLC's disable entry; the active
                     // track name is looked up only when there is a choice to show.
-                    lock (_vlcLock) { if (_mp != nint.Zero) { var audioTracks = LibVlcNative.ReadTrackList(LibVlcNative.libvlc_audio_get_track_description(_mp)).Where(a => a.id >= 0).ToList(); audioTrackCount = audioTracks.Count; if (audioTrackCount > 1) { int curAid = LibVlcNative.libvlc_audio_get_track(_mp); var foundTrack = audioTracks.FirstOrDefault(a => a.id == curAid); activeAudioLabel = foundTrack.name ?? ""; } } }
+                    lock (_vlcLock) { if (_mp != IntPtr.Zero) { var audioTracks = LibVlcNative.ReadTrackList(LibVlcNative.libvlc_audio_get_track_description(_mp)).Where(a => a.id >= 0).ToList(); audioTrackCount = audioTracks.Count; if (audioTrackCount > 1) { int curAid = LibVlcNative.libvlc_audio_get_track(_mp); var foundTrack = audioTracks.FirstOrDefault(a => a.id == curAid); activeAudioLabel = foundTrack.name ?? ""; } } }
                     if (audioTrackCount > 1)
                     {
                         // Generic names starting with "Track" are not shown: "English" with two
@@ -1858,28 +1858,28 @@ namespace SolneVo
         /// LibVLC's set_pause with 1 pauses and 0 resumes, so the current state decides the
         /// direction.
         /// </summary>
-        public void TogglePlayPause() { lock (_vlcLock) { if (_mp == nint.Zero) return; bool playing = LibVlcNative.libvlc_media_player_is_playing(_mp) != 0; LibVlcNative.libvlc_media_player_set_pause(_mp, playing ? 1 : 0); } }
+        public void TogglePlayPause() { lock (_vlcLock) { if (_mp == IntPtr.Zero) return; bool playing = LibVlcNative.libvlc_media_player_is_playing(_mp) != 0; LibVlcNative.libvlc_media_player_set_pause(_mp, playing ? 1 : 0); } }
         /// <summary>
         /// Clamped to 0..length minus 800 ms so a forward skip cannot run past the end: at
         /// 3,595,000 of 3,600,000, +10 s lands at 3,599,200. Without a known length nothing
         /// happens.
         /// </summary>
-        public void SeekRelativeMs(long deltaMs) { lock (_vlcLock) { if (_mp == nint.Zero) return; long curTime = LibVlcNative.libvlc_media_player_get_time(_mp); long lenMs = LibVlcNative.libvlc_media_player_get_length(_mp); if (lenMs <= 0) return; long next = Math.Max(0, Math.Min(lenMs - 800, curTime + deltaMs)); LibVlcNative.libvlc_media_player_set_time(_mp, next); } }
+        public void SeekRelativeMs(long deltaMs) { lock (_vlcLock) { if (_mp == IntPtr.Zero) return; long curTime = LibVlcNative.libvlc_media_player_get_time(_mp); long lenMs = LibVlcNative.libvlc_media_player_get_length(_mp); if (lenMs <= 0) return; long next = Math.Max(0, Math.Min(lenMs - 800, curTime + deltaMs)); LibVlcNative.libvlc_media_player_set_time(_mp, next); } }
         /// <summary>
         /// The ratio is capped at 0.996, so dragging to the far right of a 3,600,000 ms item seeks
         /// to 3,585,600.
         /// </summary>
-        private void SeekToRatio(double ratio) { lock (_vlcLock) { if (_mp == nint.Zero) return; long lenMs = LibVlcNative.libvlc_media_player_get_length(_mp); if (lenMs <= 0) return; long targetMs = (long)(lenMs * Math.Max(0.0, Math.Min(0.996, ratio))); LibVlcNative.libvlc_media_player_set_time(_mp, targetMs); } }
+        private void SeekToRatio(double ratio) { lock (_vlcLock) { if (_mp == IntPtr.Zero) return; long lenMs = LibVlcNative.libvlc_media_player_get_length(_mp); if (lenMs <= 0) return; long targetMs = (long)(lenMs * Math.Max(0.0, Math.Min(0.996, ratio))); LibVlcNative.libvlc_media_player_set_time(_mp, targetMs); } }
 
         /// <summary>
         /// Clamped to 0..100; 0 counts as muted and any other value unmutes, so 105 becomes 100 and
         /// unmuted.
         /// </summary>
-        private void SetVolume(int vol) { _volumePercent = Math.Max(0, Math.Min(100, vol)); _isMuted = _volumePercent == 0; UpdateVolumeBarVisual(); lock (_vlcLock) { if (_mp != nint.Zero) { LibVlcNative.libvlc_audio_set_mute(_mp, _isMuted ? 1 : 0); LibVlcNative.libvlc_audio_set_volume(_mp, _volumePercent); } } }
+        private void SetVolume(int vol) { _volumePercent = Math.Max(0, Math.Min(100, vol)); _isMuted = _volumePercent == 0; UpdateVolumeBarVisual(); lock (_vlcLock) { if (_mp != IntPtr.Zero) { LibVlcNative.libvlc_audio_set_mute(_mp, _isMuted ? 1 : 0); LibVlcNative.libvlc_audio_set_volume(_mp, _volumePercent); } } }
         /// <summary>
         /// Mute is separate from the level, so unmuting restores the previous volume.
         /// </summary>
-        private void ToggleMute() { _isMuted = !_isMuted; UpdateVolumeBarVisual(); lock (_vlcLock) { if (_mp != nint.Zero) LibVlcNative.libvlc_audio_set_mute(_mp, _isMuted ? 1 : 0); } }
+        private void ToggleMute() { _isMuted = !_isMuted; UpdateVolumeBarVisual(); lock (_vlcLock) { if (_mp != IntPtr.Zero) LibVlcNative.libvlc_audio_set_mute(_mp, _isMuted ? 1 : 0); } }
 
         /// <summary>
         /// " 16:9 " becomes RATIO_16_9 and anything unrecognised becomes FIT; 21:9 keeps its
@@ -1896,10 +1896,10 @@ namespace SolneVo
 
         private void ApplyCurrentAspectToVlcLocked()
         {
-            if (_mp == nint.Zero) return;
+            if (_mp == IntPtr.Zero) return;
             // Crop, scale and aspect are reset first so switching modes never stacks two framings;
             // FIT keeps these defaults.
-            LibVlcNative.libvlc_video_set_crop_geometry(_mp, nint.Zero); LibVlcNative.libvlc_video_set_scale(_mp, 0f); LibVlcNative.libvlc_video_set_aspect_ratio(_mp, nint.Zero);
+            LibVlcNative.libvlc_video_set_crop_geometry(_mp, IntPtr.Zero); LibVlcNative.libvlc_video_set_scale(_mp, 0f); LibVlcNative.libvlc_video_set_aspect_ratio(_mp, IntPtr.Zero);
             // FILL and RATIO_16_9 both force a 16:9 aspect; ZOOM crops to 16:9 instead of
             // stretching.
             if (_aspectMode == "FILL" || _aspectMode == "RATIO_16_9")
@@ -1943,7 +1943,7 @@ namespace SolneVo
                 string pid = opt.Item1; bool isSel = _bufferProfile == pid;
                 _sheetContent.Children.Add(MakeSheetOptionRow(opt.Item2, opt.Item3, isSel, () => {
                     _bufferProfile = pid; _pillBufferLbl!.Text = BufferProfileDisplayLabel(pid); PlayerSettingChanged?.Invoke("bufferProfile", pid); CloseSheet(); ShowHudToast("Buffer: " + BufferProfileDisplayLabel(pid));
-                    long savedTimeMs = 0; if (!_currentReq.IsLive || _currentReq.IsCatchup) { lock (_vlcLock) { if (_mp != nint.Zero) savedTimeMs = LibVlcNative.libvlc_media_player_get_time(_mp); } if (savedTimeMs > 1500) { _pendingStartMs = savedTimeMs; _appliedInitialSeek = false; } }
+                    long savedTimeMs = 0; if (!_currentReq.IsLive || _currentReq.IsCatchup) { lock (_vlcLock) { if (_mp != IntPtr.Zero) savedTimeMs = LibVlcNative.libvlc_media_player_get_time(_mp); } if (savedTimeMs > 1500) { _pendingStartMs = savedTimeMs; _appliedInitialSeek = false; } }
                     StartMediaOnBackground(_currentReq);
                 }));
             }
@@ -1984,7 +1984,7 @@ namespace SolneVo
         {
             List<(int id, string name)> audioTracks, subTracks;
             int curAudio, curSub;
-            lock (_vlcLock) { audioTracks = _mp != nint.Zero ? LibVlcNative.ReadTrackList(LibVlcNative.libvlc_audio_get_track_description(_mp)) : new List<(int, string)>(); subTracks = _mp != nint.Zero ? LibVlcNative.ReadTrackList(LibVlcNative.libvlc_video_get_spu_description(_mp)) : new List<(int, string)>(); curAudio = _mp != nint.Zero ? LibVlcNative.libvlc_audio_get_track(_mp) : -1; curSub = _mp != nint.Zero ? LibVlcNative.libvlc_video_get_spu(_mp) : -1; }
+            lock (_vlcLock) { audioTracks = _mp != IntPtr.Zero ? LibVlcNative.ReadTrackList(LibVlcNative.libvlc_audio_get_track_description(_mp)) : new List<(int, string)>(); subTracks = _mp != IntPtr.Zero ? LibVlcNative.ReadTrackList(LibVlcNative.libvlc_video_get_spu_description(_mp)) : new List<(int, string)>(); curAudio = _mp != IntPtr.Zero ? LibVlcNative.libvlc_audio_get_track(_mp) : -1; curSub = _mp != IntPtr.Zero ? LibVlcNative.libvlc_video_get_spu(_mp) : -1; }
             var aTracks = audioTracks.Where(a => a.id >= 0).ToList(); var sTracks = subTracks.Where(s => s.id >= 0).ToList();
             bool isLiveStream = _currentReq.IsLive && !_currentReq.IsCatchup;
             if (isLiveStream && aTracks.Count <= 1 && sTracks.Count == 0) return;
@@ -1993,14 +1993,14 @@ namespace SolneVo
             _sheetOpen = true; _osdHideTimer.Stop(); _sheetTitle!.Text = isLiveStream && sTracks.Count == 0 ? "Multi-Audio Language Tracks" : "Audio Tracks & Subtitles"; _sheetSubtitle!.Text = "Auto Windows WASAPI Direct Audio"; _sheetContent!.Children.Clear();
             _sheetContent.Children.Add(new TextBlock { Text = "AUDIO TRACKS", Foreground = _accentBrush, FontSize = 11, FontWeight = FontWeights.ExtraBold, Margin = new Thickness(2, 0, 0, 8) });
             if (aTracks.Count == 0) _sheetContent.Children.Add(new TextBlock { Text = "Default Stream Audio Active", Foreground = BrushMuted, FontSize = 12.5, Margin = new Thickness(2, 0, 0, 14) });
-            else foreach (var t in aTracks) { int tid = t.id; bool isSel = tid == curAudio; string lbl = string.IsNullOrWhiteSpace(t.name) ? $"Audio Track {tid}" : t.name.Trim(); _sheetContent.Children.Add(MakeSheetOptionRow(lbl, "", isSel, () => { lock (_vlcLock) { if (_mp != nint.Zero) LibVlcNative.libvlc_audio_set_track(_mp, tid); } CloseSheet(); ShowHudToast("Audio: " + lbl); })); }
+            else foreach (var t in aTracks) { int tid = t.id; bool isSel = tid == curAudio; string lbl = string.IsNullOrWhiteSpace(t.name) ? $"Audio Track {tid}" : t.name.Trim(); _sheetContent.Children.Add(MakeSheetOptionRow(lbl, "", isSel, () => { lock (_vlcLock) { if (_mp != IntPtr.Zero) LibVlcNative.libvlc_audio_set_track(_mp, tid); } CloseSheet(); ShowHudToast("Audio: " + lbl); })); }
             if (!isLiveStream || sTracks.Count > 0)
             {
                 _sheetContent.Children.Add(new TextBlock { Text = "SUBTITLES (CC)", Foreground = _accentBrush, FontSize = 11, FontWeight = FontWeights.ExtraBold, Margin = new Thickness(2, 14, 0, 8) });
                 // Off is marked selected when LibVLC reports no active subtitle track (id below
                 // zero).
-                _sheetContent.Children.Add(MakeSheetOptionRow("Off", "Disable subtitles", curSub < 0, () => { lock (_vlcLock) { if (_mp != nint.Zero) LibVlcNative.libvlc_video_set_spu(_mp, -1); } CloseSheet(); ShowHudToast("Subtitles: Off"); }));
-                foreach (var s in sTracks) { int sid = s.id; bool isSel = sid == curSub; string lbl = string.IsNullOrWhiteSpace(s.name) ? $"Subtitle {sid}" : s.name.Trim(); _sheetContent.Children.Add(MakeSheetOptionRow(lbl, "", isSel, () => { lock (_vlcLock) { if (_mp != nint.Zero) LibVlcNative.libvlc_video_set_spu(_mp, sid); } CloseSheet(); ShowHudToast("Subtitle: " + lbl); })); }
+                _sheetContent.Children.Add(MakeSheetOptionRow("Off", "Disable subtitles", curSub < 0, () => { lock (_vlcLock) { if (_mp != IntPtr.Zero) LibVlcNative.libvlc_video_set_spu(_mp, -1); } CloseSheet(); ShowHudToast("Subtitles: Off"); }));
+                foreach (var s in sTracks) { int sid = s.id; bool isSel = sid == curSub; string lbl = string.IsNullOrWhiteSpace(s.name) ? $"Subtitle {sid}" : s.name.Trim(); _sheetContent.Children.Add(MakeSheetOptionRow(lbl, "", isSel, () => { lock (_vlcLock) { if (_mp != IntPtr.Zero) LibVlcNative.libvlc_video_set_spu(_mp, sid); } CloseSheet(); ShowHudToast("Subtitle: " + lbl); })); }
             }
             _sheetBackdrop!.Visibility = Visibility.Visible;
         }
@@ -2022,14 +2022,14 @@ namespace SolneVo
         public void StopSilent()
         {
             long storedTimeMs = 0, storedLenMs = 0;
-            if (IsActive) { if (!_currentReq.IsLive || _currentReq.IsCatchup) { lock (_vlcLock) { if (_mp != nint.Zero) { storedTimeMs = LibVlcNative.libvlc_media_player_get_time(_mp); storedLenMs = LibVlcNative.libvlc_media_player_get_length(_mp); } } if (storedTimeMs > 0 && storedLenMs > 0) WatchProgressReported?.Invoke(storedTimeMs, storedLenMs); } }
+            if (IsActive) { if (!_currentReq.IsLive || _currentReq.IsCatchup) { lock (_vlcLock) { if (_mp != IntPtr.Zero) { storedTimeMs = LibVlcNative.libvlc_media_player_get_time(_mp); storedLenMs = LibVlcNative.libvlc_media_player_get_length(_mp); } } if (storedTimeMs > 0 && storedLenMs > 0) WatchProgressReported?.Invoke(storedTimeMs, storedLenMs); } }
             IsActive = false; IsMiniPreview = false; _activeUrl = ""; _activeOriginalUrl = "";
             int stopGen = Interlocked.Increment(ref _playGeneration); Interlocked.Increment(ref _logoLoadGen);
             _tickTimer.Stop(); _osdHideTimer.Stop(); _spinnerAnimTimer.Stop(); HideEpgDock();
             if (_osdOverlayWindow != null) { try { _osdOverlayWindow.Hide(); } catch { } }
             if (_videoWindow != null) { try { _videoWindow.Hide(); } catch { } }
             RootLayer.Visibility = Visibility.Collapsed;
-            _ = Task.Run(() => { lock (_vlcLock) { if (stopGen != _playGeneration) return; try { if (_mp != nint.Zero) LibVlcNative.libvlc_media_player_stop(_mp); } catch { } } });
+            _ = Task.Run(() => { lock (_vlcLock) { if (stopGen != _playGeneration) return; try { if (_mp != IntPtr.Zero) LibVlcNative.libvlc_media_player_stop(_mp); } catch { } } });
         }
         /// <summary>
         /// Same stop, followed by ClosedByUser so the host can leave the player screen.
@@ -2045,7 +2045,7 @@ namespace SolneVo
             StopSilent();
             if (_osdOverlayWindow != null) { try { _osdOverlayWindow.Close(); } catch { } _osdOverlayWindow = null; }
             if (_videoWindow != null) { try { _videoWindow.Close(); } catch { } _videoWindow = null; }
-            lock (_vlcLock) { try { if (_mp != nint.Zero) { LibVlcNative.libvlc_media_player_release(_mp); _mp = nint.Zero; } } catch { } try { if (_vlcInst != nint.Zero) { LibVlcNative.libvlc_release(_vlcInst); _vlcInst = nint.Zero; } } catch { } }
+            lock (_vlcLock) { try { if (_mp != IntPtr.Zero) { LibVlcNative.libvlc_media_player_release(_mp); _mp = IntPtr.Zero; } } catch { } try { if (_vlcInst != IntPtr.Zero) { LibVlcNative.libvlc_release(_vlcInst); _vlcInst = IntPtr.Zero; } } catch { } }
         }
 
         /// <summary>
