@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Runtime.CompilerServices;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
@@ -40,6 +42,24 @@ namespace SolneVo
             var core = new CloudAndIptvManager();
             var server = new LocalApiAndProxyServer(core, webAssetsPath);
 
+            try
+            {
+                RunWindow(core, server);
+            }
+            catch (Exception ex) when (ex is FileNotFoundException || ex is TypeLoadException || ex is NotSupportedException || ex is DllNotFoundException)
+            {
+                // No WPF here (e.g. under Mono): the core and the local server keep running and the
+                // web UI is used from a browser; the window's start-up work runs here instead.
+                LogUnhandled("Window", ex);
+                Task.Run(core.InitializeAsync);
+                Console.WriteLine(server.BaseUrl + "/");
+                Thread.Sleep(Timeout.Infinite);
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void RunWindow(CloudAndIptvManager core, LocalApiAndProxyServer server)
+        {
             var app = new Application { ShutdownMode = ShutdownMode.OnMainWindowClose };
             app.DispatcherUnhandledException += (_, ev) =>
             {
