@@ -133,7 +133,7 @@ namespace SolneVo
                     var orig = d.TryGetValue("originalTitle", out var ot) ? Convert.ToString(ot) : "";
                     // A missing or unparsable year becomes 0, which later means "accept any local
                     // year".
-                    var year = d.TryGetValue("year", out var yv) ? Profile2026ParseYearMaybe(Convert.ToString(yv)) : 0;
+                    var year = d.TryGetValue("year", out var yv) ? ExtractYear(Convert.ToString(yv)) : 0;
                     // "imdbRating" is preferred, with "rating" as the fallback. A missing or
                     // unparsable value gives 0, which leaves the local rating as it is.
                     var imdbRating = (d.TryGetValue("imdbRating", out var ir) || d.TryGetValue("rating", out ir))
@@ -142,11 +142,11 @@ namespace SolneVo
                     VodMovieEntity? hit = null;
                     // The first title candidate that yields any year-compatible local match wins.
                     // Later candidates are not tried.
-                    foreach (var name in Profile2026ImdbTitleCandidates(title, orig))
+                    foreach (var name in TitleVariants(title, orig))
                     {
                         foreach (var cand in _core.Sqlite.FindMovieVariants(pl, ov, name, 0, "", "").Where(m => !m.isLocked && !hiddenMovies.Contains(m.streamId)))
                         {
-                            var localY = Profile2026ParseYearMaybe(cand.year);
+                            var localY = ExtractYear(cand.year);
                             // Movies allow ±1 year. A year of 0 on either side counts as
                             // compatible.
                             var yearOk = year <= 0 || localY <= 0 || Math.Abs(localY - year) <= 1;
@@ -179,18 +179,18 @@ namespace SolneVo
                     if (raw is not Dictionary<string, object> d) continue;
                     var title = d.TryGetValue("title", out var t) ? Convert.ToString(t) : "";
                     var orig = d.TryGetValue("originalTitle", out var ot) ? Convert.ToString(ot) : "";
-                    var year = d.TryGetValue("year", out var yv) ? Profile2026ParseYearMaybe(Convert.ToString(yv)) : 0;
+                    var year = d.TryGetValue("year", out var yv) ? ExtractYear(Convert.ToString(yv)) : 0;
                     var imdbRating = (d.TryGetValue("imdbRating", out var ir) || d.TryGetValue("rating", out ir))
                         && double.TryParse(Convert.ToString(ir, CultureInfo.InvariantCulture), NumberStyles.Any, CultureInfo.InvariantCulture, out var rr)
                         ? rr : 0d;
                     SeriesEntity? hit = null;
-                    foreach (var name in Profile2026ImdbTitleCandidates(title, orig))
+                    foreach (var name in TitleVariants(title, orig))
                     {
                         // Series are filtered on isLocked alone. Otherwise the matching works the
                         // same way as for movies.
                         foreach (var cand in _core.Sqlite.FindSeriesVariants(pl, ov, name, 0, "", "").Where(s => !s.isLocked))
                         {
-                            var localY = Profile2026ParseYearMaybe(cand.year);
+                            var localY = ExtractYear(cand.year);
                             // Series allow ±4 years, wider than the ±1 used for movies.
                             var yearOk = year <= 0 || localY <= 0 || Math.Abs(localY - year) <= 4;
                             if (!yearOk) continue;
@@ -297,7 +297,7 @@ namespace SolneVo
                     city, countryCode = cc,
                     tempC = temp, feelsLikeC = feelsLike, humidity, windKmh = wind,
                     weatherCode = code, isDay,
-                    condition = Profile2026WeatherCodeLabel(code),
+                    condition = WeatherCodeToText(code),
                     daily = forecast
                 };
                 _cachedWeather = result;

@@ -621,10 +621,10 @@ namespace SolneVo
                             if (actorDetail != null) {
                                 var actorMovies = WinSqliteTurboManager.DeduplicateMovies(
                                     _core.Sqlite.QueryMoviesByActorCredits(pl, ov,
-                                        LocalApiAndProxyServer.GetIntList(actorDetail, ""), LocalApiAndProxyServer.GetStringList(actorDetail, "movieTitles"), 64), 64);
+                                        LocalApiAndProxyServer.ReadIntList(actorDetail, ""), LocalApiAndProxyServer.ReadStringList(actorDetail, "movieTitles"), 64), 64);
                                 var actorSeries = WinSqliteTurboManager.DeduplicateSeries(
                                     _core.Sqlite.QuerySeriesByActorCredits(pl, ov,
-                                        LocalApiAndProxyServer.GetIntList(actorDetail, ""), LocalApiAndProxyServer.GetStringList(actorDetail, "tvTitles"), 64), 64);
+                                        LocalApiAndProxyServer.ReadIntList(actorDetail, ""), LocalApiAndProxyServer.ReadStringList(actorDetail, "tvTitles"), 64), 64);
                                 bool hasCredits = actorMovies.Count > 0 || actorSeries.Count > 0;
                                 if (actorDetail.TryGetValue("actors", out var searchActorsObj) &&
                                     searchActorsObj is object[] searchActorsArr) {
@@ -1034,7 +1034,7 @@ namespace SolneVo
                         string downloadsRoot = GetUserDownloadsRoot();
                         var validExts = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { ".mp4", ".mkv", ".avi", ".mov", ".webm", ".ts", ".m4v", ".mpg", ".mpeg" };
                         var items = new List<object>();
-                        foreach (var dl in _activeDownloads.Values.OrderByDescending(t => t.StartedAt)) {
+                        foreach (var dl in _activeDownloads.Values.OrderByDescending(t => t.StartedUtcMs)) {
                             string sizeText = dl.TotalBytes > 0
                                 ? $"{FormatDownloadBytes(dl.DownloadedBytes)} / {FormatDownloadBytes(dl.TotalBytes)}"
                                 : dl.DownloadedBytes > 0 ? FormatDownloadBytes(dl.DownloadedBytes) : "Starting…";
@@ -1556,9 +1556,9 @@ namespace SolneVo
                             }
                         }
 
-                        var broadcasts = LocalApiAndProxyServer.GetStringValues(sportBody, "broadcasts");
-                        var knownChannels = LocalApiAndProxyServer.GetStringValues(sportBody, "knownChannels");
-                        var verifiedEpgIds = LocalApiAndProxyServer.GetStringValues(sportBody, "verifiedEpgIds");
+                        var broadcasts = LocalApiAndProxyServer.ReadStringEnumerable(sportBody, "broadcasts");
+                        var knownChannels = LocalApiAndProxyServer.ReadStringEnumerable(sportBody, "knownChannels");
+                        var verifiedEpgIds = LocalApiAndProxyServer.ReadStringEnumerable(sportBody, "verifiedEpgIds");
 
                         var rows = _core.Sqlite.FindChannelsForSportMatch(
                             pl, ov, mHome, mAway, mSport, mComp, broadcasts, knownChannels, 20,
@@ -1773,5 +1773,20 @@ namespace SolneVo
                 throw;
             }
         }
+
+        private long _epgGridWarmedPlaylistId = -1;
+
+        /// <summary>
+        /// Once per active playlist, mounts its guide catalog and reads the opening /api/epg-grid
+        /// window (first 90 channels of ALL, 8 hours from the current half hour), so the grid's
+        /// first paint finds the catalog open and its pages cached.
+        /// </summary>
+        private Task EnsureEpgGridFirstPaintAsync() => Task.Run(() => {
+            var pl = _core.ActivePlaylist;
+            if (pl == null || Interlocked.Exchange(ref _epgGridWarmedPlaylistId, pl.id) == pl.id) return;
+            long start = DateTimeOffset.UtcNow.ToUnixTimeSeconds() / 1800L * 1800L;
+            foreach (var ch in _core.Sqlite.QueryLiveChannels(pl, _core.GetOverlay(pl.id), "ALL", "", 90))
+                _core.Sqlite.QueryChannelPrograms(pl, !string.IsNullOrEmpty(ch.epgChannelId) ? ch.epgChannelId : ch.streamId, start, start + 28800L);
+        });
     }
 }

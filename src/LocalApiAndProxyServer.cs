@@ -555,19 +555,19 @@ namespace SolneVo
 
                 if (path.StartsWith("/proxy/stream", StringComparison.OrdinalIgnoreCase))
                 {
-                    await HandleStreamProxyAsync(req, resp);
+                    await BeginSlotHttpViaResolvedStalker(ctx, req, resp);
                     return;
                 }
 
                 if (path.StartsWith("/proxy/remux", StringComparison.OrdinalIgnoreCase))
                 {
-                    await HandleRemuxProxyAsync(req, resp);
+                    await RunFfmpegRelayAsync(req, resp);
                     return;
                 }
 
                 if (path.StartsWith("/api/", StringComparison.OrdinalIgnoreCase))
                 {
-                    await HandleApiAsync(path, req, resp);
+                    await RouteApiRequestAsync(req, resp, path);
                     return;
                 }
 
