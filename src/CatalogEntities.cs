@@ -9,8 +9,8 @@ using System.Collections.Generic;
 namespace SolneVo
 {
     public class PlaylistEntity {
-        public long id; public string name, type, status, serverCode, serverUrl, m3uUrl, epgUrl, macAddress, username, password, allowedPrefixes, streamFormat;
-        public bool isActive; public long? expDateEpochSec; public int activeConnections, maxConnections, channelCount, vodCount, seriesCount;
+        public long id; public string name, type, status, serverCode, serverUrl, m3uUrl, epgUrl, macAddress, username, password, allowedPrefixes, streamFormat, serverHosts;
+        public bool isActive; public long? expDateEpochSec; public long lastSyncedAt; public int activeConnections, maxConnections, channelCount, vodCount, seriesCount;
         public string customTurboKey, customTurboHash, customTurboDbUrl, customTurboStorageUrl, customTurboMetaUrl; public long customTurboBuiltAt;
     }
 
