@@ -228,8 +228,9 @@ namespace SolneVo
                 foreach (var o in items)
                 {
                     // The season number follows the ":" in ids like "12:3", else comes from the name.
-                    var m = Regex.Match(Str(o, "id") + " " + Str(o, "name"), @":(\d+)|(\d+)");
-                    int sNum = m.Success ? int.Parse(m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value, CultureInfo.InvariantCulture) : seasons.Count + 1;
+                    var m = Regex.Match(Str(o, "id"), @":(\d+)$");
+                    if (!m.Success) m = Regex.Match(Str(o, "name"), @"(\d+)");
+                    int sNum = m.Success ? int.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture) : seasons.Count + 1;
                     var eps = new List<EpisodeItemDto>();
                     foreach (var e in (o.TryGetValue("series", out var arr) ? arr as object[] : null) ?? new object[0])
                     {
