@@ -143,11 +143,10 @@ CTYPES = {"ts": "video/mp2t", "mp4": "video/mp4", "mkv": "video/x-matroska", "m3
 
 # ---------------------------------------------------------------- provider
 class Provider:
-    def __init__(self, data, user, pw, exp_days, max_conn):
-        self.d, self.user, self.pw, self.max_conn = data, user, pw, max_conn
+    def __init__(self, data, user="", pw="", exp_days=30, max_conn=1, media=None):
+        self.d, self.user, self.pw, self.max_conn, self.media = data, user, pw, max_conn, media
         self.created = int(time.time()) - 86400 * 30
         self.exp = int(time.time() + exp_days * 86400)
-        self.media = make_media()
         self.active, self.lock = 0, threading.Lock()
         self.live = {str(c["id"]): c for c in data["live"]}
         self.movies = {str(m["id"]): m for m in data["movies"]}
@@ -439,7 +438,7 @@ def main():
     ap.add_argument("--exp-days", type=float, default=30, help="account expiry from now, in days (negative = expired)")
     ap.add_argument("--max-connections", type=int, default=1)
     a = ap.parse_args()
-    Handler.P = Provider(load_data(a.data), a.user, a.pw, a.exp_days, a.max_connections)
+    Handler.P = Provider(load_data(a.data), a.user, a.pw, a.exp_days, a.max_connections, make_media())
     srv = ThreadingHTTPServer((a.host, a.port), Handler)
     srv.daemon_threads = True
     print("IPTV provider stub on http://%s:%d (user %s, media: %s)" % (a.host, a.port, a.user, Handler.P.media["how"]), flush=True)
