@@ -37,6 +37,16 @@ namespace SolneVo {
             return ids;
         }
 
+        // Stored URLs may be written as "<url_dict id>|<rest>", which expands to prefix + rest;
+        // any other value is already a full URL.
+        public string DecodeUrl(string v) {
+            if (string.IsNullOrEmpty(v)) return "";
+            int bar = v.IndexOf('|'), id;
+            if (bar > 0 && int.TryParse(v.Substring(0, bar), System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out id) && id < UrlDict.Length)
+                return UrlDict[id] + v.Substring(bar + 1);
+            return v;
+        }
+
         public void Dispose() {
             lock (QueryLock) {
                 if (DbHandle != IntPtr.Zero) NativeSqlite.sqlite3_close_v2(DbHandle);

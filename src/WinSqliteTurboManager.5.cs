@@ -51,22 +51,22 @@ namespace SolneVo
                     || cifLow.Contains("rally");
             }
 
-            // The token lists from `sb` are the team terms used in every name and title comparison
+            // The token lists from `SportTokens` are the team terms used in every name and title comparison
             // below.
-            var homeTokens = sb(homeTeam, homeFull);
-            var awayTokens = sb(awayTeam, awayFull);
+            var homeTokens = SportTokens(homeTeam, homeFull);
+            var awayTokens = SportTokens(awayTeam, awayFull);
             
-            // If `sb` yields nothing, the trimmed, lower-cased short team name is used so a
+            // If `SportTokens` yields nothing, the trimmed, lower-cased short team name is used so a
             // non-blank team still has one token to match.
             if (homeTokens.Count == 0 && !string.IsNullOrWhiteSpace(homeTeam)) homeTokens.Add(homeTeam.Trim().ToLowerInvariant());
             if (awayTokens.Count == 0 && !string.IsNullOrWhiteSpace(awayTeam)) awayTokens.Add(awayTeam.Trim().ToLowerInvariant());
 
-            // Known channel names are passed through `rz`, and names shorter than three characters
+            // Known channel names are passed through `NormalizeSportTitle`, and names shorter than three characters
             // are discarded. The list is de-duplicated case-insensitively and capped at 16. These
             // names feed both the search terms and the `matchKnown` test.
             var knownNames = (knownChannels ?? new List<string>())
                 .Where(x => !string.IsNullOrWhiteSpace(x))
-                .Select(x => rz(x))
+                .Select(x => NormalizeSportTitle(x))
                 .Where(x => x.Length >= 3)
                 .Distinct(StringComparer.OrdinalIgnoreCase)
                 .Take(16)
@@ -75,7 +75,7 @@ namespace SolneVo
             // only reach the 680-point tier and the search terms.
             var broadcastNames = (broadcasts ?? new List<string>())
                 .Where(x => !string.IsNullOrWhiteSpace(x))
-                .Select(x => rz(x))
+                .Select(x => NormalizeSportTitle(x))
                 .Where(x => x.Length >= 3)
                 .Distinct(StringComparer.OrdinalIgnoreCase)
                 .Take(12)
@@ -174,9 +174,9 @@ namespace SolneVo
                                     if (string.IsNullOrEmpty(chId) || string.IsNullOrEmpty(pTitle)) continue;
 
                                     // SQL `LIKE` only pre-filters the rows. The final match
-                                    // decision re-checks the title after `rz`, so a row can pass
+                                    // decision re-checks the title after `NormalizeSportTitle`, so a row can pass
                                     // SQL and still be dropped here.
-                                    string pLow = rz(pTitle);
+                                    string pLow = NormalizeSportTitle(pTitle);
                                     bool pMatch;
                                     // For Formula 1, "f1" must stand as its own word (bounded by
                                     // spaces or string edges), so a title like "af1x" is not
@@ -335,7 +335,7 @@ namespace SolneVo
                                 if (ch.isLocked) continue;
 
                                 var cNameLow = (ch.name ?? "").ToLowerInvariant();
-                                var chNorm = rz(ch.name ?? "");
+                                var chNorm = NormalizeSportTitle(ch.name ?? "");
                                 var catLow = (ch.categoryName ?? "").ToLowerInvariant();
                                 // For Formula 1, channels naming another series in their name or
                                 // category are dropped entirely rather than scored low.

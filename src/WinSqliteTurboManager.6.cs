@@ -10,11 +10,52 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 
 namespace SolneVo
 {
     public partial class WinSqliteTurboManager
     {
+        private static PlatformDef PlatformRx(string id, string rx, string name = null, string color = null, int order = 0) =>
+            new PlatformDef { Id = id, Name = name, BrandColor = color, LogoKey = id, Order = order, Pattern = new Regex(rx, RegexOptions.IgnoreCase | RegexOptions.Compiled) };
+
+        // Streaming platforms recognised in category names, in display order.
+        private static readonly PlatformDef[] MediaPlatformDefs = {
+            PlatformRx("netflix", @"netflix|نتفلكس|نتفليكس", "Netflix", "#E50914", 1),
+            PlatformRx("disney", @"disney|ديزني", "Disney+", "#113CCF", 2),
+            PlatformRx("prime", @"prime\s*video|amazon|\bprime\b|امازون|أمازون", "Prime Video", "#00A8E1", 3),
+            PlatformRx("apple", @"apple\s*tv|\bapple\b|أبل|ابل", "Apple TV+", "#A2AAAD", 4),
+            PlatformRx("hbo", @"\bhbo\b", "HBO Max", "#5822B4", 5),
+            PlatformRx("shahid", @"shahid|شاهد", "Shahid", "#00C36E", 6),
+            PlatformRx("osn", @"\bosn\b", "OSN+", "#F37021", 7),
+            PlatformRx("starzplay", @"starz", "STARZPLAY", "#1A1A1A", 8),
+            PlatformRx("hulu", @"\bhulu\b", "Hulu", "#1CE783", 9),
+            PlatformRx("paramount", @"paramount", "Paramount+", "#0064FF", 10),
+            PlatformRx("peacock", @"peacock", "Peacock", "#F5B700", 11),
+            PlatformRx("discovery", @"discovery", "Discovery+", "#2175D9", 12),
+        };
+
+        // Genre labels recognised in category names; the first match wins, so narrower labels come first.
+        private static readonly PlatformDef[] PlatformGenrePatterns = {
+            PlatformRx("Stand-Up Comedy", @"stand[\s-]?up"),
+            PlatformRx("Animation", @"anim|cartoon|anime|رسوم|كرتون|انمي|أنمي"),
+            PlatformRx("Kids & Family", @"\bkids?\b|children|family|أطفال|اطفال|عائل"),
+            PlatformRx("Documentary", @"docu|وثائق"),
+            PlatformRx("Sci-Fi & Fantasy", @"sci[\s-]?fi|science fiction|fantasy|خيال"),
+            PlatformRx("Action & Adventure", @"action|adventure|أكشن|اكشن|حركة|مغامر"),
+            PlatformRx("Horror", @"horror|رعب"),
+            PlatformRx("Thriller", @"thriller|suspense|إثارة|اثارة|تشويق"),
+            PlatformRx("Crime", @"crime|جريم"),
+            PlatformRx("Comedy", @"comed|كوميد"),
+            PlatformRx("Romance", @"romance|romantic|رومانس"),
+            PlatformRx("War & Politics", @"\bwar\b|politic|حرب|سياس"),
+            PlatformRx("Reality", @"reality|واقع"),
+            PlatformRx("Drama", @"drama|دراما"),
+        };
+
+        // Genre labels that name a language, dubbing or picture quality rather than a genre.
+        private static readonly Regex ExcludedNonCorePlatformGenreRx = new Regex(@"^(?:(?:4k|uhd|fhd|hd|sd|hevc|1080p?|720p?|multi|vip|arabic|english|french|turkish|hindi|indian|korean|spanish|german|italian|foreign|subbed|dubbed|vostfr|عربي|عربية|أجنبي|اجنبي|تركي|هندي|كوري|مترجم|مدبلج)[\s\-|&/+]*)+(?:movies?|series|films?|tv|أفلام|افلام|مسلسلات)?$", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+
         /// <summary>
         /// Any kind other than "VOD" or "SERIES", including null, falls through to the live label.
         /// </summary>

@@ -106,7 +106,7 @@ namespace SolneVo
                 // Fetches up to 1200 raw rows for the platform with the hidden movie ids and
                 // overlay filtering passed along; these undeduplicated rows feed both variant
                 // indexes below.
-                List<VodMovieEntity> allPlatformMovies = RunVodQuery(pl, opened, overlay, sqlVod, vodCatIds, null, hiddenMovieIds, 1200, applyOverlayFilter: true);
+                List<VodMovieEntity> allPlatformMovies = RunVodQuery(pl, opened, overlay, sqlVod, vodCatIds, null, hiddenMovieIds, 1200, excludeLocked: true);
                 // Two indexes over the raw rows, one by canonical title key and one by TMDB id,
                 // let each deduplicated row find every raw copy it stands for.
                 Dictionary<string, List<VodMovieEntity>> movieByCleanTitle = new Dictionary<string, List<VodMovieEntity>>(StringComparer.OrdinalIgnoreCase);
@@ -265,7 +265,7 @@ namespace SolneVo
                 string catPh = string.Join(",", serCatIds.Select(_ => "?"));
                 string sqlSer = "SELECT seriesId, name, cleanTitle, year, poster, categoryId, tmdbId, rating10, genres, lastModified "
                               + "FROM tv_series WHERE categoryId IN (" + catPh + ") ORDER BY lastModified DESC, rating10 DESC, rowid DESC LIMIT 1200";
-                List<SeriesEntity> allPlatformSeries = RunSeriesQuery(pl, opened, overlay, sqlSer, serCatIds, null, hiddenSeriesIds, 1200, applyOverlayFilter: true);
+                List<SeriesEntity> allPlatformSeries = RunSeriesQuery(pl, opened, overlay, sqlSer, serCatIds, null, hiddenSeriesIds, 1200, excludeLocked: true);
                 Dictionary<string, List<SeriesEntity>> seriesByCleanTitle = new Dictionary<string, List<SeriesEntity>>(StringComparer.OrdinalIgnoreCase);
                 Dictionary<int, List<SeriesEntity>> seriesByTmdb = new Dictionary<int, List<SeriesEntity>>();
                 foreach (SeriesEntity row in allPlatformSeries)

@@ -15,6 +15,15 @@ namespace SolneVo
 {
     public partial class WinSqliteTurboManager
     {
+        // Leading language/country tag: "AR | ", "|EN| ", "[FR] ", "(TR) ", "DE: ", "EN - ".
+        private static readonly Regex LeadingCountryTagRx = new Regex(@"^\s*(?:[\[(|]\s*[A-Z]{2,3}\s*[\])|]|[A-Z]{2,3}\s*(?:\||:|-|–))\s*", RegexOptions.Compiled);
+        // Trailing bracketed tag other than a year, or a trailing quality/language noise word.
+        private static readonly Regex TrailingBracketOrNoiseRx = new Regex(@"\s*(?:\[[^\]]*\]|\((?!\s*(?:19|20)\d{2}\s*\))[^)]*\)|\b(?:4K|UHD|FHD|HD|SD|HEVC|x26[45]|H\.?26[45]|1080p|720p|2160p|MULTI(?:[\s-]?SUBS?)?|VOSTFR|SUBBED|DUBBED)\b|مترجم|مدبلج)\s*$", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+        // Trailing year in round or square brackets: "Alien (1979)".
+        private static readonly Regex TrailingYearParenRx = new Regex(@"\s*[(\[]\s*(?:19|20)\d{2}\s*[)\]]\s*$", RegexOptions.Compiled);
+
+        private static int WordCount(string s) => (s ?? "").Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Length;
+
         /// <summary>
         /// Returns a title with any trailing video extension, the regex-matched tags and trailing
         /// separators removed, and runs of whitespace collapsed to one space. If nothing is left,

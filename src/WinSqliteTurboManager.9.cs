@@ -68,6 +68,11 @@ namespace SolneVo
                 .ToList();
         }
 
+        // Leading "live:" style markers; quality tags and "vs"/"v"; any run of non-letters/digits.
+        private static readonly System.Text.RegularExpressions.Regex _rxSportPrefix = new System.Text.RegularExpressions.Regex(@"^\s*(?:(?:live|en vivo|en directo|ao vivo|direct|en direct)\s*[:|\-]\s*)+", System.Text.RegularExpressions.RegexOptions.Compiled);
+        private static readonly System.Text.RegularExpressions.Regex _rxSportQual = new System.Text.RegularExpressions.Regex(@"\b(?:uhd|fhd|hd|sd|4k|hevc|1080p?|720p?|vs|v|versus)\b", System.Text.RegularExpressions.RegexOptions.Compiled);
+        private static readonly System.Text.RegularExpressions.Regex _rxSportNonAlnum = new System.Text.RegularExpressions.Regex(@"[^\p{L}\p{N}]+", System.Text.RegularExpressions.RegexOptions.Compiled);
+
         private sealed class PlatformDef {
             public string Id; public string Name; public string BrandColor; public string LogoKey; public int Order; public System.Text.RegularExpressions.Regex Pattern = null;
         }
