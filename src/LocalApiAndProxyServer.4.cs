@@ -1418,7 +1418,7 @@ namespace SolneVo
                             archiveUrl = BuildM3uCatchupUrl(src, ch.streamUrl, startSec, endSec, now);
                         } else if (pType == "STALKER") {
                             var rawUrl = ch.streamUrl ?? "";
-                            if (StalkerPortalClient.TryParseStalkerUri(rawUrl, out _, out _, out _, out var innerCmd))
+                            if (StalkerPortalClient.TryParseStalkerUri(rawUrl, out _, out _, out var innerCmd, out _))
                                 rawUrl = innerCmd;
                             var mac = _core.ResolveEffectiveStalkerMac(pl);
                             var archived = await _core.Stalker.ResolveArchiveLinkAsync(
