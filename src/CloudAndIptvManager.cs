@@ -792,5 +792,36 @@ namespace SolneVo
             }
             return sb.ToString();
         }
-    }
+    
+        /// <summary>The first of the keys whose value is present and not empty, as invariant text; "" when none is.</summary>
+        public static string Str(Dictionary<string, object> d, params string[] keys)
+        {
+            if (d == null) return "";
+            foreach (var k in keys)
+                if (d.TryGetValue(k, out var v) && v != null)
+                {
+                    var t = Convert.ToString(v, CultureInfo.InvariantCulture);
+                    if (!string.IsNullOrEmpty(t)) return t;
+                }
+            return "";
+        }
+
+        public static int Int(string s, int fallback) =>
+            int.TryParse((s ?? "").Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var n) ? n : fallback;
+
+        public static long LongStr(string s) =>
+            long.TryParse((s ?? "").Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var n) ? n
+            : double.TryParse((s ?? "").Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var f) ? (long)f : 0;
+
+        public static long Long(Dictionary<string, object> d, params string[] keys) => LongStr(Str(d, keys));
+
+        public static double Double(string s) =>
+            double.TryParse((s ?? "").Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var f) ? f : 0;
+
+        public static string Sha256Hex(string s)
+        {
+            using (var sha = System.Security.Cryptography.SHA256.Create())
+                return string.Concat(sha.ComputeHash(Encoding.UTF8.GetBytes(s ?? "")).Select(b => b.ToString("x2")));
+        }
+}
 }
