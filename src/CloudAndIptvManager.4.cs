@@ -85,7 +85,7 @@ namespace SolneVo
                 });
                 // Endpoints are tried in order. A failed status or an exception moves on to the
                 // next one, and the first success ends the loop.
-                string[] eps = CloudEndpoints();
+                string[] eps = CloudEndpoints().ToArray();
                 for (int ei = 0; ei < eps.Length; ei++)
                 { 
                     try {
@@ -359,7 +359,7 @@ namespace SolneVo
                 // The query sends the applied override markers so the server can report whether
                 // this device still has an override to fetch.
                 string qs = $"?key={Uri.EscapeDataString(acctKey)}&deviceId={Uri.EscapeDataString(devId)}&mac={Uri.EscapeDataString(DeviceMac)}&ovVer={State.lastAppliedOverrideVersion}&ovAt={State.lastAppliedOverrideAt}";
-                string[] eps = CloudEndpoints();
+                string[] eps = CloudEndpoints().ToArray();
                 for (int ei = 0; ei < eps.Length; ei++)
                 {
                     try
@@ -474,7 +474,7 @@ namespace SolneVo
                     ["knownCustomBuiltAt"] = hasRealPl ? pl.customTurboBuiltAt : 0L,
                     ["knownCustomHash"] = hasRealPl ? (pl.customTurboHash ?? "") : ""
                 });
-                string[] eps = CloudEndpoints();
+                string[] eps = CloudEndpoints().ToArray();
                 for (int ei = 0; ei < eps.Length; ei++)
                 {
                     try {
