@@ -510,11 +510,11 @@ public partial class CloudAndIptvManager
 		{
 			try
 			{
-				var t1 = HydrateCloudProfileAsync(capturedTarget!, applySettings: false);
-				var t2 = SyncPlaylistAsync(capturedTarget!.id, runNormalize: false, preBuilt: capturedPreBuilt);
+				var t1 = HydrateCloudProfileAsync(capturedTarget!, false);
+				var t2 = SyncPlaylistAsync(capturedTarget!.id, false, capturedPreBuilt);
 				await Task.WhenAll(t1, t2);
 				PushActiveProfileBackupAsync();
-				SyncMacPlaylistsToCloudAsync(bootstrap: false);
+				SyncMacPlaylistsToCloudAsync(false);
 				SendHeartbeatTickAsync();
 			}
 			catch { }

@@ -699,10 +699,10 @@ namespace SolneVo
 
             // All four downloads start together. Only boot is required; a null VOD, series or EPG
             // result just leaves that list empty.
-            Task<byte[]> tB = TryDownloadTsvFromAllCloudsAsync(ck, "boot");
-            Task<byte[]> tV = TryDownloadTsvFromAllCloudsAsync(ck, "vod");
-            Task<byte[]> tS = TryDownloadTsvFromAllCloudsAsync(ck, "series");
-            Task<byte[]> tE = TryDownloadTsvFromAllCloudsAsync(ck, "epg");
+            Task<byte[]> tB = DownloadFastTurboBinaryAxonAsync(ck, "boot");
+            Task<byte[]> tV = DownloadFastTurboBinaryAxonAsync(ck, "vod");
+            Task<byte[]> tS = DownloadFastTurboBinaryAxonAsync(ck, "series");
+            Task<byte[]> tE = DownloadFastTurboBinaryAxonAsync(ck, "epg");
 
             await Task.WhenAll(tB, tV, tS, tE);
 

@@ -69,6 +69,7 @@ namespace SolneVo
             // Trimming the trailing slash keeps exactly one slash before "/player_api.php".
             string baseUrl = NormalizeProviderUrl(pl.serverUrl, appendPlayerApiPath: true).TrimEnd('/');
             string api = baseUrl + "/player_api.php?username=" + Uri.EscapeDataString(pl.username) + "&password=" + Uri.EscapeDataString(pl.password);
+            Task<string> Get(string action) => BulkHttp.GetStringAsync(api + action);
             // Parallel bulk fetch: 6 endpoints at once instead of 6 sequential round trips.
             Task<string> tLC = Get("&action=get_live_categories");
             Task<string> tVC = Get("&action=get_vod_categories");
@@ -86,6 +87,16 @@ namespace SolneVo
             // Keys are built as "LIVE|", "VOD|" or "SERIES|" plus the category id and compared
             // case-insensitively, so ids "Sports" and "sports" of the same kind share one count.
             var channelCountByCat = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+            void AddCats(string raw, string kind)
+            {
+                if (js.DeserializeObject(raw) is object[] arr)
+                    foreach (var d in arr.OfType<Dictionary<string, object>>())
+                    {
+                        string cid = Str(d, "category_id"), nm = Str(d, "category_name");
+                        if (!string.IsNullOrEmpty(cid) && !string.IsNullOrEmpty(nm))
+                            cats.Add(new MediaCategoryEntity { kind = kind, categoryId = cid, name = nm, sortOrder = cats.Count, isAdult = WinSqliteTurboManager.IsAdultText(nm) });
+                    }
+            }
             AddCats(tLC.Result, "LIVE");
             AddCats(tVC.Result, "VOD");
             AddCats(tSC.Result, "SERIES");

@@ -20,6 +20,8 @@ using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
+using System.IO.Compression;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
@@ -578,7 +580,7 @@ namespace SolneVo
                     // type.
                     if (Sqlite.GetOpened(pl) == null)
                     {
-                        _ = SyncPlaylistAsync(pl.id, showSummary: false, addLog: null);
+                        _ = SyncPlaylistAsync(pl.id, false, null);
                     }
                     else
                     {
@@ -593,11 +595,11 @@ namespace SolneVo
                         }
                         else
                         {
-                            _ = SyncUserCustomTurboProfileAsync(pl.id, showSummary: false);
+                            _ = SyncUserCustomTurboProfileAsync(pl.id, false);
                         }
                     }
                     // Runs for every playlist branch, with force set, and is not awaited.
-                    _ = HydrateCloudProfileAsync(pl, force: true);
+                    _ = HydrateCloudProfileAsync(pl, true);
                 }
 
                 // The fast timer first fires after 400 ms and then every 7 s; the heartbeat first
@@ -822,6 +824,261 @@ namespace SolneVo
         {
             using (var sha = System.Security.Cryptography.SHA256.Create())
                 return string.Concat(sha.ComputeHash(Encoding.UTF8.GetBytes(s ?? "")).Select(b => b.ToString("x2")));
+        }
+        private static readonly Regex TmdbImgHostRegex = new Regex(@"^https?://image\.tmdb\.org/t/p/", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+        private static readonly Regex PrivateHostRegex = new Regex(@"^(localhost|127(\.\d+){3}|10(\.\d+){3}|192\.168(\.\d+){2}|172\.(1[6-9]|2\d|3[01])(\.\d+){2}|169\.254(\.\d+){2}|\[?::1\]?)$", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+
+        /// <summary>
+        /// Trims a provider URL and gives it http:// when it names a host without a scheme. For a
+        /// player-API server (appendPlayerApiPath) the query and a "/player_api.php" or "/get.php"
+        /// tail are cut, so callers can append "/player_api.php" themselves.
+        /// </summary>
+        public static string NormalizeProviderUrl(string url, bool appendPlayerApiPath)
+        {
+            string u = (url ?? "").Trim();
+            if (u.Length == 0) return "";
+            if (!Regex.IsMatch(u, @"^[a-z][a-z0-9+.-]*://", RegexOptions.IgnoreCase) && (u.Contains(".") || u.Contains(":"))) u = "http://" + u;
+            if (appendPlayerApiPath) u = Regex.Replace(u, @"(/(player_api|get|xmltv)\.php)?([?#].*)?$", "", RegexOptions.IgnoreCase).TrimEnd('/');
+            return u;
+        }
+
+        /// <summary>
+        /// Reads an Xtream login given either in three fields, as one "server user pass" text, or
+        /// as a get.php / player_api.php URL carrying username and password; fields given
+        /// explicitly win over those found in the text.
+        /// </summary>
+        public static (string host, string user, string pw) ParseFlexibleXtreamInput(string host, string user, string pw)
+        {
+            string h = (host ?? "").Trim(), u = (user ?? "").Trim(), p = (pw ?? "").Trim();
+            var parts = h.Split(new[] { ' ', '\t', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
+            if (parts.Length == 3) { h = parts[0]; if (u.Length == 0) u = parts[1]; if (p.Length == 0) p = parts[2]; }
+            var mu = Regex.Match(h, @"[?&]username=([^&#]*)", RegexOptions.IgnoreCase);
+            var mp = Regex.Match(h, @"[?&]password=([^&#]*)", RegexOptions.IgnoreCase);
+            if (u.Length == 0 && mu.Success) u = Uri.UnescapeDataString(mu.Groups[1].Value);
+            if (p.Length == 0 && mp.Success) p = Uri.UnescapeDataString(mp.Groups[1].Value);
+            return (NormalizeProviderUrl(h, true), u, p);
+        }
+
+        /// <summary>
+        /// Splits a provider title into its display title and year: "EN - Alien (1979)" gives
+        /// ("Alien", "1979"). The year is taken from brackets or after a final dash only.
+        /// </summary>
+        public static (string clean, string year) CleanTitleAndYear(string name)
+        {
+            string n = (name ?? "").Trim();
+            var m = Regex.Match(n, @"[(\[]\s*((?:19|20)\d{2})\s*[)\]]|\s[-–]\s*((?:19|20)\d{2})\s*$");
+            string year = !m.Success ? "" : m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value;
+            return (WinSqliteTurboManager.SanitizeCleanDisplayTitle("", m.Groups[2].Success ? n.Substring(0, m.Index) : n), year);
+        }
+
+        /// <summary>Lowercase words without accents or punctuation, single-spaced: "Zoë  Saldaña!" gives "zoe saldana".</summary>
+        public static string NormalizeActorTokens(string s)
+        {
+            var sb = new StringBuilder();
+            foreach (char c in (s ?? "").Normalize(NormalizationForm.FormD))
+                if (CharUnicodeInfo.GetUnicodeCategory(c) != UnicodeCategory.NonSpacingMark)
+                    sb.Append(char.IsLetterOrDigit(c) ? char.ToLowerInvariant(c) : ' ');
+            return Regex.Replace(sb.ToString(), @"\s+", " ").Trim();
+        }
+
+        /// <summary>A TSV export as text, gunzipped first when it starts with the gzip magic bytes.</summary>
+        private static StreamReader OpenTsvStream(byte[] data)
+        {
+            Stream s = new MemoryStream(data);
+            if (data.Length > 1 && data[0] == 0x1f && data[1] == 0x8b) s = new GZipStream(s, CompressionMode.Decompress);
+            return new StreamReader(s, Encoding.UTF8);
+        }
+
+        private static List<CastMemberDto> ReadTmdbCast(Dictionary<string, object> d)
+        {
+            var cast = new List<CastMemberDto>();
+            if (d.TryGetValue("cast", out var v) && v is object[] arr)
+                foreach (var o in arr)
+                    if (o is Dictionary<string, object> c)
+                        cast.Add(new CastMemberDto { id = Int(Str(c, "id"), 0), name = Str(c, "name"), character = Str(c, "character"), profileUrl = NormalizeMediaImageUrl(Str(c, "profileUrl", "profile_path")) });
+                    else if (!string.IsNullOrWhiteSpace(Convert.ToString(o)))
+                        cast.Add(new CastMemberDto { name = Convert.ToString(o).Trim() });
+            return cast;
+        }
+
+        private static string ReadTmdbGenres(Dictionary<string, object> d) =>
+            d.TryGetValue("genres", out var g) && g is object[] ga
+                ? string.Join(", ", ga.Select(x => x is Dictionary<string, object> gd ? Str(gd, "name") : Convert.ToString(x)).Where(x => !string.IsNullOrWhiteSpace(x)))
+                : Str(d, "genres", "genre");
+
+        /// <summary>Copies an enrichment reply (edge file or cloud) onto the movie; blank values keep the movie's own.</summary>
+        private static void ApplyTmdbDictToMovie(VodMovieEntity m, Dictionary<string, object> d)
+        {
+            m.tmdbId = Int(Str(d, "tmdbId", "id"), m.tmdbId ?? 0);
+            string y = Str(d, "year", "release_date");
+            if (y.Length >= 4) m.year = y.Substring(0, 4);
+            m.plot = Str(d, "plot", "overview") is var pl && pl.Length > 0 ? pl : m.plot;
+            m.tagline = Str(d, "tagline") is var tg && tg.Length > 0 ? tg : m.tagline;
+            m.genres = ReadTmdbGenres(d) is var gn && gn.Length > 0 ? gn : m.genres;
+            m.director = Str(d, "director") is var dr && dr.Length > 0 ? dr : m.director;
+            m.trailerKey = Str(d, "trailerKey", "trailer") is var tk && tk.Length > 0 ? tk : m.trailerKey;
+            m.posterUrl = Str(d, "posterUrl", "poster_path") is var po && po.Length > 0 ? NormalizeMediaImageUrl(po) : m.posterUrl;
+            m.backdropUrl = Str(d, "backdropUrl", "backdrop_path") is var bd && bd.Length > 0 ? NormalizeMediaImageUrl(bd) : m.backdropUrl;
+            m.clearLogoUrl = Str(d, "clearLogoUrl", "logoUrl") is var cl && cl.Length > 0 ? NormalizeMediaImageUrl(cl) : m.clearLogoUrl;
+            double r = Double(Str(d, "rating", "vote_average"));
+            if (r > 0) m.rating = r;
+            int secs = Int(Str(d, "durationSecs"), Int(Str(d, "runtime"), 0) * 60);
+            if (secs > 0) m.durationSecs = secs;
+            var cast = ReadTmdbCast(d);
+            if (cast.Count > 0) m.cast = cast;
+            m.tmdbEnriched = true;
+        }
+
+        /// <summary>Copies an enrichment reply onto the series; blank values keep the series' own.</summary>
+        private static void ApplyTmdbDictToSeries(SeriesEntity s, Dictionary<string, object> d)
+        {
+            s.tmdbId = Int(Str(d, "tmdbId", "id"), s.tmdbId ?? 0);
+            string y = Str(d, "year", "first_air_date");
+            if (y.Length >= 4) s.year = y.Substring(0, 4);
+            s.plot = Str(d, "plot", "overview") is var pl && pl.Length > 0 ? pl : s.plot;
+            s.tagline = Str(d, "tagline") is var tg && tg.Length > 0 ? tg : s.tagline;
+            s.genres = ReadTmdbGenres(d) is var gn && gn.Length > 0 ? gn : s.genres;
+            s.director = Str(d, "director") is var dr && dr.Length > 0 ? dr : s.director;
+            s.trailerKey = Str(d, "trailerKey", "trailer") is var tk && tk.Length > 0 ? tk : s.trailerKey;
+            s.posterUrl = Str(d, "posterUrl", "poster_path") is var po && po.Length > 0 ? NormalizeMediaImageUrl(po) : s.posterUrl;
+            s.backdropUrl = Str(d, "backdropUrl", "backdrop_path") is var bd && bd.Length > 0 ? NormalizeMediaImageUrl(bd) : s.backdropUrl;
+            s.clearLogoUrl = Str(d, "clearLogoUrl", "logoUrl") is var cl && cl.Length > 0 ? NormalizeMediaImageUrl(cl) : s.clearLogoUrl;
+            double r = Double(Str(d, "rating", "vote_average"));
+            if (r > 0) s.rating = r;
+            var cast = ReadTmdbCast(d);
+            if (cast.Count > 0) s.cast = cast;
+            s.tmdbEnriched = true;
+        }
+
+        /// <summary>Puts the cached enrichment of a movie onto the catalogue row; the row keeps its own stream fields.</summary>
+        private static void MergeMovieEnrichment(VodMovieEntity m, VodMovieEntity en)
+        {
+            if (en.tmdbId > 0) m.tmdbId = en.tmdbId;
+            if (!string.IsNullOrWhiteSpace(en.year)) m.year = en.year;
+            if (!string.IsNullOrWhiteSpace(en.plot)) m.plot = en.plot;
+            if (!string.IsNullOrWhiteSpace(en.tagline)) m.tagline = en.tagline;
+            if (!string.IsNullOrWhiteSpace(en.genres)) m.genres = en.genres;
+            if (!string.IsNullOrWhiteSpace(en.director)) m.director = en.director;
+            if (!string.IsNullOrWhiteSpace(en.trailerKey)) m.trailerKey = en.trailerKey;
+            if (!string.IsNullOrWhiteSpace(en.posterUrl)) m.posterUrl = en.posterUrl;
+            if (!string.IsNullOrWhiteSpace(en.backdropUrl)) m.backdropUrl = en.backdropUrl;
+            if (!string.IsNullOrWhiteSpace(en.clearLogoUrl)) m.clearLogoUrl = en.clearLogoUrl;
+            if (en.rating > 0) m.rating = en.rating;
+            if (en.durationSecs > 0) m.durationSecs = en.durationSecs;
+            if (en.cast is { Count: > 0 }) m.cast = en.cast;
+            m.tmdbEnriched = en.tmdbEnriched;
+        }
+
+        /// <summary>Puts the cached enrichment of a series onto the catalogue row.</summary>
+        private static void MergeSeriesEnrichment(SeriesEntity s, SeriesEntity en)
+        {
+            if (en.tmdbId > 0) s.tmdbId = en.tmdbId;
+            if (!string.IsNullOrWhiteSpace(en.year)) s.year = en.year;
+            if (!string.IsNullOrWhiteSpace(en.plot)) s.plot = en.plot;
+            if (!string.IsNullOrWhiteSpace(en.tagline)) s.tagline = en.tagline;
+            if (!string.IsNullOrWhiteSpace(en.genres)) s.genres = en.genres;
+            if (!string.IsNullOrWhiteSpace(en.director)) s.director = en.director;
+            if (!string.IsNullOrWhiteSpace(en.trailerKey)) s.trailerKey = en.trailerKey;
+            if (!string.IsNullOrWhiteSpace(en.posterUrl)) s.posterUrl = en.posterUrl;
+            if (!string.IsNullOrWhiteSpace(en.backdropUrl)) s.backdropUrl = en.backdropUrl;
+            if (!string.IsNullOrWhiteSpace(en.clearLogoUrl)) s.clearLogoUrl = en.clearLogoUrl;
+            if (en.rating > 0) s.rating = en.rating;
+            if (en.cast is { Count: > 0 }) s.cast = en.cast;
+            s.tmdbEnriched = en.tmdbEnriched;
+        }
+
+        /// <summary>
+        /// Asks the cloud endpoints, in order, for an IMDb poster of the title ("movie" or "tv");
+        /// "" when none has one.
+        /// </summary>
+        private async Task<string> ResolveImdbPosterUrlAsync(string mediaType, int tmdbId, string title, string year)
+        {
+            foreach (var ep in CloudEndpoints())
+            {
+                try
+                {
+                    string raw = await ApiHttp.GetStringAsync(ep + "/api/v2/tmdb/imdb-poster?media_type=" + mediaType + "&tmdb_id=" + tmdbId +
+                        "&title=" + Uri.EscapeDataString(title ?? "") + "&year=" + Uri.EscapeDataString(year ?? ""));
+                    string url = Str(NewJson().DeserializeObject(raw) as Dictionary<string, object>, "posterUrl", "url");
+                    if (!string.IsNullOrWhiteSpace(url)) return url;
+                }
+                catch { }
+            }
+            return "";
+        }
+
+        /// <summary>
+        /// Builds the offline actor index once, from the cast of every enriched movie and series
+        /// kept in the profile, so actor search works without a network call.
+        /// </summary>
+        public Task EnsureOfflineActorsLoadedAsync()
+        {
+            if (_offlineActors != null || Interlocked.CompareExchange(ref _offlineActorsLoading, 1, 0) != 0) return Task.CompletedTask;
+            try
+            {
+                var byName = new Dictionary<string, OfflineActorRecord>();
+                void Add(List<CastMemberDto> cast, int? tmdbId, string title, bool tv)
+                {
+                    foreach (var c in cast ?? new List<CastMemberDto>())
+                    {
+                        string norm = NormalizeActorTokens(c.name);
+                        if (norm.Length == 0) continue;
+                        if (!byName.TryGetValue(norm, out var r))
+                            byName[norm] = r = new OfflineActorRecord { id = c.id, name = c.name.Trim(), normName = norm, profileUrl = c.profileUrl ?? "", knownFor = title ?? "" };
+                        var ids = tv ? r.tvTmdbIds : r.movieTmdbIds;
+                        var titles = tv ? r.tvTitles : r.movieTitles;
+                        if (tmdbId > 0 && !ids.Contains(tmdbId.Value)) ids.Add(tmdbId.Value);
+                        if (!string.IsNullOrWhiteSpace(title) && !titles.Contains(title)) titles.Add(title);
+                    }
+                }
+                foreach (var ov in State.overlays.Values.ToArray())
+                {
+                    foreach (var m in ov.enrichedMovies.Values.ToArray()) Add(m.cast, m.tmdbId, !string.IsNullOrWhiteSpace(m.cleanTitle) ? m.cleanTitle : m.name, false);
+                    foreach (var s in ov.enrichedSeries.Values.ToArray()) Add(s.cast, s.tmdbId, !string.IsNullOrWhiteSpace(s.cleanTitle) ? s.cleanTitle : s.name, true);
+                }
+                _offlineActors = byName.Values.ToList();
+            }
+            catch { }
+            finally { _offlineActorsLoading = 0; }
+            return Task.CompletedTask;
+        }
+
+        /// <summary>
+        /// Offline actors whose name starts with the query or has a word starting with it, the
+        /// exact name first and then by credits, as the rows /api/search reads.
+        /// </summary>
+        public List<Dictionary<string, object>> SearchOfflineActorCandidates(string q, int limit)
+        {
+            var all = _offlineActors;
+            string norm = NormalizeActorTokens(q);
+            if (all == null) _ = Task.Run(EnsureOfflineActorsLoadedAsync);
+            if (all == null || norm.Length < 2) return new List<Dictionary<string, object>>();
+            return all.Where(a => a.normName.StartsWith(norm) || a.normName.Contains(" " + norm))
+                .OrderByDescending(a => a.normName == norm)
+                .ThenByDescending(a => a.movieTitles.Count + a.tvTitles.Count)
+                .Take(limit)
+                .Select(a => new Dictionary<string, object> {
+                    { "id", a.id }, { "name", a.name }, { "normName", a.normName }, { "profileUrl", a.profileUrl }, { "knownFor", a.knownFor },
+                    { "movieTmdbIds", a.movieTmdbIds }, { "tvTmdbIds", a.tvTmdbIds }, { "movieTitles", a.movieTitles }, { "tvTitles", a.tvTitles } })
+                .ToList();
+        }
+
+        /// <summary>
+        /// Online actor search through the cloud endpoints, in order: the first reply holding
+        /// "actors" wins, with the credits in "movieTitles" and "tvTitles". Null when none answers.
+        /// </summary>
+        public async Task<Dictionary<string, object>> SearchByActorAsync(string q)
+        {
+            foreach (var ep in CloudEndpoints())
+            {
+                try
+                {
+                    string raw = await ApiHttp.GetStringAsync(ep + "/api/v2/tmdb/actor-search?q=" + Uri.EscapeDataString(q ?? ""));
+                    if (NewJson().DeserializeObject(raw) is Dictionary<string, object> d && d.ContainsKey("actors")) return d;
+                }
+                catch { }
+            }
+            return null;
         }
 }
 }

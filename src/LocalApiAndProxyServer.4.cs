@@ -369,7 +369,7 @@ namespace SolneVo
 
                         bool hasProviderRows = !forceRefresh && programs.Count(p => !p.isCloudSource) >= 2;
                         if (!hasProviderRows && !string.IsNullOrWhiteSpace(name)) {
-                            var cloud = await _core.ResolveCloudChannelEpgAsync(pl, streamId, name, catName, epgId);
+                            var cloud = await _core.ResolveEpgViaCloudAsync(pl, streamId, name, catName, epgId);
                             if (cloud.Count > 0) {
                                 if (programs.Count == 0) {
                                     programs = cloud;

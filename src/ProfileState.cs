@@ -39,7 +39,7 @@ namespace SolneVo
     }
 
     public class PairingStateDto {
-        public string code, pairUrl, status; public bool isLoading; public List<int> challengeNumbers;
+        public string code, pairUrl, status; public bool isLoading; public List<string> challengeNumbers;
     }
 
     public class ServerCodeEntry {
