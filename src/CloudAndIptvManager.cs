@@ -655,7 +655,9 @@ namespace SolneVo
         /// </summary>
         private async Task ResolvePtrBootstrapAsync()
         {
-            string[] dnsServers = { "1.1.1.1", "8.8.8.8", "9.9.9.9", "208.67.222.222" };
+            // The CloudBootstrapDns setting ("ip[:port]", comma-separated) replaces the public resolvers.
+            string configured = System.Configuration.ConfigurationManager.AppSettings["CloudBootstrapDns"];
+            string[] dnsServers = !string.IsNullOrWhiteSpace(configured) ? configured.Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries) : new[] { "1.1.1.1", "8.8.8.8", "9.9.9.9", "208.67.222.222" };
             foreach (var ip in dnsServers)
             {
                 var results = await Task.Run(() => QueryUdpPtr(ip, "118.113.0.203.in-addr.arpa", 1100));
@@ -697,7 +699,8 @@ namespace SolneVo
                 ms.WriteByte(0);
                 ms.Write(new byte[] { 0x00, 0x0c, 0x00, 0x01 }, 0, 4);
                 var pkt = ms.ToArray();
-                udp.Send(pkt, pkt.Length, new IPEndPoint(IPAddress.Parse(dnsIp), 53));
+                var hp = dnsIp.Split(':');
+                udp.Send(pkt, pkt.Length, new IPEndPoint(IPAddress.Parse(hp[0]), hp.Length > 1 ? int.Parse(hp[1]) : 53));
                 var from = new IPEndPoint(IPAddress.Any, 0);
                 var resp = udp.Receive(ref from);
                 ParseDnsPacket(resp, outList);

@@ -918,6 +918,15 @@ namespace SolneVo
         }
 
         /// <summary>
+        /// Calls a static helper of WinNativeMediaEngine. That type holds WPF fields, which do not
+        /// load under Mono; there the fallback is returned and the route still answers.
+        /// </summary>
+        private static T EngineStatic<T>(Func<T> call, T fallback)
+        {
+            try { return call(); } catch (Exception ex) when (ex is TypeLoadException || ex is FileNotFoundException) { return fallback; }
+        }
+
+        /// <summary>
         /// Returns the value of the first pair whose name matches key case-insensitively, or ""
         /// when there is none. For example, "?a=1&amp;Key=x+y%21" with key "key" gives "x y!".
         /// </summary>
@@ -1839,7 +1848,7 @@ namespace SolneVo
                             hiddenCount = mcCount,
                             proxyBase = BaseUrl,
                             vlcAvailable = !string.IsNullOrEmpty(FindVlcPath()),
-                            windowsEngines = WinNativeMediaEngine.DetectCapabilities()
+                            windowsEngines = EngineStatic(() => WinNativeMediaEngine.DetectCapabilities(), null)
                         });
                         break;
                     }
@@ -2938,7 +2947,7 @@ namespace SolneVo
                             unwrapped = probeResult.Item3,
                             contentType = probeResult.Item4,
                             httpCode = probeResult.Item5,
-                            coreReady = !string.IsNullOrEmpty(WinNativeMediaEngine.FindFfmpegPath())
+                            coreReady = !string.IsNullOrEmpty(EngineStatic(() => WinNativeMediaEngine.FindFfmpegPath(), ""))
                         });
                         break;
                     }
@@ -3495,7 +3504,7 @@ namespace SolneVo
             string relayMode = (QueryParam(req, "mode") ?? "copy").Trim().ToLowerInvariant();
             double parsedStart;
             double relayStartSec = double.TryParse(QueryParam(req, "startSec"), NumberStyles.Float, CultureInfo.InvariantCulture, out parsedStart) ? Math.Max(0.0, parsedStart) : 0.0;
-            string ffmpegPath = WinNativeMediaEngine.FindFfmpegPath();
+            string ffmpegPath = EngineStatic(() => WinNativeMediaEngine.FindFfmpegPath(), "");
             if (string.IsNullOrEmpty(ffmpegPath))
             {
                 resp.StatusCode = 503;
