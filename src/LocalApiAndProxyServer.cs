@@ -2323,10 +2323,10 @@ namespace SolneVo
                             if (actorDetail != null) {
                                 var actorMovies = WinSqliteTurboManager.DeduplicateMovies(
                                     _core.Sqlite.QueryMoviesByActorCredits(pl, ov,
-                                        LocalApiAndProxyServer.ReadIntList(actorDetail, ""), LocalApiAndProxyServer.ReadStringList(actorDetail, "movieTitles"), 64), 64);
+                                        LocalApiAndProxyServer.ReadIntList(actorDetail, "movieTmdbIds"), LocalApiAndProxyServer.ReadStringList(actorDetail, "movieTitles"), 64), 64);
                                 var actorSeries = WinSqliteTurboManager.DeduplicateSeries(
                                     _core.Sqlite.QuerySeriesByActorCredits(pl, ov,
-                                        LocalApiAndProxyServer.ReadIntList(actorDetail, ""), LocalApiAndProxyServer.ReadStringList(actorDetail, "tvTitles"), 64), 64);
+                                        LocalApiAndProxyServer.ReadIntList(actorDetail, "tvTmdbIds"), LocalApiAndProxyServer.ReadStringList(actorDetail, "tvTitles"), 64), 64);
                                 bool hasCredits = actorMovies.Count > 0 || actorSeries.Count > 0;
                                 if (actorDetail.TryGetValue("actors", out var searchActorsObj) &&
                                     searchActorsObj is object[] searchActorsArr) {
