@@ -76,6 +76,11 @@ namespace SolneVo.Tests
             BaseUrl = null;
         }
 
+        public void StopStub(string script)
+        {
+            foreach (var p in _procs) if (p.StartInfo.Arguments.Contains(script)) try { p.Kill(); p.WaitForExit(5000); } catch { }
+        }
+
         private void StartStub(string dir, string script, string args, string probeUrl)
         {
             var psi = new ProcessStartInfo("python3", "\"" + Path.Combine(dir, script) + "\" " + args)

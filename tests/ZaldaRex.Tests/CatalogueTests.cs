@@ -1,0 +1,240 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Text;
+using System.Web.Script.Serialization;
+using NUnit.Framework;
+
+namespace SolneVo.Tests
+{
+    [TestFixture]
+    public class CatalogueTests
+    {
+        private ProgramHost host;
+        private Dictionary<string, object> data;
+        private long xtream;
+
+        private static List<Dictionary<string, object>> L(object o) => ((IEnumerable)o).Cast<Dictionary<string, object>>().ToList();
+        private static Dictionary<string, object> D(object o) => (Dictionary<string, object>)o;
+        private static string[] S(object list, string key) => L(list).Select(x => Convert.ToString(x[key])).OrderBy(x => x).ToArray();
+        private string[] Data(string kind, string key, Func<Dictionary<string, object>, bool> where = null) =>
+            L(data[kind]).Where(where ?? (_ => true)).Select(x => Convert.ToString(x[key])).Distinct().OrderBy(x => x).ToArray();
+        private string[] Shows(string id) =>
+            ((IEnumerable)L(data["live"]).First(c => Convert.ToString(c["id"]) == id)["shows"]).Cast<string>().ToArray();
+
+        private Dictionary<string, object> Playlist(long id) =>
+            L(host.Get("/api/state")["playlists"]).FirstOrDefault(p => Convert.ToInt64(p["id"]) == id);
+
+        private Dictionary<string, object> Add(string text, string user = "", string pass = "")
+        {
+            var r = host.Post("/api/playlist/add-xtream", new { host = text, username = user, password = pass });
+            Assert.That(r["ok"], Is.True, "add-xtream");
+            long id = Convert.ToInt64(D(r["playlist"])["id"]);
+            ProgramHost.WaitFor(() => Convert.ToInt64(Playlist(id)["lastSyncedAt"]) > 0, 90, "sync of " + text);
+            return Playlist(id);
+        }
+
+        private void Use(long id)
+        {
+            host.Post("/api/playlist/action", new { action = "switch", playlistId = id });
+            Assert.That(Convert.ToInt64(D(host.Get("/api/state")["activePlaylist"])["id"]), Is.EqualTo(id));
+        }
+
+        private void AssertCountsMatchProvider(Dictionary<string, object> p) =>
+            Assert.That(new[] { p["channelCount"], p["vodCount"], p["seriesCount"] },
+                Is.EqualTo(new[] { L(data["live"]).Count, L(data["movies"]).Count, L(data["series"]).Count }));
+
+        [OneTimeSetUp]
+        public void Start()
+        {
+            data = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(Path.Combine(ProgramHost.Root, "stubs", "iptv_data.json")));
+            host = new ProgramHost();
+            xtream = Convert.ToInt64(Add(host.IptvUrl + "/get.php?username=demo&password=demo&type=m3u_plus&output=ts")["id"]);
+        }
+
+        [OneTimeTearDown]
+        public void Stop() => host?.Dispose();
+
+        [Test]
+        public void XtreamUrlAddsPlaylistWithProviderCounts()
+        {
+            var p = Playlist(xtream);
+            Assert.That(new[] { p["type"], p["serverUrl"], p["username"], p["password"] }, Is.EqualTo(new[] { "XTREAM", host.IptvUrl, "demo", "demo" }));
+            AssertCountsMatchProvider(p);
+        }
+
+        [Test]
+        public void XtreamServerUserPassTextAddsPlaylistWithProviderCounts()
+        {
+            var p = Add(host.IptvUrl + " demo demo");
+            Assert.That(new[] { p["serverUrl"], p["username"], p["password"] }, Is.EqualTo(new[] { host.IptvUrl, "demo", "demo" }));
+            AssertCountsMatchProvider(p);
+        }
+
+        [Test]
+        public void ServerCodeLoadsTheCodesCloudCatalogue()
+        {
+            var p = Add("DEMO", "demo", "demo");
+            Assert.That(p["serverCode"], Is.EqualTo("DEMO"));
+            AssertCountsMatchProvider(p);
+            Assert.That(S(host.Get("/api/live")["channels"], "name"), Is.EqualTo(Data("live", "name")));
+        }
+
+        [Test]
+        public void M3uPlaylistSentThroughPairingListsProviderChannels()
+        {
+            string code = (string)host.Post("/api/pair/refresh", new { })["code"];
+            string m3u = host.IptvUrl + "/get.php?username=demo&password=demo&type=m3u_plus&output=ts";
+            string body = new JavaScriptSerializer().Serialize(new { type = "M3U", name = "M3U list", m3uUrl = m3u });
+            host.Http.PostAsync(host.CloudUrl + "/api/v2/pair/submit/" + code, new StringContent(body, Encoding.UTF8, "application/json")).Result.EnsureSuccessStatusCode();
+            Dictionary<string, object> p = null;
+            ProgramHost.WaitFor(() => (p = L(host.Get("/api/state")["playlists"]).FirstOrDefault(x => (string)x["type"] == "M3U" && Convert.ToInt64(x["lastSyncedAt"]) > 0)) != null, 90, "M3U sync");
+            Assert.That(p["m3uUrl"], Is.EqualTo(m3u));
+            Assert.That(p["channelCount"], Is.EqualTo(L(data["live"]).Count));
+            Assert.That(S(host.Get("/api/live")["channels"], "name"), Is.EqualTo(Data("live", "name")));
+        }
+
+        [Test]
+        public void LiveListsProviderChannelsAndCategories()
+        {
+            Use(xtream);
+            var r = host.Get("/api/live");
+            Assert.That(S(r["channels"], "name"), Is.EqualTo(Data("live", "name")));
+            Assert.That(S(r["categories"], "name"), Is.EqualTo(L(D(data["categories"])["live"]).Select(c => (string)c["name"]).OrderBy(x => x)));
+            Assert.That(S(host.Get("/api/live?catId=2")["channels"], "streamId"), Is.EqualTo(Data("live", "id", c => (string)c["category"] == "2")));
+        }
+
+        [Test]
+        public void MoviesAndSeriesListProviderTitles()
+        {
+            Use(xtream);
+            Assert.That(S(host.Get("/api/movies")["movies"], "tmdbId"), Is.EqualTo(Data("movies", "tmdb")));
+            Assert.That(S(host.Get("/api/movies?catId=10")["movies"], "categoryId").Distinct(), Is.EqualTo(new[] { "10" }));
+            Assert.That(S(host.Get("/api/series")["series"], "seriesId"), Is.EqualTo(Data("series", "id")));
+        }
+
+        [Test]
+        public void SearchFindsChannelAndMovieByName()
+        {
+            Use(xtream);
+            var r = host.Get("/api/search?q=harbor");
+            Assert.That(S(r["channels"], "name"), Is.EqualTo(new[] { "Harbor News 24" }));
+            Assert.That(S(r["movies"], "tmdbId"), Is.EqualTo(new[] { "900001" }));
+            Assert.That(L(r["series"]), Is.Empty);
+        }
+
+        [Test]
+        public void HomeShowsProviderItems()
+        {
+            Use(xtream);
+            var r = host.Get("/api/home");
+            Assert.That(S(r["featuredSeries"], "seriesId"), Is.EqualTo(Data("series", "id")));
+            Assert.That(S(r["favChannels"], "name"), Is.EqualTo(Data("live", "name")));
+            Assert.That(S(r["recentMovies"], "tmdbId"), Is.EqualTo(Data("movies", "tmdb")));
+        }
+
+        [Test]
+        public void MediaPlatformIsFoundFromCategoryNameWithItsMovies()
+        {
+            Use(xtream);
+            var plat = L(host.Get("/api/media-platforms")["platforms"]).Single();
+            Assert.That(new[] { plat["platformId"], plat["movieCount"] }, Is.EqualTo(new object[] { "netflix", 1 }));
+            var d = host.Get("/api/media-platform-detail?platformId=netflix");
+            Assert.That(S(d["movies"], "streamId"), Is.EqualTo(Data("movies", "id", m => (string)m["category"] == "12")));
+        }
+
+        [Test]
+        public void MovieDetailCarriesProviderInfoAndVariants()
+        {
+            Use(xtream);
+            var r = host.Get("/api/movie-detail?streamId=1002");
+            var m = D(r["movie"]);
+            Assert.That(new[] { m["plot"], m["durationSecs"] }, Is.EqualTo(new object[] { L(data["movies"])[1]["plot"], 6120 }));
+            Assert.That(S(r["variants"], "streamId"), Is.EqualTo(Data("movies", "id", x => Convert.ToInt32(x["tmdb"]) == 900001)));
+        }
+
+        [Test]
+        public void SeriesDetailListsProviderSeasonsAndEpisodes()
+        {
+            Use(xtream);
+            var r = host.Get("/api/series-detail?seriesId=5003");
+            Assert.That(L(r["seasons"]).Select(s => s["episodeCount"]), Is.EqualTo(new[] { 2, 3 }));
+            var eps = D(r["episodesBySeason"]);
+            Assert.That(L(eps["2"]).Select(e => (string)e["title"]).Last(), Does.EndWith("Undertow"));
+        }
+
+        [Test]
+        public void EpgGridAndChannelEpgShowTheChannelsProgrammes()
+        {
+            Use(xtream);
+            var grid = host.Get("/api/epg-grid");
+            var byUid = D(grid["programsByUid"]);
+            foreach (var ch in L(grid["channels"]))
+            {
+                var titles = S(byUid[(string)ch["uid"]], "title").Distinct();
+                Assert.That(titles, Is.Not.Empty.And.SubsetOf(Shows((string)ch["streamId"])), (string)ch["name"]);
+            }
+            foreach (var q in new[] { "", "&subscriptionOnly=1" })
+                Assert.That(S(host.Get("/api/channel-epg?streamId=201&epgId=arena1.stub" + q)["programs"], "title").Distinct(),
+                    Is.Not.Empty.And.SubsetOf(Shows("201")), q);
+        }
+
+        [Test]
+        public void PlaylistActionsSwitchAndDelete()
+        {
+            var other = Convert.ToInt64(Add(host.IptvUrl + " demo demo")["id"]);
+            Use(xtream);
+            Assert.That(Playlist(xtream)["isActive"], Is.True);
+            Assert.That(Playlist(other)["isActive"], Is.False);
+            Use(other);
+            host.Post("/api/playlist/action", new { action = "delete", playlistId = other });
+            var st = host.Get("/api/state");
+            Assert.That(L(st["playlists"]).Select(p => Convert.ToInt64(p["id"])), Has.None.EqualTo(other));
+            Assert.That(D(st["activePlaylist"])["id"], Is.Not.EqualTo(other));
+        }
+
+        [Test]
+        public void UnparsableXtreamInputIsRefused()
+        {
+            int before = L(host.Get("/api/state")["playlists"]).Count;
+            foreach (var text in new[] { "", "provider.example", "provider.example demo" })
+            {
+                var r = host.Post("/api/playlist/add-xtream", new { host = text });
+                Assert.That(r["ok"], Is.False, text);
+                Assert.That(r["error"], Is.Not.Empty);
+            }
+            Assert.That(L(host.Get("/api/state")["playlists"]).Count, Is.EqualTo(before));
+        }
+
+        [Test]
+        public void WrongPasswordIsRefusedByProviderAndLeavesAnEmptyCatalogue()
+        {
+            var r = host.Post("/api/playlist/add-xtream", new { host = host.IptvUrl, username = "demo", password = "wrong" });
+            long id = Convert.ToInt64(D(r["playlist"])["id"]);
+            ProgramHost.WaitFor(() => Playlist(id)["status"] != null && !(bool)host.Get("/api/state")["isSyncing"], 90, "sync end");
+            var p = Playlist(id);
+            Assert.That(new[] { p["channelCount"], p["vodCount"], p["seriesCount"], p["lastSyncedAt"] }, Is.EqualTo(new[] { 0, 0, 0, 0 }));
+            Assert.That(p["expDateEpochSec"], Is.Null);
+            Assert.That(L(host.Get("/api/live")["channels"]), Is.Empty);
+        }
+
+        [Test]
+        public void WithoutTheCloudCompileTheProgramBuildsTheCatalogueFromTheProvider()
+        {
+            using (var own = new ProgramHost())
+            {
+                own.StopStub("cloud_api_stub.py");
+                var r = own.Post("/api/playlist/add-xtream", new { host = own.IptvUrl, username = "demo", password = "demo" });
+                long id = Convert.ToInt64(D(r["playlist"])["id"]);
+                Dictionary<string, object> p = null;
+                ProgramHost.WaitFor(() => Convert.ToInt64((p = L(own.Get("/api/state")["playlists"]).First(x => Convert.ToInt64(x["id"]) == id))["lastSyncedAt"]) > 0, 120, "direct sync");
+                AssertCountsMatchProvider(p);
+                Assert.That(p["customTurboKey"], Is.Null);
+                Assert.That(S(own.Get("/api/live")["channels"], "name"), Is.EqualTo(Data("live", "name")));
+            }
+        }
+    }
+}
