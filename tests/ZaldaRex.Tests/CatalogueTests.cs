@@ -108,6 +108,16 @@ namespace SolneVo.Tests
         }
 
         [Test]
+        public void CatchupChannelsAreThoseWithProviderArchive()
+        {
+            Use(xtream);
+            var r = host.Get("/api/live?catId=CATCHUP");
+            var archived = Data("live", "id", c => Convert.ToInt32(c["archiveDays"]) > 0);
+            Assert.That(S(r["channels"], "streamId"), Is.EqualTo(archived));
+            Assert.That(new[] { r["catchupCount"], r["maxCatchupDays"] }, Is.EqualTo(new[] { archived.Length, L(data["live"]).Max(c => Convert.ToInt32(c["archiveDays"])) }));
+        }
+
+        [Test]
         public void MoviesAndSeriesListProviderTitles()
         {
             Use(xtream);
@@ -193,7 +203,7 @@ namespace SolneVo.Tests
             host.Post("/api/playlist/action", new { action = "delete", playlistId = other });
             var st = host.Get("/api/state");
             Assert.That(L(st["playlists"]).Select(p => Convert.ToInt64(p["id"])), Has.None.EqualTo(other));
-            Assert.That(D(st["activePlaylist"])["id"], Is.Not.EqualTo(other));
+            Assert.That(D(st["activePlaylist"])["id"], Is.EqualTo(L(st["playlists"])[0]["id"]));
         }
 
         [Test]
