@@ -35,7 +35,7 @@ namespace SolneVo.Tests
             {
                 string stubDir = Path.Combine(Root, "stubs");
                 StartStub(stubDir, "iptv_provider_stub.py", "--port " + IptvPort + " --user demo --pass demo", IptvUrl + "/player_api.php");
-                StartStub(stubDir, "stalker_portal_stub.py", "--port " + StalkerPort, StalkerUrl + "/");
+                StartStub(stubDir, "stalker_portal_stub.py", "--port " + StalkerPort + " --stream-base " + IptvUrl, StalkerUrl + "/");
                 StartStub(stubDir, "cloud_api_stub.py", "--port " + CloudPort + " --server-code DEMO=" + IptvUrl, CloudUrl + "/");
                 StartStub(stubDir, "dns_ptr_stub.py", "--port " + DnsPort + " --api 127.0.0.1:" + CloudPort + " --server-code DEMO=127.0.0.1:" + IptvPort, null);
             }
