@@ -42,6 +42,14 @@ namespace SolneVo.Tests
             StartApp();
         }
 
+        /// <summary>A second device: its own program and home, using the stand-ins of another host.</summary>
+        public ProgramHost(ProgramHost stubsOf)
+        {
+            (CloudPort, IptvPort, StalkerPort, DnsPort) = (stubsOf.CloudPort, stubsOf.IptvPort, stubsOf.StalkerPort, stubsOf.DnsPort);
+            Directory.CreateDirectory(Home);
+            StartApp();
+        }
+
         public void StartApp()
         {
             string bin = Path.Combine(Home, "bin");

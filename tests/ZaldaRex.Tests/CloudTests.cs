@@ -1,0 +1,107 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using NUnit.Framework;
+
+namespace SolneVo.Tests
+{
+    /// <summary>
+    /// One device with an Xtream playlist, a changed setting and a watch-progress entry, restarted once;
+    /// other devices share its stand-ins (cloud found through the PTR bootstrap, IPTV provider).
+    /// </summary>
+    [TestFixture]
+    public class CloudTests
+    {
+        private ProgramHost a;
+        private string movieId;
+
+        private static List<Dictionary<string, object>> L(object o) => ((IEnumerable)o).Cast<Dictionary<string, object>>().ToList();
+
+        private static void AddXtream(ProgramHost h, string name)
+        {
+            Assert.That(h.Post("/api/playlist/add-xtream", new { name, serverUrl = h.IptvUrl, username = "demo", password = "demo" })["ok"], Is.EqualTo(true));
+            ProgramHost.WaitFor(() => L(h.Get("/api/state")["playlists"]).Any(p => (string)p["name"] == name && Convert.ToInt32(p["channelCount"]) > 0), 90, "sync of " + name);
+        }
+
+        private static string[] Continue(ProgramHost h) => L(h.Get("/api/movies?catId=CONTINUE")["movies"]).Select(m => (string)m["streamId"]).ToArray();
+
+        [OneTimeSetUp]
+        public void Start()
+        {
+            a = new ProgramHost();
+            AddXtream(a, "Main");
+            a.Post("/api/settings", new { aspectRatio = "FILL", defaultSubtitleLanguage = "de" });
+            movieId = (string)L(a.Get("/api/movies")["movies"])[0]["streamId"];
+            a.Post("/api/watch-progress", new { kind = "MOVIE", streamId = movieId, progressMs = 60000, durationMs = 600000 });
+            a.StopApp();
+            a.StartApp();
+        }
+
+        [OneTimeTearDown] public void Stop() => a?.Dispose();
+
+        [Test]
+        public void ProfileSurvivesRestart()
+        {
+            var state = a.Get("/api/state");
+            var settings = (Dictionary<string, object>)state["settings"];
+            Assert.That(new[] { settings["aspectRatio"], settings["defaultSubtitleLanguage"] }, Is.EqualTo(new[] { "FILL", "de" }));
+            var pl = L(state["playlists"]).Single();
+            Assert.That(new[] { pl["name"], pl["serverUrl"], pl["username"] }, Is.EqualTo(new[] { "Main", a.IptvUrl, "demo" }));
+            Assert.That(Continue(a), Is.EqualTo(new[] { movieId }));
+        }
+
+        [Test]
+        public void BootstrapRecordPointsTheProgramAtTheCloudStandIn()
+        {
+            string deviceId = (string)a.Get("/api/state")["deviceId"];
+            var devices = L(ProgramHost.Json(a.Http.GetAsync(a.CloudUrl + "/api/v2/admin/devices").Result)["devices"]);
+            Assert.That(devices.Select(d => d["deviceId"]), Does.Contain(deviceId));
+        }
+
+        [Test]
+        public void PushedProfileIsPulledOnAnotherDeviceWithTheSameAccount()
+        {
+            using (var c = new ProgramHost(a))
+            {
+                AddXtream(c, "Same account");
+                ProgramHost.WaitFor(() => Continue(c).Contains(movieId), 30, "the pulled watch progress");
+            }
+        }
+
+        [Test]
+        public void LinkKeyLinksAnotherDeviceAfterTheSourcesCode()
+        {
+            string key = (string)a.Get("/api/state")["deviceLinkKey"];
+            using (var b = new ProgramHost(a))
+            {
+                Assert.That(b.Post("/api/link-key", new { key = "12345" })["ok"], Is.EqualTo(false));
+
+                // A request declined on the source device can no longer be verified.
+                var declined = b.Post("/api/link-key", new { key });
+                Assert.That(declined["pendingVerification"], Is.EqualTo(true));
+                string declinedCode = PendingCode((string)declined["requestId"]);
+                a.Post("/api/link-decline", new { requestId = declined["requestId"] });
+                Assert.That(L(a.Get("/api/link-pending")["pendingLinkRequests"]).Select(r => r["requestId"]), Does.Not.Contain(declined["requestId"]));
+                Assert.That(b.Post("/api/link-verify", new { requestId = declined["requestId"], code = declinedCode })["ok"], Is.EqualTo(false));
+
+                var req = b.Post("/api/link-key", new { key });
+                string code = PendingCode((string)req["requestId"]);
+                string wrong = code == "0000" ? "1111" : "0000";
+                Assert.That(b.Post("/api/link-verify", new { requestId = req["requestId"], code = wrong })["ok"], Is.EqualTo(false));
+                Assert.That(b.Post("/api/link-verify", new { requestId = req["requestId"], code })["verified"], Is.EqualTo(true));
+                var pl = L(b.Get("/api/state")["playlists"]).Single();
+                Assert.That(new[] { pl["serverUrl"], pl["username"] }, Is.EqualTo(new[] { a.IptvUrl, "demo" }));
+                ProgramHost.WaitFor(() => Continue(b).Contains(movieId), 60, "the linked device's pulled watch progress");
+            }
+        }
+
+        /// <summary>The 4-digit code the source device shows for a pending request (polled from the cloud).</summary>
+        private string PendingCode(string requestId)
+        {
+            Dictionary<string, object> r = null;
+            ProgramHost.WaitFor(() => (r = L(a.Get("/api/link-pending")["pendingLinkRequests"]).FirstOrDefault(x => (string)x["requestId"] == requestId)) != null, 30, "the pending link request on the source");
+            return (string)r["code"];
+        }
+    }
+}
