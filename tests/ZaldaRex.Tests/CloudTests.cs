@@ -76,6 +76,7 @@ namespace SolneVo.Tests
             using (var b = new ProgramHost(a))
             {
                 Assert.That(b.Post("/api/link-key", new { key = "12345" })["ok"], Is.EqualTo(false));
+                Assert.That(b.Post("/api/link-key", new { key = "1000-0000" })["message"], Is.EqualTo("Link Key not found."));
 
                 // A request declined on the source device can no longer be verified.
                 var declined = b.Post("/api/link-key", new { key });
