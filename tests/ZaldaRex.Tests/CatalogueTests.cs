@@ -86,7 +86,7 @@ namespace SolneVo.Tests
         [Test]
         public void M3uPlaylistSentThroughPairingListsProviderChannels()
         {
-            string code = (string)host.Post("/api/pair/refresh", new { })["code"];
+            string code = host.NewPairingCode();
             string m3u = host.IptvUrl + "/get.php?username=demo&password=demo&type=m3u_plus&output=ts";
             string body = new JavaScriptSerializer().Serialize(new { type = "M3U", name = "M3U list", m3uUrl = m3u });
             host.Http.PostAsync(host.CloudUrl + "/api/v2/pair/submit/" + code, new StringContent(body, Encoding.UTF8, "application/json")).Result.EnsureSuccessStatusCode();

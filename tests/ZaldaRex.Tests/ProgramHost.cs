@@ -119,6 +119,16 @@ namespace SolneVo.Tests
             return new JavaScriptSerializer { MaxJsonLength = int.MaxValue }.Deserialize<Dictionary<string, object>>(text);
         }
 
+        /// <summary>
+        /// A new pairing code, asked for only once the start-up pairing session has its code, so that
+        /// session cannot replace the new one.
+        /// </summary>
+        public string NewPairingCode()
+        {
+            WaitFor(() => ((Dictionary<string, object>)Get("/api/state")["pairing"])["code"] != null, 60, "the start-up pairing code");
+            return (string)Post("/api/pair/refresh", new { })["code"];
+        }
+
         /// <summary>Polls until the condition holds, or fails after the timeout.</summary>
         public static void WaitFor(Func<bool> condition, int seconds, string what)
         {
