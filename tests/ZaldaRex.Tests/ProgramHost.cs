@@ -58,6 +58,8 @@ namespace SolneVo.Tests
             File.Copy(Path.Combine(src, "ZaldaRex.exe"), Path.Combine(bin, "ZaldaRex.exe"), true);
             string config = File.ReadAllText(Path.Combine(src, "ZaldaRex.exe.config")).Replace("127.0.0.1:8753", "127.0.0.1:" + DnsPort);
             File.WriteAllText(Path.Combine(bin, "ZaldaRex.exe.config"), config);
+            Directory.CreateDirectory(Path.Combine(bin, "WebAssets"));
+            foreach (var f in Directory.GetFiles(Path.Combine(src, "WebAssets"))) File.Copy(f, Path.Combine(bin, "WebAssets", Path.GetFileName(f)), true);
             var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(bin, "ZaldaRex.exe") + "\"")
             { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = bin };
             psi.EnvironmentVariables["HOME"] = Home;
