@@ -29,18 +29,24 @@ namespace SolneVo
         public List<string> removedFavChannels = new List<string>(), removedFavMovies = new List<string>(), removedFavSeries = new List<string>(), removedMovieWatches = new List<string>(), removedSeriesWatches = new List<string>();
     }
 
-    public class VodMovieEntity {
-        public string uid, streamId, name, cleanTitle, year, posterUrl, backdropUrl, clearLogoUrl, categoryId, categoryName, containerExtension, streamUrl;
-        public long playlistId, addedAt, watchProgressMs, watchDurationMs, lastWatchedAt; public int? tmdbId, resumePositionSec; public double rating; public int durationSecs, playCount;
-        public string plot, tagline, genres, director, trailerKey, editionLabel; public List<CastMemberDto> cast = new List<CastMemberDto>();
-        public bool isAdult, isFavorite, isHidden, isLocked, isPinned, tmdbEnriched;
+    /// <summary>The TMDB enrichment fields that movies and series share.</summary>
+    public abstract class TmdbEnrichedEntity {
+        public string year, posterUrl, backdropUrl, clearLogoUrl, plot, tagline, genres, director, trailerKey;
+        public int? tmdbId; public double rating; public List<CastMemberDto> cast = new List<CastMemberDto>(); public bool tmdbEnriched;
     }
 
-    public class SeriesEntity {
-        public string uid, seriesId, name, cleanTitle, year, posterUrl, backdropUrl, clearLogoUrl, categoryId, categoryName;
-        public long playlistId, lastModified, lastWatchedAt; public int? tmdbId; public double rating;
-        public string plot, tagline, genres, director, trailerKey, editionLabel; public List<CastMemberDto> cast = new List<CastMemberDto>();
-        public bool isAdult, isFavorite, isHidden, isLocked, isPinned, tmdbEnriched;
+    public class VodMovieEntity : TmdbEnrichedEntity {
+        public string uid, streamId, name, cleanTitle, categoryId, categoryName, containerExtension, streamUrl;
+        public long playlistId, addedAt, watchProgressMs, watchDurationMs, lastWatchedAt; public int? resumePositionSec; public int durationSecs, playCount;
+        public string editionLabel;
+        public bool isAdult, isFavorite, isHidden, isLocked, isPinned;
+    }
+
+    public class SeriesEntity : TmdbEnrichedEntity {
+        public string uid, seriesId, name, cleanTitle, categoryId, categoryName;
+        public long playlistId, lastModified, lastWatchedAt;
+        public string editionLabel;
+        public bool isAdult, isFavorite, isHidden, isLocked, isPinned;
     }
 
     public class LiveChannelEntity {

@@ -913,86 +913,68 @@ namespace SolneVo
                 ? string.Join(", ", ga.Select(x => x is Dictionary<string, object> gd ? Str(gd, "name") : Convert.ToString(x)).Where(x => !string.IsNullOrWhiteSpace(x)))
                 : Str(d, "genres", "genre");
 
-        /// <summary>Copies an enrichment reply (edge file or cloud) onto the movie; blank values keep the movie's own.</summary>
+        /// <summary>
+        /// Copies an enrichment reply (edge file or cloud) onto a movie or series, its date read from
+        /// "year" or dateKey; blank values keep the entity's own.
+        /// </summary>
+        private static void ApplyTmdbDict(TmdbEnrichedEntity e, Dictionary<string, object> d, string dateKey)
+        {
+            e.tmdbId = Int(Str(d, "tmdbId", "id"), e.tmdbId ?? 0);
+            string y = Str(d, "year", dateKey);
+            if (y.Length >= 4) e.year = y.Substring(0, 4);
+            e.plot = Str(d, "plot", "overview") is var pl && pl.Length > 0 ? pl : e.plot;
+            e.tagline = Str(d, "tagline") is var tg && tg.Length > 0 ? tg : e.tagline;
+            e.genres = ReadTmdbGenres(d) is var gn && gn.Length > 0 ? gn : e.genres;
+            e.director = Str(d, "director") is var dr && dr.Length > 0 ? dr : e.director;
+            e.trailerKey = Str(d, "trailerKey", "trailer") is var tk && tk.Length > 0 ? tk : e.trailerKey;
+            e.posterUrl = Str(d, "posterUrl", "poster_path") is var po && po.Length > 0 ? NormalizeMediaImageUrl(po) : e.posterUrl;
+            e.backdropUrl = Str(d, "backdropUrl", "backdrop_path") is var bd && bd.Length > 0 ? NormalizeMediaImageUrl(bd) : e.backdropUrl;
+            e.clearLogoUrl = Str(d, "clearLogoUrl", "logoUrl") is var cl && cl.Length > 0 ? NormalizeMediaImageUrl(cl) : e.clearLogoUrl;
+            double r = Double(Str(d, "rating", "vote_average"));
+            if (r > 0) e.rating = r;
+            var cast = ReadTmdbCast(d);
+            if (cast.Count > 0) e.cast = cast;
+            e.tmdbEnriched = true;
+        }
+
+        /// <summary>The shared enrichment, then the runtime, which only movies carry.</summary>
         private static void ApplyTmdbDictToMovie(VodMovieEntity m, Dictionary<string, object> d)
         {
-            m.tmdbId = Int(Str(d, "tmdbId", "id"), m.tmdbId ?? 0);
-            string y = Str(d, "year", "release_date");
-            if (y.Length >= 4) m.year = y.Substring(0, 4);
-            m.plot = Str(d, "plot", "overview") is var pl && pl.Length > 0 ? pl : m.plot;
-            m.tagline = Str(d, "tagline") is var tg && tg.Length > 0 ? tg : m.tagline;
-            m.genres = ReadTmdbGenres(d) is var gn && gn.Length > 0 ? gn : m.genres;
-            m.director = Str(d, "director") is var dr && dr.Length > 0 ? dr : m.director;
-            m.trailerKey = Str(d, "trailerKey", "trailer") is var tk && tk.Length > 0 ? tk : m.trailerKey;
-            m.posterUrl = Str(d, "posterUrl", "poster_path") is var po && po.Length > 0 ? NormalizeMediaImageUrl(po) : m.posterUrl;
-            m.backdropUrl = Str(d, "backdropUrl", "backdrop_path") is var bd && bd.Length > 0 ? NormalizeMediaImageUrl(bd) : m.backdropUrl;
-            m.clearLogoUrl = Str(d, "clearLogoUrl", "logoUrl") is var cl && cl.Length > 0 ? NormalizeMediaImageUrl(cl) : m.clearLogoUrl;
-            double r = Double(Str(d, "rating", "vote_average"));
-            if (r > 0) m.rating = r;
+            ApplyTmdbDict(m, d, "release_date");
             int secs = Int(Str(d, "durationSecs"), Int(Str(d, "runtime"), 0) * 60);
             if (secs > 0) m.durationSecs = secs;
-            var cast = ReadTmdbCast(d);
-            if (cast.Count > 0) m.cast = cast;
-            m.tmdbEnriched = true;
         }
 
-        /// <summary>Copies an enrichment reply onto the series; blank values keep the series' own.</summary>
-        private static void ApplyTmdbDictToSeries(SeriesEntity s, Dictionary<string, object> d)
+        private static void ApplyTmdbDictToSeries(SeriesEntity s, Dictionary<string, object> d) => ApplyTmdbDict(s, d, "first_air_date");
+
+        /// <summary>
+        /// Puts the cached enrichment of a movie or series onto the catalogue row; the row keeps its
+        /// own stream fields.
+        /// </summary>
+        private static void MergeEnrichment(TmdbEnrichedEntity e, TmdbEnrichedEntity en)
         {
-            s.tmdbId = Int(Str(d, "tmdbId", "id"), s.tmdbId ?? 0);
-            string y = Str(d, "year", "first_air_date");
-            if (y.Length >= 4) s.year = y.Substring(0, 4);
-            s.plot = Str(d, "plot", "overview") is var pl && pl.Length > 0 ? pl : s.plot;
-            s.tagline = Str(d, "tagline") is var tg && tg.Length > 0 ? tg : s.tagline;
-            s.genres = ReadTmdbGenres(d) is var gn && gn.Length > 0 ? gn : s.genres;
-            s.director = Str(d, "director") is var dr && dr.Length > 0 ? dr : s.director;
-            s.trailerKey = Str(d, "trailerKey", "trailer") is var tk && tk.Length > 0 ? tk : s.trailerKey;
-            s.posterUrl = Str(d, "posterUrl", "poster_path") is var po && po.Length > 0 ? NormalizeMediaImageUrl(po) : s.posterUrl;
-            s.backdropUrl = Str(d, "backdropUrl", "backdrop_path") is var bd && bd.Length > 0 ? NormalizeMediaImageUrl(bd) : s.backdropUrl;
-            s.clearLogoUrl = Str(d, "clearLogoUrl", "logoUrl") is var cl && cl.Length > 0 ? NormalizeMediaImageUrl(cl) : s.clearLogoUrl;
-            double r = Double(Str(d, "rating", "vote_average"));
-            if (r > 0) s.rating = r;
-            var cast = ReadTmdbCast(d);
-            if (cast.Count > 0) s.cast = cast;
-            s.tmdbEnriched = true;
+            if (en.tmdbId > 0) e.tmdbId = en.tmdbId;
+            if (!string.IsNullOrWhiteSpace(en.year)) e.year = en.year;
+            if (!string.IsNullOrWhiteSpace(en.plot)) e.plot = en.plot;
+            if (!string.IsNullOrWhiteSpace(en.tagline)) e.tagline = en.tagline;
+            if (!string.IsNullOrWhiteSpace(en.genres)) e.genres = en.genres;
+            if (!string.IsNullOrWhiteSpace(en.director)) e.director = en.director;
+            if (!string.IsNullOrWhiteSpace(en.trailerKey)) e.trailerKey = en.trailerKey;
+            if (!string.IsNullOrWhiteSpace(en.posterUrl)) e.posterUrl = en.posterUrl;
+            if (!string.IsNullOrWhiteSpace(en.backdropUrl)) e.backdropUrl = en.backdropUrl;
+            if (!string.IsNullOrWhiteSpace(en.clearLogoUrl)) e.clearLogoUrl = en.clearLogoUrl;
+            if (en.rating > 0) e.rating = en.rating;
+            if (en.cast is { Count: > 0 }) e.cast = en.cast;
+            e.tmdbEnriched = en.tmdbEnriched;
         }
 
-        /// <summary>Puts the cached enrichment of a movie onto the catalogue row; the row keeps its own stream fields.</summary>
         private static void MergeMovieEnrichment(VodMovieEntity m, VodMovieEntity en)
         {
-            if (en.tmdbId > 0) m.tmdbId = en.tmdbId;
-            if (!string.IsNullOrWhiteSpace(en.year)) m.year = en.year;
-            if (!string.IsNullOrWhiteSpace(en.plot)) m.plot = en.plot;
-            if (!string.IsNullOrWhiteSpace(en.tagline)) m.tagline = en.tagline;
-            if (!string.IsNullOrWhiteSpace(en.genres)) m.genres = en.genres;
-            if (!string.IsNullOrWhiteSpace(en.director)) m.director = en.director;
-            if (!string.IsNullOrWhiteSpace(en.trailerKey)) m.trailerKey = en.trailerKey;
-            if (!string.IsNullOrWhiteSpace(en.posterUrl)) m.posterUrl = en.posterUrl;
-            if (!string.IsNullOrWhiteSpace(en.backdropUrl)) m.backdropUrl = en.backdropUrl;
-            if (!string.IsNullOrWhiteSpace(en.clearLogoUrl)) m.clearLogoUrl = en.clearLogoUrl;
-            if (en.rating > 0) m.rating = en.rating;
+            MergeEnrichment(m, en);
             if (en.durationSecs > 0) m.durationSecs = en.durationSecs;
-            if (en.cast is { Count: > 0 }) m.cast = en.cast;
-            m.tmdbEnriched = en.tmdbEnriched;
         }
 
-        /// <summary>Puts the cached enrichment of a series onto the catalogue row.</summary>
-        private static void MergeSeriesEnrichment(SeriesEntity s, SeriesEntity en)
-        {
-            if (en.tmdbId > 0) s.tmdbId = en.tmdbId;
-            if (!string.IsNullOrWhiteSpace(en.year)) s.year = en.year;
-            if (!string.IsNullOrWhiteSpace(en.plot)) s.plot = en.plot;
-            if (!string.IsNullOrWhiteSpace(en.tagline)) s.tagline = en.tagline;
-            if (!string.IsNullOrWhiteSpace(en.genres)) s.genres = en.genres;
-            if (!string.IsNullOrWhiteSpace(en.director)) s.director = en.director;
-            if (!string.IsNullOrWhiteSpace(en.trailerKey)) s.trailerKey = en.trailerKey;
-            if (!string.IsNullOrWhiteSpace(en.posterUrl)) s.posterUrl = en.posterUrl;
-            if (!string.IsNullOrWhiteSpace(en.backdropUrl)) s.backdropUrl = en.backdropUrl;
-            if (!string.IsNullOrWhiteSpace(en.clearLogoUrl)) s.clearLogoUrl = en.clearLogoUrl;
-            if (en.rating > 0) s.rating = en.rating;
-            if (en.cast is { Count: > 0 }) s.cast = en.cast;
-            s.tmdbEnriched = en.tmdbEnriched;
-        }
+        private static void MergeSeriesEnrichment(SeriesEntity s, SeriesEntity en) => MergeEnrichment(s, en);
 
         /// <summary>
         /// Asks the cloud endpoints, in order, for an IMDb poster of the title ("movie" or "tv");
