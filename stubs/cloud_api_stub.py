@@ -327,19 +327,7 @@ class Handler(BaseHTTPRequestHandler):
     def log_message(self, fmt, *a):
         sys.stderr.write("[cloud] %s\n" % (fmt % a))
 
-    def send(self, code, body, ctype="application/json", extra=None):
-        if isinstance(body, (dict, list)):
-            body = json.dumps(body).encode()
-        elif isinstance(body, str):
-            body = body.encode()
-        self.send_response(code)
-        self.send_header("Content-Type", ctype)
-        self.send_header("Content-Length", str(len(body)))
-        for k, v in (extra or {}).items():
-            self.send_header(k, v)
-        self.end_headers()
-        if self.command != "HEAD":
-            self.wfile.write(body)
+    send = iptv.Handler.send  # the provider stand-in's JSON/bytes reply writer
 
     def body(self):
         n = int(self.headers.get("Content-Length") or 0)
