@@ -18,7 +18,8 @@ namespace SolneVo
     }
 
     public class PlayerSettings {
-        public string accentTheme, aspectRatio, bufferProfile, defaultStreamFormat, defaultSubtitleLanguage, defaultAudioLanguage, appLanguage, parentalPin, hiddenHomeSections, engineMode, audioSoundMode;
+        public string accentTheme, aspectRatio, bufferProfile, defaultStreamFormat, defaultSubtitleLanguage, defaultAudioLanguage, appLanguage, hiddenHomeSections, engineMode, audioSoundMode;
+        public string parentalPin = "0000";
         public int homeLayoutVersion, subtitleFontSizeSp, audioBoostPercent;
         public bool tunneledPlayback, autoFrameRate, audioPassthrough, subtitleBackgroundEnabled, setupWizardCompleted;
     }

@@ -15,5 +15,17 @@ namespace SolneVo.Tests
                 Assert.That(state.ContainsKey("playlists"));
             }
         }
+
+        [Test]
+        public void ParentalPinChangesFromTheDefault()
+        {
+            using (var host = new ProgramHost(stubs: false))
+            {
+                Assert.That(host.Post("/api/pin", new { oldPin = "1111", newPin = "4821" })["ok"], Is.False);
+                Assert.That(host.Post("/api/pin", new { oldPin = "0000", newPin = "4821" })["ok"], Is.True);
+                Assert.That(host.Post("/api/pin", new { mode = "verify", pin = "4821" })["ok"], Is.True);
+                Assert.That(host.Post("/api/pin", new { mode = "verify", pin = "0000" })["ok"], Is.False);
+            }
+        }
     }
 }
