@@ -918,15 +918,6 @@ namespace SolneVo
         }
 
         /// <summary>
-        /// Calls a static helper of WinNativeMediaEngine. That type holds WPF fields, which do not
-        /// load under Mono; there the fallback is returned and the route still answers.
-        /// </summary>
-        private static T EngineStatic<T>(Func<T> call, T fallback)
-        {
-            try { return call(); } catch (Exception ex) when (ex is TypeLoadException || ex is FileNotFoundException) { return fallback; }
-        }
-
-        /// <summary>
         /// Returns the value of the first pair whose name matches key case-insensitively, or ""
         /// when there is none. For example, "?a=1&amp;Key=x+y%21" with key "key" gives "x y!".
         /// </summary>
@@ -1848,7 +1839,7 @@ namespace SolneVo
                             hiddenCount = mcCount,
                             proxyBase = BaseUrl,
                             vlcAvailable = !string.IsNullOrEmpty(FindVlcPath()),
-                            windowsEngines = EngineStatic(() => WinNativeMediaEngine.DetectCapabilities(), null)
+                            windowsEngines = NativeEngineFiles.DetectCapabilities()
                         });
                         break;
                     }
@@ -2947,7 +2938,7 @@ namespace SolneVo
                             unwrapped = probeResult.Item3,
                             contentType = probeResult.Item4,
                             httpCode = probeResult.Item5,
-                            coreReady = !string.IsNullOrEmpty(EngineStatic(() => WinNativeMediaEngine.FindFfmpegPath(), ""))
+                            coreReady = !string.IsNullOrEmpty(NativeEngineFiles.FindFfmpegPath())
                         });
                         break;
                     }
@@ -3504,7 +3495,7 @@ namespace SolneVo
             string relayMode = (QueryParam(req, "mode") ?? "copy").Trim().ToLowerInvariant();
             double parsedStart;
             double relayStartSec = double.TryParse(QueryParam(req, "startSec"), NumberStyles.Float, CultureInfo.InvariantCulture, out parsedStart) ? Math.Max(0.0, parsedStart) : 0.0;
-            string ffmpegPath = EngineStatic(() => WinNativeMediaEngine.FindFfmpegPath(), "");
+            string ffmpegPath = NativeEngineFiles.FindFfmpegPath();
             if (string.IsNullOrEmpty(ffmpegPath))
             {
                 resp.StatusCode = 503;

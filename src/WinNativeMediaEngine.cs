@@ -527,40 +527,6 @@ namespace SolneVo
         }
 
         /// <summary>
-        /// Probes in order the EngineCore and libvlc folders beside the executable, a per-user
-        /// folder under local app data, then a fixed Program Files folder. The first directory
-        /// holding libvlc.dll wins; errors count as not found, and an empty string means no
-        /// runtime.
-        /// </summary>
-        public static string FindEngineCoreDir()
-        {
-            string baseDir = AppDomain.CurrentDomain.BaseDirectory;
-            string[] roots = { System.IO.Path.Combine(baseDir, "EngineCore"), System.IO.Path.Combine(baseDir, "libvlc"), System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ZaldaRex", "EngineCore"), @"C:\Program Files\VideoLAN\VLC" };
-            foreach (var r in roots) { try { if (Directory.Exists(r) && File.Exists(System.IO.Path.Combine(r, "libvlc.dll"))) return r; } catch { } }
-            return "";
-        }
-        /// <summary>
-        /// Same probing for ffmpeg.exe: beside the executable first, then under local app data; an
-        /// empty string means not found.
-        /// </summary>
-        public static string FindFfmpegPath()
-        {
-            string[] p = { System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ffmpeg.exe"), System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ZaldaRex", "engine", "ffmpeg.exe") };
-            return p.FirstOrDefault(File.Exists) ?? "";
-        }
-        /// <summary>
-        /// Only the LibVLC and ffmpeg entries are actually probed; every other field is a constant.
-        /// </summary>
-        public static WindowsEngineCapabilities DetectCapabilities()
-        {
-            return new WindowsEngineCapabilities {
-                d3d11WebViewHardware = true, wmfNativeAvailable = true, nativeLibVlcAvailable = !string.IsNullOrEmpty(FindEngineCoreDir()),
-                ffmpegRemuxAvailable = !string.IsNullOrEmpty(FindFfmpegPath()), coreProvisioning = false, vlcInstalled = false,
-                primaryLabel = "ZaldaRex Native Engine", autoAudioLabel = "Auto Windows WASAPI PCM"
-            };
-        }
-
-        /// <summary>
         /// Idempotent and safe to call from pool threads: once both handles exist it returns true
         /// at once. On failure it returns false, and a later call tries the whole sequence again.
         /// </summary>
@@ -569,7 +535,7 @@ namespace SolneVo
             lock (_vlcLock)
             {
                 if (_vlcInitialized && _vlcInst != IntPtr.Zero && _mp != IntPtr.Zero) return true;
-                string dir = FindEngineCoreDir();
+                string dir = NativeEngineFiles.FindEngineCoreDir();
                 if (string.IsNullOrEmpty(dir)) return false;
                 try
                 {
@@ -2130,6 +2096,47 @@ namespace SolneVo
             t.Setters.Add(new Setter(Border.BorderBrushProperty, new SolidColorBrush(Color.FromArgb(155, 255, 255, 255)), "bd"));
             t.Setters.Add(new Setter(Border.BackgroundProperty, new SolidColorBrush(Color.FromArgb(236, 36, 40, 54)), "bd"));
             template.Triggers.Add(t); btn.Template = template;
+        }
+    }
+
+    /// <summary>
+    /// The engine's file probes and capability report. They hold no WPF type, so the local server
+    /// can call them where WPF does not load (Mono).
+    /// </summary>
+    public static class NativeEngineFiles
+    {
+        /// <summary>
+        /// Probes in order the EngineCore and libvlc folders beside the executable, a per-user
+        /// folder under local app data, then a fixed Program Files folder. The first directory
+        /// holding libvlc.dll wins; errors count as not found, and an empty string means no
+        /// runtime.
+        /// </summary>
+        public static string FindEngineCoreDir()
+        {
+            string baseDir = AppDomain.CurrentDomain.BaseDirectory;
+            string[] roots = { System.IO.Path.Combine(baseDir, "EngineCore"), System.IO.Path.Combine(baseDir, "libvlc"), System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ZaldaRex", "EngineCore"), @"C:\Program Files\VideoLAN\VLC" };
+            foreach (var r in roots) { try { if (Directory.Exists(r) && File.Exists(System.IO.Path.Combine(r, "libvlc.dll"))) return r; } catch { } }
+            return "";
+        }
+        /// <summary>
+        /// Same probing for ffmpeg.exe: beside the executable first, then under local app data; an
+        /// empty string means not found.
+        /// </summary>
+        public static string FindFfmpegPath()
+        {
+            string[] p = { System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ffmpeg.exe"), System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ZaldaRex", "engine", "ffmpeg.exe") };
+            return p.FirstOrDefault(File.Exists) ?? "";
+        }
+        /// <summary>
+        /// Only the LibVLC and ffmpeg entries are actually probed; every other field is a constant.
+        /// </summary>
+        public static WindowsEngineCapabilities DetectCapabilities()
+        {
+            return new WindowsEngineCapabilities {
+                d3d11WebViewHardware = true, wmfNativeAvailable = true, nativeLibVlcAvailable = !string.IsNullOrEmpty(FindEngineCoreDir()),
+                ffmpegRemuxAvailable = !string.IsNullOrEmpty(FindFfmpegPath()), coreProvisioning = false, vlcInstalled = false,
+                primaryLabel = "ZaldaRex Native Engine", autoAudioLabel = "Auto Windows WASAPI PCM"
+            };
         }
     }
 }

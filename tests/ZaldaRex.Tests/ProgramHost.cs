@@ -1,5 +1,6 @@
 // Test helper: starts the stand-ins from stubs/ on free local ports and the program itself (mono ZaldaRex.exe)
-// in a fresh home, its .config pointing the bootstrap resolver at the DNS stand-in.
+// in a fresh home, its .config pointing the bootstrap resolver at the DNS stand-in,
+// with Debian's ffmpeg linked where the program looks for ffmpeg.exe.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -58,6 +59,10 @@ namespace SolneVo.Tests
             File.Copy(Path.Combine(src, "ZaldaRex.exe"), Path.Combine(bin, "ZaldaRex.exe"), true);
             string config = File.ReadAllText(Path.Combine(src, "ZaldaRex.exe.config")).Replace("127.0.0.1:8753", "127.0.0.1:" + DnsPort);
             File.WriteAllText(Path.Combine(bin, "ZaldaRex.exe.config"), config);
+            // Debian's ffmpeg where the program looks for ffmpeg.exe: ZaldaRex/engine under local app data ($XDG_DATA_HOME).
+            string engine = Path.Combine(Home, "data", "ZaldaRex", "engine");
+            Directory.CreateDirectory(engine);
+            Process.Start(new ProcessStartInfo("sh", "-c 'ln -sf \"$(command -v ffmpeg)\" \"" + engine + "/ffmpeg.exe\"'") { UseShellExecute = false }).WaitForExit();
             Directory.CreateDirectory(Path.Combine(bin, "WebAssets"));
             foreach (var f in Directory.GetFiles(Path.Combine(src, "WebAssets"))) File.Copy(f, Path.Combine(bin, "WebAssets", Path.GetFileName(f)), true);
             var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(bin, "ZaldaRex.exe") + "\"")

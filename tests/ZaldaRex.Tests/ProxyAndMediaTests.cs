@@ -81,9 +81,15 @@ namespace SolneVo.Tests
         }
 
         [Test]
-        public void RemuxWithoutFfmpegAnswers503()
+        public void RemuxTurnsMkvIntoFragmentedMp4()
         {
-            Assert.That((int)Send("/proxy/remux?url=" + E(Movie)).StatusCode, Is.EqualTo(503));
+            string mkv = host.IptvUrl + "/movie/demo/demo/1002.mkv";
+            Assert.That(host.Get("/api/player/probe?url=" + E(mkv))["coreReady"], Is.True);
+            var r = Send("/proxy/remux?url=" + E(mkv));
+            Assert.That(r.Content.Headers.ContentType.MediaType, Is.EqualTo("video/mp4"));
+            string box = System.Text.Encoding.ASCII.GetString(r.Content.ReadAsByteArrayAsync().Result);
+            Assert.That(box.Substring(4, 4), Is.EqualTo("ftyp"));
+            Assert.That(box, Does.Contain("moof").And.Contain("vide"));
         }
 
         [Test]
