@@ -918,6 +918,16 @@ namespace SolneVo
         }
 
         /// <summary>
+        /// The bases the IMDb chart, news article and intro audio routes try in order: the
+        /// ContentApiBase setting first when it is set, then the given fixed ones.
+        /// </summary>
+        private static string[] ContentApiBases(params string[] fixedBases)
+        {
+            string configured = System.Configuration.ConfigurationManager.AppSettings["ContentApiBase"];
+            return string.IsNullOrWhiteSpace(configured) ? fixedBases : new[] { configured.Trim().TrimEnd('/') }.Concat(fixedBases).ToArray();
+        }
+
+        /// <summary>
         /// Returns the value of the first pair whose name matches key case-insensitively, or ""
         /// when there is none. For example, "?a=1&amp;Key=x+y%21" with key "key" gives "x y!".
         /// </summary>
@@ -956,7 +966,7 @@ namespace SolneVo
             // rather than none.
             if (payload == null || (DateTime.UtcNow - _cachedImdbChartsAt).TotalMinutes >= 10)
             {
-                var bases = new[] { "https://api.zaldarex.example", "https://edge.zaldarex.example" };
+                var bases = ContentApiBases("https://api.zaldarex.example", "https://edge.zaldarex.example");
                 // Bases are tried in order, each with an 8-second timeout. The first successful
                 // reply that has a "movies" key is cached and ends the loop, and any error moves
                 // on to the next base.
@@ -1729,7 +1739,7 @@ namespace SolneVo
                         bool introFresh = File.Exists(introPath) && new FileInfo(introPath).Length > 4096L
                             && (DateTime.UtcNow - File.GetLastWriteTimeUtc(introPath)).TotalHours < 6d;
                         if (!introFresh) {
-                            foreach (var introUrl in new[] { "https://intro.example/intro.mp3", "https://api.example/api/v2/media/intro.mp3" }) {
+                            foreach (var introUrl in ContentApiBases().Select(b => b + "/api/v2/media/intro.mp3").Concat(new[] { "https://intro.example/intro.mp3", "https://api.example/api/v2/media/intro.mp3" })) {
                                 try
                                 {
                                     var introBytes = await _core.ApiHttp.GetByteArrayAsync(introUrl);
@@ -3266,7 +3276,7 @@ namespace SolneVo
                         string articleUrl = QueryParam(req, "url");
                         if (string.IsNullOrWhiteSpace(articleUrl)) { WriteJson(resp, new { status = "error", paragraphs = new string[0] }); break; }
                         bool served = false;
-                        foreach (var apiBase in new[] { "https://api.example", "https://edge.example" }) {
+                        foreach (var apiBase in ContentApiBases("https://api.example", "https://edge.example")) {
                             try
                             {
                                 using (var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10)))

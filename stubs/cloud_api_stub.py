@@ -9,7 +9,8 @@ chart used by the home page. State is kept in memory (and in --state FILE when g
 for real with sqlite3: a direct playlist's from its provider (player_api.php or M3U, plus XMLTV), a server
 code's from the IPTV data file that the provider stand-in serves; anything else answers 404 so the app falls
 back to its own provider sync. It grants no licence: replies carry no licence fields, and any licence or
-activation call is refused (403).
+activation call is refused (403). News articles (/api/v2/home/news-article) are the text of the <p> elements
+of the page at ?url=; the intro audio (/api/v2/media/intro.mp3) is a short tone that ffmpeg encodes at start.
 
   python3 stubs/cloud_api_stub.py --port 8790 [--server-code DEMO=http://127.0.0.1:8791] [--state FILE]
 
@@ -17,7 +18,7 @@ Operator endpoints (not called by the app, used to drive it): GET /pair?code=C (
 POST /api/v2/pair/submit/C (playlist payload), POST /api/v2/pair/command/C ({action, playlistId, playlist}),
 GET /api/v2/admin/devices, POST /api/v2/admin/devices/DEVICEID ({isDisabled, supportUrl, delete, override}).
 """
-import argparse, gzip, hashlib, json, os, random, re, sqlite3, string, sys, tempfile, threading, time
+import argparse, gzip, hashlib, html, json, os, random, re, shutil, sqlite3, string, subprocess, sys, tempfile, threading, time
 import xml.etree.ElementTree as ET
 from datetime import datetime
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
@@ -30,7 +31,7 @@ import iptv_provider_stub as iptv  # shares the catalogue file and the EPG gener
 LOCK = threading.Condition()
 S = {"profiles": {}, "credIndex": {}, "devices": {}, "macPlaylists": {}, "approved": {}}
 PAIRS, LINKS, BUILDS, BUILD_BY_IDENT = {}, {}, {}, {}
-CFG = {"codes": {}, "data": None, "state": None}
+CFG = {"codes": {}, "data": None, "state": None, "intro": None}
 LINK_TTL, PAIR_TTL = 300, 900
 
 
@@ -309,6 +310,21 @@ def chart():
                 rows.append({"title": ct, "originalTitle": ct, "year": it.get("year") or yr, "imdbRating": it.get("rating", 0)})
         out[key] = rows[:10]
     return out
+
+
+def paragraphs(page):
+    """Text of each <p> element of an HTML page, tags dropped and white space folded."""
+    out = [" ".join(html.unescape(re.sub(r"<[^>]+>", "", p)).split()) for p in re.findall(r"<p\b[^>]*>(.*?)</p>", page, re.S | re.I)]
+    return [p for p in out if p]
+
+
+def make_intro():
+    """A 3-second 440 Hz tone as MP3 (about 24 KB), or None without ffmpeg."""
+    if not shutil.which("ffmpeg"):
+        return None
+    r = subprocess.run(["ffmpeg", "-v", "error", "-f", "lavfi", "-i", "sine=frequency=440:duration=3", "-c:a", "libmp3lame",
+                        "-b:a", "64k", "-f", "mp3", "pipe:1"], capture_output=True)
+    return r.stdout if r.returncode == 0 and r.stdout else None
 
 
 # ---------------------------------------------------------------- HTTP
@@ -642,6 +658,16 @@ class Handler(BaseHTTPRequestHandler):
         r = chart()
         self.send(200, r) if r else self.send(404, {"detail": "no chart data"})
 
+    def news_article(self, b):
+        try:
+            page = fetch(self.q.get("url", ""), 10)
+        except Exception as e:
+            return self.send(502, {"detail": "article fetch failed: %s" % e})
+        self.send(200, {"status": "ok", "paragraphs": paragraphs(page)})
+
+    def intro_audio(self, b):
+        self.send(200, CFG["intro"], "audio/mpeg") if CFG["intro"] else self.send(404, {"detail": "no intro audio (ffmpeg missing)"})
+
 
 ROUTES = [
     (r"/api/v2/pair/create", "POST", Handler.pair_create),
@@ -671,6 +697,8 @@ ROUTES = [
     (r"/api/v2/epg/resolve-channel", "POST", Handler.epg_resolve),
     (r"/api/v2/tmdb/enrich", "GET", Handler.tmdb_enrich),
     (r"/api/v2/home/imdb-top", "GET", Handler.imdb_top),
+    (r"/api/v2/home/news-article", "GET", Handler.news_article),
+    (r"/api/v2/media/intro\.mp3", "GET", Handler.intro_audio),
 ]
 
 
@@ -686,6 +714,7 @@ def main():
     CFG["codes"] = {c.split("=", 1)[0].strip().upper(): c.split("=", 1)[1].strip().rstrip("/") for c in a.server_code if "=" in c}
     CFG["data"] = iptv.load_data(a.data) if a.data else None
     CFG["state"] = a.state or None
+    CFG["intro"] = make_intro()
     if a.state and os.path.exists(a.state):
         S.update(json.load(open(a.state)))
     srv = ThreadingHTTPServer((a.host, a.port), Handler)

@@ -1,5 +1,5 @@
 // Test helper: starts the stand-ins from stubs/ on free local ports and the program itself (mono ZaldaRex.exe)
-// in a fresh home, its .config pointing the bootstrap resolver at the DNS stand-in,
+// in a fresh home, its .config pointing the bootstrap resolver at the DNS stand-in and the content base at the cloud stand-in,
 // with Debian's ffmpeg linked where the program looks for ffmpeg.exe.
 using System;
 using System.Collections.Generic;
@@ -57,7 +57,8 @@ namespace SolneVo.Tests
             string src = TestContext.CurrentContext.TestDirectory;
             Directory.CreateDirectory(bin);
             File.Copy(Path.Combine(src, "ZaldaRex.exe"), Path.Combine(bin, "ZaldaRex.exe"), true);
-            string config = File.ReadAllText(Path.Combine(src, "ZaldaRex.exe.config")).Replace("127.0.0.1:8753", "127.0.0.1:" + DnsPort);
+            string config = File.ReadAllText(Path.Combine(src, "ZaldaRex.exe.config")).Replace("127.0.0.1:8753", "127.0.0.1:" + DnsPort)
+                .Replace("127.0.0.1:8790", "127.0.0.1:" + CloudPort);
             File.WriteAllText(Path.Combine(bin, "ZaldaRex.exe.config"), config);
             // Debian's ffmpeg where the program looks for ffmpeg.exe: ZaldaRex/engine under local app data ($XDG_DATA_HOME).
             string engine = Path.Combine(Home, "data", "ZaldaRex", "engine");
@@ -155,7 +156,7 @@ namespace SolneVo.Tests
             Http.Dispose();
         }
 
-        private static int FreePort()
+        public static int FreePort()
         {
             var l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();

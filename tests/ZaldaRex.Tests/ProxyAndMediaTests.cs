@@ -189,10 +189,6 @@ namespace SolneVo.Tests
         {
             Assert.That(host.Get("/api/weather")["status"], Is.EqualTo("disabled"));
             Assert.That(host.Get("/api/news-article")["status"], Is.EqualTo("error"));
-            Assert.That(host.Get("/api/news-article?url=" + E("http://x.example/a"))["paragraphs"], Is.Empty);
-            var top = host.Get("/api/imdb-top10");
-            Assert.That(top["movies"], Is.Empty);
-            Assert.That(top["series"], Is.Empty);
         }
 
         [Test]
