@@ -714,11 +714,11 @@ def main():
     CFG["codes"] = {c.split("=", 1)[0].strip().upper(): c.split("=", 1)[1].strip().rstrip("/") for c in a.server_code if "=" in c}
     CFG["data"] = iptv.load_data(a.data) if a.data else None
     CFG["state"] = a.state or None
-    CFG["intro"] = make_intro()
     if a.state and os.path.exists(a.state):
         S.update(json.load(open(a.state)))
     srv = ThreadingHTTPServer((a.host, a.port), Handler)
     srv.daemon_threads = True
+    CFG["intro"] = make_intro()  # once the port is bound, so early callers wait in its backlog
     print("Cloud API stub on http://%s:%d (server codes: %s)" % (a.host, a.port, ", ".join(CFG["codes"]) or "none"), flush=True)
     srv.serve_forever()
 
