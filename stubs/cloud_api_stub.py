@@ -331,6 +331,7 @@ def make_intro():
 PORTAL = """<!doctype html><meta charset="utf-8"><title>Pair device %(code)s</title>
 <h3>Pair device %(code)s</h3><form id=f>Name <input name=name><br>Server URL <input name=serverUrl><br>
 Username <input name=username><br>Password <input name=password><br>M3U URL <input name=m3uUrl><br>
+EPG URL <input name=epgUrl><br>MAC address <input name=macAddress><br>Server code <input name=serverCode><br>
 <button>Send to device</button></form><p id=r></p><script>
 f.onsubmit=async e=>{e.preventDefault();const b=Object.fromEntries(new FormData(f));
 const r=await fetch('/api/v2/pair/submit/%(code)s',{method:'POST',headers:{'Content-Type':'application/json'},body:JSON.stringify(b)});
