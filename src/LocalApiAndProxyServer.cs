@@ -918,12 +918,13 @@ namespace SolneVo
         }
 
         /// <summary>
-        /// Calls a static helper of WinNativeMediaEngine. That type holds WPF fields, which do not
-        /// load under Mono; there the fallback is returned and the route still answers.
+        /// The bases the IMDb chart, news article and intro audio routes try in order: the
+        /// ContentApiBase setting first when it is set, then the given fixed ones.
         /// </summary>
-        private static T EngineStatic<T>(Func<T> call, T fallback)
+        private static string[] ContentApiBases(params string[] fixedBases)
         {
-            try { return call(); } catch (Exception ex) when (ex is TypeLoadException || ex is FileNotFoundException) { return fallback; }
+            string configured = System.Configuration.ConfigurationManager.AppSettings["ContentApiBase"];
+            return string.IsNullOrWhiteSpace(configured) ? fixedBases : new[] { configured.Trim().TrimEnd('/') }.Concat(fixedBases).ToArray();
         }
 
         /// <summary>
@@ -965,7 +966,7 @@ namespace SolneVo
             // rather than none.
             if (payload == null || (DateTime.UtcNow - _cachedImdbChartsAt).TotalMinutes >= 10)
             {
-                var bases = new[] { "https://api.zaldarex.example", "https://edge.zaldarex.example" };
+                var bases = ContentApiBases("https://api.zaldarex.example", "https://edge.zaldarex.example");
                 // Bases are tried in order, each with an 8-second timeout. The first successful
                 // reply that has a "movies" key is cached and ends the loop, and any error moves
                 // on to the next base.
@@ -1738,7 +1739,7 @@ namespace SolneVo
                         bool introFresh = File.Exists(introPath) && new FileInfo(introPath).Length > 4096L
                             && (DateTime.UtcNow - File.GetLastWriteTimeUtc(introPath)).TotalHours < 6d;
                         if (!introFresh) {
-                            foreach (var introUrl in new[] { "https://intro.example/intro.mp3", "https://api.example/api/v2/media/intro.mp3" }) {
+                            foreach (var introUrl in ContentApiBases().Select(b => b + "/api/v2/media/intro.mp3").Concat(new[] { "https://intro.example/intro.mp3", "https://api.example/api/v2/media/intro.mp3" })) {
                                 try
                                 {
                                     var introBytes = await _core.ApiHttp.GetByteArrayAsync(introUrl);
@@ -1848,7 +1849,7 @@ namespace SolneVo
                             hiddenCount = mcCount,
                             proxyBase = BaseUrl,
                             vlcAvailable = !string.IsNullOrEmpty(FindVlcPath()),
-                            windowsEngines = EngineStatic(() => WinNativeMediaEngine.DetectCapabilities(), null)
+                            windowsEngines = NativeEngineFiles.DetectCapabilities()
                         });
                         break;
                     }
@@ -2947,7 +2948,7 @@ namespace SolneVo
                             unwrapped = probeResult.Item3,
                             contentType = probeResult.Item4,
                             httpCode = probeResult.Item5,
-                            coreReady = !string.IsNullOrEmpty(EngineStatic(() => WinNativeMediaEngine.FindFfmpegPath(), ""))
+                            coreReady = !string.IsNullOrEmpty(NativeEngineFiles.FindFfmpegPath())
                         });
                         break;
                     }
@@ -3275,7 +3276,7 @@ namespace SolneVo
                         string articleUrl = QueryParam(req, "url");
                         if (string.IsNullOrWhiteSpace(articleUrl)) { WriteJson(resp, new { status = "error", paragraphs = new string[0] }); break; }
                         bool served = false;
-                        foreach (var apiBase in new[] { "https://api.example", "https://edge.example" }) {
+                        foreach (var apiBase in ContentApiBases("https://api.example", "https://edge.example")) {
                             try
                             {
                                 using (var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10)))
@@ -3504,7 +3505,7 @@ namespace SolneVo
             string relayMode = (QueryParam(req, "mode") ?? "copy").Trim().ToLowerInvariant();
             double parsedStart;
             double relayStartSec = double.TryParse(QueryParam(req, "startSec"), NumberStyles.Float, CultureInfo.InvariantCulture, out parsedStart) ? Math.Max(0.0, parsedStart) : 0.0;
-            string ffmpegPath = EngineStatic(() => WinNativeMediaEngine.FindFfmpegPath(), "");
+            string ffmpegPath = NativeEngineFiles.FindFfmpegPath();
             if (string.IsNullOrEmpty(ffmpegPath))
             {
                 resp.StatusCode = 503;
