@@ -2,14 +2,19 @@
 const $=s=>document.querySelector(s),V=$('#video');
 const E=(t,x,c)=>{const e=document.createElement(t);if(x!=null)e.textContent=x;if(c)e.className=c;return e};
 const B=(x,f)=>{const b=E('button',x);b.onclick=f;return b};
+const A=u=>{const a=E('a',u);a.href=u;a.target='_blank';return a};
 const get=(p,q)=>fetch('/api/'+p+(q?'?'+new URLSearchParams(q):'')).then(r=>r.json());
 const post=(p,b)=>fetch('/api/'+p,{method:'POST',headers:{'Content-Type':'application/json'},body:JSON.stringify(b||{})}).then(r=>r.json());
 const say=t=>$('#msg').textContent=t||'';
 const S={st:null,rev:-1,live:[],sel:-1,cur:null,eps:[],epi:-1,sport:[],native:false,cats:{}};
 const hm=s=>new Date(s*1e3).toTimeString().slice(0,5);
+// the licence gate: no state read yet, an expired licence or a disabled account opens no view
+const G=()=>!S.st||S.st.isTrialExpired||S.st.isAccountDisabled;
 
-function show(v){document.querySelectorAll('section').forEach(s=>s.hidden=s.id!=v);({live:loadLive,movies:loadMovies,series:loadSeries,dl:loadDl,acct:renderAcct,set:renderSet})[v]?.()}
-document.querySelectorAll('nav button').forEach(b=>b.onclick=()=>show(b.dataset.v));
+function show(v){if(G()||document.getElementById(v)?.tagName!='SECTION')return;document.querySelectorAll('section').forEach(s=>s.hidden=s.id!=v);({live:loadLive,movies:loadMovies,series:loadSeries,dl:loadDl,acct:renderAcct,set:renderSet})[v]?.();return 1}
+document.querySelectorAll('nav button').forEach(b=>b.onclick=()=>show(b.dataset.v));onhashchange=()=>show(location.hash.slice(1));
+function gate(){const st=S.st,g=$('#gate');$('nav').hidden=true;pclose();if(S.native){S.native=false;post('native-player',{op:'stop'})}document.querySelectorAll('section').forEach(s=>s.hidden=true);g.hidden=false;
+g.replaceChildren(...st.isAccountDisabled?[E('p','This account is disabled. Contact support:'),A(st.disabledSupportUrl),' ',B('Recheck',()=>post('admin/recheck').then(poll))]:[E('p','Your trial or licence has ended. Activate ZaldaRex to go on:'),A(st.activateUrl)])}
 
 function fillCats(sel,cats,k,f){if(S.cats[k])return;S.cats[k]=1;sel.replaceChildren(new Option('All','ALL'),...cats.map(c=>new Option(c.name,c.categoryId)));sel.onchange=f}
 function list(ul,items,lab,cls,click){ul.replaceChildren(...items.map((it,i)=>{const li=E('li',lab(it),cls);li.onclick=()=>click(it,i);return li}))}
@@ -42,10 +47,11 @@ sec('Channels',r.channels,c=>c.name,'channel',c=>{S.live=r.channels;selectLive(r
 
 function isHls(u){u=u.split('#')[0];const p=u.split('?')[0];return/\.m3u8?$/i.test(p)||/[?&](output|type)=m3u8/i.test(u)}
 function src(it){let u=it.url||'';if(it.hls&&!isHls(u))u=it.hls;if(u[0]=='/')return u;return(isHls(u)?'/proxy/hls':'/proxy/stream')+'?url='+encodeURIComponent(u)+'&slot=web'}
-function play(it){S.cur=it;$('#player').hidden=false;$('#ptitle').textContent=it.title+(it.subtitle?' — '+it.subtitle:'');V.src=src(it);V.play().catch(()=>{})}
-function nativePlay(){const c=S.cur;if(!c)return;V.pause();S.native=true;
+function play(it){if(G())return;S.cur=it;$('#player').hidden=false;$('#ptitle').textContent=it.title+(it.subtitle?' — '+it.subtitle:'');V.src=src(it);V.play().catch(()=>{})}
+function nativePlay(){const c=S.cur;if(!c||G())return;V.pause();S.native=true;
 post('native-player',{url:c.url,title:c.title,subtitle:c.subtitle||c.nowTitle||'',isLive:!!c.isLive,isSeries:!!c.isSeries,seasonNumber:c.seasonNumber||0,episodeNumber:c.episodeNumber||0,nextEpisodeLabel:c.nextEpisodeLabel||'',logoUrl:c.logoUrl||'',startMs:c.isLive?0:Math.floor(V.currentTime*1e3),nowTitle:c.nowTitle||'',nowTime:c.nowTime||'',nextTitle:c.nextTitle||'',nextTime:c.nextTime||'',aspectRatio:S.st?.settings?.aspectRatio||'',bufferProfile:S.st?.settings?.bufferProfile||'',sportEventTitle:c.sportTitle||'',sportChannels:S.sport.map((s,i)=>({index:i,name:s.name,subtitle:s.nowProgram?.title||'',isActive:s.streamId==c.streamId}))})}
-$('#native').onclick=nativePlay;$('#pclose').onclick=()=>{V.removeAttribute('src');V.load();$('#player').hidden=true;S.cur=null};
+function pclose(){V.removeAttribute('src');V.load();$('#player').hidden=true;S.cur=null}
+$('#native').onclick=nativePlay;$('#pclose').onclick=pclose;
 
 async function loadDl(){const r=await get('my-downloads');$('#dls').replaceChildren(...r.items.map(it=>{const li=E('li',it.title+' — '+it.subtitle);
 li.append(...it.isDownloading?[B('Cancel',()=>post('cancel-download',{id:it.id}).then(loadDl))]:[B('Play',()=>play({url:it.playUrl,title:it.title})),B('Native player',()=>{S.cur={url:it.playUrl,title:it.title};nativePlay()}),B('Delete',()=>post('delete-download',{relPath:it.relPath}).then(loadDl))]);return li}))}
@@ -54,18 +60,25 @@ $('#dlref').onclick=loadDl;
 function renderAcct(){const st=S.st;if(!st)return;const a=st.activePlaylist;
 $('#pls').replaceChildren(...st.playlists.map(p=>{const li=E('li',`${p.name} (${p.type}) ${p.channelCount||0} ch`+(a&&a.id==p.id?' ✓':''));
 li.append(B('Use',()=>act('switch',p.id)),B('Sync',()=>act('sync',p.id)),B('Delete',()=>act('delete',p.id)));return li}));
-const pr=st.pairing||{};$('#pair').textContent=[pr.code&&'Code: '+pr.code,pr.pairUrl,pr.status,pr.challengeNumbers?.join(' '),st.deviceLinkKey&&'Link key: '+st.deviceLinkKey,st.pinStatusMessage,st.syncMessage].filter(Boolean).join(' · ');
-$('#links').replaceChildren(...(st.pendingLinkRequests||[]).map(r=>{const li=E('li',(r.sourceDeviceName||r.deviceName||'Device')+' '),i=E('input');i.placeholder='4-digit code';
-li.append(i,B('Verify',()=>post('link-verify',{requestId:r.requestId,code:i.value}).then(x=>{say(x.message);poll()})),B('Decline',()=>post('link-decline',{requestId:r.requestId}).then(poll)));return li}))}
+const pr=st.pairing||{};$('#pair').replaceChildren([pr.code&&'Code: '+pr.code,pr.status,pr.challengeNumbers?.join(' '),st.pinStatusMessage,st.syncMessage].filter(Boolean).join(' · ')+' ',...pr.pairUrl?[A(pr.pairUrl)]:[]);
+// this device shows its link key and, for each request another device made with it, the code to type there
+$('#mykey').textContent=st.deviceLinkKey||'(add a playlist first)';
+$('#links').replaceChildren(...(st.pendingLinkRequests||[]).map(r=>{const li=E('li',(r.targetDeviceName||'A device')+' asks to link; code to enter there: ');li.append(E('b',r.code),' ',B('Decline',()=>post('link-decline',{requestId:r.requestId}).then(poll)));return li}))}
 async function act(action,playlistId){say('Working…');await post('playlist/action',{action,playlistId});S.cats={};say('');await poll()}
 $('#addx').onsubmit=async e=>{e.preventDefault();say('Adding…');const r=await post('playlist/add-xtream',Object.fromEntries(new FormData(e.target)));say(r.ok?'Playlist added':r.error||'Failed');if(r.ok){e.target.reset();S.cats={};await poll();show('live')}};
+$('#demo').onclick=async()=>{await post('demo');S.cats={};await poll();show('live')};
 $('#pairnew').onclick=()=>post('pair/refresh').then(poll);
+// the other device: its link key, then the code it shows
+$('#linkf').onsubmit=async e=>{e.preventDefault();const r=await post('link-key',{key:e.target.key.value});$('#lmsg').textContent=r.message||'';S.lreq=r.requestId;$('#verf').hidden=!r.requestId;if(r.verified)poll()};
+$('#verf').onsubmit=async e=>{e.preventDefault();const r=await post('link-verify',{requestId:S.lreq,code:e.target.code.value});$('#lmsg').textContent=r.message||'';if(r.verified){$('#verf').hidden=true;S.cats={};poll()}};
 
 function renderSet(){const s=S.st?.settings||{},f=$('#setf');for(const k of['aspectRatio','bufferProfile','defaultStreamFormat','accentTheme'])if(s[k])f[k].value=s[k]}
 $('#setf').onsubmit=async e=>{e.preventDefault();const r=await post('settings',Object.fromEntries(new FormData(e.target)));if(S.st)S.st.settings=r.settings;say('Saved')};
 $('#pinf').onsubmit=async e=>{e.preventDefault();const r=await post('pin',Object.fromEntries(new FormData(e.target)));say(r.ok?'PIN changed':r.error)};
 
-async function poll(){try{const st=await get('state');const chg=st.revision!=S.rev||st.activePlaylist?.id!=S.st?.activePlaylist?.id;S.st=st;S.rev=st.revision;if(chg){renderAcct();if(!$('#live').hidden)loadLive()}}catch(e){}}
+async function poll(){try{const st=await get('state');const chg=st.revision!=S.rev||st.activePlaylist?.id!=S.st?.activePlaylist?.id;S.st=st;S.rev=st.revision;
+if(G())return gate();if($('nav').hidden){$('#gate').hidden=true;$('nav').hidden=false;return show(location.hash.slice(1))||show(st.activePlaylist?'live':'acct')}
+if(chg){renderAcct();if(!$('#live').hidden)loadLive()}}catch(e){}}
 
 window.ZaldaRexApp={
 openSelectedLiveFullscreen(){const c=S.live[S.sel];if(!c)return;S.cur=liveItem(c);nativePlay()},
@@ -77,4 +90,4 @@ onNativeProgress(pos,dur){const c=S.cur;S.pos=pos;if(!c||!c.kind)return;post('wa
 applyPlayerSettingPatch(p){if(S.st)Object.assign(S.st.settings,p);renderSet()},
 switchSportEventChannel(i){const c=S.sport[i];if(!c)return;const t=S.cur?.sportTitle;S.cur=Object.assign(liveItem(c),{sportTitle:t});nativePlay()}};
 
-poll().then(()=>show(S.st?.activePlaylist?'live':'acct'));setInterval(poll,5e3);
+poll();setInterval(poll,5e3);
