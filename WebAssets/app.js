@@ -45,9 +45,11 @@ $('#sq').onchange=async()=>{const r=await get('search',{q:$('#sq').value}),d=$('
 const sec=(t,a,lab,cls,f)=>{if(!a?.length)return;const ul=E('ul');d.append(E('h3',t),ul);list(ul,a,lab,cls,f)};
 sec('Channels',r.channels,c=>c.name,'channel',c=>{S.live=r.channels;selectLive(r.channels.indexOf(c))});sec('Movies',r.movies,m=>m.name,'',openMovie);sec('Series',r.series,s=>s.name,'',openSeries);sec('Programs',r.programs,p=>hm(p.startAt)+' '+p.title,'',()=>{})};
 
+// Chromium plays HLS and MP4 only: the probe's format picks the proxy route
 function isHls(u){u=u.split('#')[0];const p=u.split('?')[0];return/\.m3u8?$/i.test(p)||/[?&](output|type)=m3u8/i.test(u)}
-function src(it){let u=it.url||'';if(it.hls&&!isHls(u))u=it.hls;if(u[0]=='/')return u;return(isHls(u)?'/proxy/hls':'/proxy/stream')+'?url='+encodeURIComponent(u)+'&slot=web'}
-function play(it){if(G())return;S.cur=it;$('#player').hidden=false;$('#ptitle').textContent=it.title+(it.subtitle?' — '+it.subtitle:'');V.src=src(it);V.play().catch(()=>{})}
+async function src(it,slot='web'){let u=it.url||'';if(it.hls&&!isHls(u))u=it.hls;if(u[0]=='/')return u;const f=(await get('player/probe',{url:u})).format;
+return({hls:'/proxy/hls',remux:'/proxy/remux',mpegts:'/proxy/remux'}[f]||'/proxy/stream')+'?url='+encodeURIComponent(u)+'&slot='+slot}
+async function play(it){if(G())return;S.cur=it;$('#player').hidden=false;$('#ptitle').textContent=it.title+(it.subtitle?' — '+it.subtitle:'');const u=await src(it);if(S.cur==it){V.src=u;V.play().catch(()=>{})}}
 function nativePlay(){const c=S.cur;if(!c||G())return;V.pause();S.native=true;
 post('native-player',{url:c.url,title:c.title,subtitle:c.subtitle||c.nowTitle||'',isLive:!!c.isLive,isSeries:!!c.isSeries,seasonNumber:c.seasonNumber||0,episodeNumber:c.episodeNumber||0,nextEpisodeLabel:c.nextEpisodeLabel||'',logoUrl:c.logoUrl||'',startMs:c.isLive?0:Math.floor(V.currentTime*1e3),nowTitle:c.nowTitle||'',nowTime:c.nowTime||'',nextTitle:c.nextTitle||'',nextTime:c.nextTime||'',aspectRatio:S.st?.settings?.aspectRatio||'',bufferProfile:S.st?.settings?.bufferProfile||'',sportEventTitle:c.sportTitle||'',sportChannels:S.sport.map((s,i)=>({index:i,name:s.name,subtitle:s.nowProgram?.title||'',isActive:s.streamId==c.streamId}))})}
 function pclose(){V.removeAttribute('src');V.load();$('#player').hidden=true;S.cur=null}
