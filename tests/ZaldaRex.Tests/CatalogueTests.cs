@@ -237,7 +237,7 @@ namespace SolneVo.Tests
             using (var own = new ProgramHost())
             {
                 // Start-up has reached its playlist step (its pairing code), so it starts no second sync of the new playlist.
-                ProgramHost.WaitFor(() => D(own.Get("/api/state")["pairing"])["code"] != null, 60, "the start-up pairing code");
+                own.WaitForStartupPairingCode();
                 own.StopStub("cloud_api_stub.py");
                 var r = own.Post("/api/playlist/add-xtream", new { host = own.IptvUrl, username = "demo", password = "demo" });
                 long id = Convert.ToInt64(D(r["playlist"])["id"]);

@@ -133,9 +133,13 @@ namespace SolneVo.Tests
         /// </summary>
         public string NewPairingCode()
         {
-            WaitFor(() => ((Dictionary<string, object>)Get("/api/state")["pairing"])["code"] != null, 60, "the start-up pairing code");
+            WaitForStartupPairingCode();
             return (string)Post("/api/pair/refresh", new { })["code"];
         }
+
+        /// <summary>Waits until start-up has reached its playlist step, where it starts its pairing session.</summary>
+        public void WaitForStartupPairingCode() =>
+            WaitFor(() => ((Dictionary<string, object>)Get("/api/state")["pairing"])["code"] != null, 60, "the start-up pairing code");
 
         /// <summary>Polls until the condition holds, or fails after the timeout.</summary>
         public static void WaitFor(Func<bool> condition, int seconds, string what)
