@@ -19,11 +19,16 @@ document.querySelectorAll('nav button').forEach(b=>b.onclick=()=>show(b.dataset.
 function gate(){const st=S.st,g=$('#gate');$('nav').hidden=true;pclose();if(S.native){S.native=false;post('native-player',{op:'stop'})}document.querySelectorAll('section').forEach(s=>s.hidden=true);g.hidden=false;
 g.replaceChildren(...st.isAccountDisabled?[E('p','This account is disabled. Contact support:'),A(st.disabledSupportUrl),' ',B('Recheck',()=>post('admin/recheck').then(poll))]:[E('p','Your trial or licence has ended. Activate ZaldaRex to go on:'),A(st.activateUrl)])}
 
-function fillCats(sel,cats,k,f){if(S.cats[k])return;S.cats[k]=1;sel.replaceChildren(new Option('All','ALL'),...cats.map(c=>new Option(c.name,c.categoryId)));sel.onchange=f}
+// a category select: All, the given lists (Favourites, Recent) with their counts, then the provider's categories;
+// the chosen category gets Hide / Lock / Pin, and a locked one asks for the PIN first. k is its control type.
+function fillCats(sel,cats,k,f,top=[]){top.forEach(([id,t],i)=>{const o=sel.options[i+1];if(o?.value==id)o.text=t});if(S.cats[k])return;S.cats[k]=cats.length>0;const v=sel.value;
+sel.replaceChildren(new Option('All','ALL'),...top.map(([id,t])=>new Option(t,id)),...cats.map(c=>new Option(c.name,c.categoryId)));sel.value=v;if(sel.selectedIndex<0)sel.value='ALL';
+const cc=()=>{const c=cats.find(x=>x.categoryId==sel.value);sel.nextElementSibling.replaceChildren(...c?ctl(k,c.categoryId,c,()=>{S.cats[k]=0;if(c.isHidden)sel.value='ALL';f()}):[]);return c};cc();
+sel.onchange=async()=>{if(!await pin(cc()))sel.value='ALL',cc();f()}}
 function list(ul,items,lab,cls,click){ul.replaceChildren(...items.map((it,i)=>{const li=E('li',lab(it),cls);li.onclick=()=>click(it,i);return li}))}
 function row(d,t,a,lab,cls,f,x){if(!a?.length)return;const ul=E('ul',null,'grid');d.append(E('h3',t),ul);list(ul,a,lab,cls,f);if(x)a.forEach((it,i)=>ul.children[i].append(...x(it)))}
-// Favourite / Hide / Lock / Pin of one channel, movie or series; the server toggles, the button follows
-function ctl(type,id,it){return[['fav','Favourite','isFavorite'],['hide','Hide','isHidden'],['lock','Lock','isLocked'],['pin','Pin','isPinned']].map(([op,t,k])=>{const b=B((it[k]?'✓ ':'')+t,async()=>{await post('control',{op,targetType:type,targetId:id,title:it.name,posterUrl:it.posterUrl||it.logoUrl||''});it[k]=!it[k];b.textContent=(it[k]?'✓ ':'')+t});return b})}
+// Favourite / Hide / Lock / Pin of one channel, movie or series, and Hide / Lock / Pin of a category; the server toggles, the button follows
+function ctl(type,id,it,done){return[['fav','Favourite','isFavorite'],['hide','Hide','isHidden'],['lock','Lock','isLocked'],['pin','Pin','isPinned']].filter(([op])=>op!='fav'||!type.endsWith('_CATEGORY')).map(([op,t,k])=>{const b=B((it[k]?'✓ ':'')+t,async()=>{await post('control',{op,targetType:type,targetId:id,title:it.name,posterUrl:it.posterUrl||it.logoUrl||''});it[k]=!it[k];b.textContent=(it[k]?'✓ ':'')+t;done?.()});return b})}
 
 async function loadHome(){const[r,t,p]=await Promise.all([get('home'),get('imdb-top10'),get('media-platforms')]),d=$('#home'),mn=m=>m.name;d.replaceChildren();
 const rm=(type,id)=>B('Remove',e=>{e.stopPropagation();post('control',{op:'remove_cw',targetType:type,targetId:id}).then(loadHome)});
@@ -36,7 +41,7 @@ row(d,'Platforms',p.platforms,x=>`${x.name} (${x.totalCount})`,'',openPlatform)}
 async function openPlatform(p){const r=await get('media-platform-detail',{platformId:p.platformId}),d=detail(p.name,'',''),mn=m=>m.name;
 row(d,'Movies',r.movies,mn,'',openMovie);row(d,'Series',r.series,mn,'',openSeries);row(d,'Channels',r.liveChannels,mn,'',playCh)}
 
-async function loadLive(){const r=await get('live',{catId:$('#livecat').value||'ALL',q:$('#liveq').value});fillCats($('#livecat'),r.categories,'live',loadLive);S.live=r.channels;
+async function loadLive(){const r=await get('live',{catId:$('#livecat').value||'ALL',q:$('#liveq').value});fillCats($('#livecat'),r.categories,'LIVE_CATEGORY',loadLive,[['FAVORITES',`Favourites (${r.favCount})`],['RECENT',`Recent (${r.recentCount})`]]);S.live=r.channels;
 list($('#live-list'),S.live,c=>(c.num?c.num+'  ':'')+c.name+(c.nowProgram?' — '+c.nowProgram.title:''),'channel',(c,i)=>selectLive(i))}
 async function selectLive(i){const c=S.live[i];if(!c||!await pin(c))return;S.sel=i;document.querySelectorAll('#live-list .channel').forEach((e,j)=>e.classList.toggle('on',j==i));play(liveItem(c));loadEpg(c)}
 async function playCh(c){if(await pin(c))play(liveItem(c))}
@@ -51,8 +56,8 @@ async function loadCu(){const r=await get('catchup');list($('#cu-list'),r.channe
 async function loadGuide(){const r=await get('epg-grid');$('#grid').replaceChildren(...r.channels.map(c=>{const li=E('li',c.name+' ');li.onclick=()=>playCh(c);
 li.append(...(r.programsByUid[c.uid]||[]).map(p=>B(hm(p.startAt)+' '+p.title,async e=>{e.stopPropagation();p.startAt<r.nowSec?await pin(c)&&catchup(c,p):playCh(c)})));return li}))}
 
-async function loadMovies(){const r=await get('movies',{catId:$('#movcat').value||'ALL',q:$('#movq').value});fillCats($('#movcat'),r.categories,'mov',loadMovies);list($('#movlist'),r.movies,m=>m.name,'',openMovie)}
-async function loadSeries(){const r=await get('series',{catId:$('#sercat').value||'ALL',q:$('#serq').value});fillCats($('#sercat'),r.categories,'ser',loadSeries);list($('#serlist'),r.series,s=>s.name,'',openSeries)}
+async function loadMovies(){const r=await get('movies',{catId:$('#movcat').value||'ALL',q:$('#movq').value});fillCats($('#movcat'),r.categories,'VOD_CATEGORY',loadMovies);list($('#movlist'),r.movies,m=>m.name,'',openMovie)}
+async function loadSeries(){const r=await get('series',{catId:$('#sercat').value||'ALL',q:$('#serq').value});fillCats($('#sercat'),r.categories,'SERIES_CATEGORY',loadSeries);list($('#serlist'),r.series,s=>s.name,'',openSeries)}
 $('#movq').oninput=()=>loadMovies();$('#serq').oninput=()=>loadSeries();
 
 function detail(t,sub,plot){const d=$('#detail');d.replaceChildren(E('h2',t),E('p',sub),E('p',plot));show('detail');return d}
@@ -75,7 +80,7 @@ row(d,'Channels',r.channels,c=>c.name,'channel',c=>{S.live=r.channels;selectLive
 function isHls(u){u=u.split('#')[0];const p=u.split('?')[0];return/\.m3u8?$/i.test(p)||/[?&](output|type)=m3u8/i.test(u)}
 async function src(it,slot='web'){let u=it.url||'';if(it.hls&&!isHls(u))u=it.hls;if(u[0]=='/')return u;const f=(await get('player/probe',{url:u})).format;
 return({hls:'/proxy/hls',remux:'/proxy/remux',mpegts:'/proxy/remux'}[f]||'/proxy/stream')+'?url='+encodeURIComponent(u)+'&slot='+slot}
-async function play(it){if(G())return;S.cur=it;$('#player').hidden=false;$('#ptitle').textContent=it.title+(it.subtitle?' — '+it.subtitle:'');
+async function play(it){if(G())return;S.cur=it;if(it.ch)post('control',{op:'recent_channel',targetId:it.streamId});$('#player').hidden=false;$('#ptitle').textContent=it.title+(it.subtitle?' — '+it.subtitle:'');
 $('#pctl').replaceChildren(...it.ch?[...ctl('LIVE_CHANNEL',it.streamId,it.ch),B('Add to multiview',()=>mvAdd(it.streamId))]:[]);const u=await src(it);if(S.cur==it){V.src=u;V.play().catch(()=>{})}}
 function nativePlay(){const c=S.cur;if(!c||G())return;V.pause();S.native=true;
 post('native-player',{url:c.url,title:c.title,subtitle:c.subtitle||c.nowTitle||'',isLive:!!c.isLive,isSeries:!!c.isSeries,seasonNumber:c.seasonNumber||0,episodeNumber:c.episodeNumber||0,nextEpisodeLabel:c.nextEpisodeLabel||'',logoUrl:c.logoUrl||'',startMs:c.isLive?0:Math.floor(V.currentTime*1e3),nowTitle:c.nowTitle||'',nowTime:c.nowTime||'',nextTitle:c.nextTitle||'',nextTime:c.nextTime||'',aspectRatio:S.st?.settings?.aspectRatio||'',bufferProfile:S.st?.settings?.bufferProfile||'',sportEventTitle:c.sportTitle||'',sportChannels:S.sport.map((s,i)=>({index:i,name:s.name,subtitle:s.nowProgram?.title||'',isActive:s.streamId==c.streamId}))})}

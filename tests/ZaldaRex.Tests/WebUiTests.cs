@@ -40,6 +40,20 @@ namespace SolneVo.Tests
         }
 
         [Test]
+        public void ChannelPlayedInThePageIsListedAsRecent()
+        {
+            using (var host = new ProgramHost())
+            {
+                AddPlaylist(host);
+                using (var page = new Page(host, "/#live"))
+                {
+                    string streamId = page.WaitFor("S.live[1]&&(document.querySelectorAll('#live-list .channel')[1].click(),S.live[1].streamId)");
+                    ProgramHost.WaitFor(() => ((IEnumerable)host.Get("/api/live?catId=RECENT")["channels"]).Cast<Dictionary<string, object>>().Any(c => (string)c["streamId"] == streamId), 30, "the played channel in Recent");
+                }
+            }
+        }
+
+        [Test]
         public void ExpiredLicenceShowsOnlyTheActivationNotice()
         {
             using (var host = new ProgramHost())
