@@ -147,6 +147,48 @@ namespace SolneVo.Tests
         }
 
         [Test]
+        public void ControlsFavouriteHideLockAndRemoveFromContinueWatching()
+        {
+            Use(xtream);
+            void Control(string op, string targetType, string targetId) =>
+                Assert.That(host.Post("/api/control", new { op, targetType, targetId })["ok"], Is.True, op);
+            Control("fav", "MOVIE", "1006");
+            Assert.That(S(host.Get("/api/home")["favMovies"], "streamId"), Is.EqualTo(new[] { "1006" }));
+            Control("hide", "LIVE_CHANNEL", "101");
+            Assert.That(S(host.Get("/api/live?catId=ALL")["channels"], "streamId"), Does.Not.Contain("101"));
+            Control("unhide_all", "", "");
+            Assert.That(S(host.Get("/api/live?catId=ALL")["channels"], "streamId"), Does.Contain("101"));
+            Control("lock", "MOVIE", "1006");
+            var all = S(host.Get("/api/movies?catId=ALL")["movies"], "streamId");
+            var inCategory = L(host.Get("/api/movies?catId=10")["movies"]).Single(m => (string)m["streamId"] == "1006");
+            Control("lock", "MOVIE", "1006"); // unlocked again, as the other tests list every movie
+            Assert.That(all, Does.Not.Contain("1006"));
+            Assert.That(inCategory["isLocked"], Is.True);
+            host.Post("/api/watch-progress", new { kind = "MOVIE", streamId = "1006", progressMs = 60000, durationMs = 600000 });
+            Assert.That(S(host.Get("/api/home")["continueMovies"], "streamId"), Is.EqualTo(new[] { "1006" }));
+            Control("remove_cw", "MOVIE", "1006");
+            Assert.That(L(host.Get("/api/home")["continueMovies"]), Is.Empty);
+        }
+
+        [Test]
+        public void MultiviewSetFillsSlotAndClearAllEmptiesEverySlot()
+        {
+            Use(xtream);
+            host.Post("/api/multiview", new { op = "set", slotIndex = 2, streamId = "201" });
+            Assert.That(L(host.Get("/api/multiview")["slots"]).Select(c => c?["streamId"]), Is.EqualTo(new[] { null, null, "201", null }));
+            Assert.That(host.Post("/api/multiview", new { op = "clear_all" })["slots"], Is.All.Null);
+        }
+
+        [Test]
+        public void DemoAddsTheActiveDemoPlaylistWithItsChannels()
+        {
+            long id = Convert.ToInt64(D(host.Post("/api/demo", new { })["playlist"])["id"]);
+            var active = D(host.Get("/api/state")["activePlaylist"]);
+            Assert.That(new[] { active["id"], active["type"] }, Is.EqualTo(new object[] { Playlist(id)["id"], "DEMO" }));
+            Assert.That(S(host.Get("/api/live")["channels"], "streamId"), Is.EqualTo(new[] { "d1", "d2", "d3" }));
+        }
+
+        [Test]
         public void MediaPlatformIsFoundFromCategoryNameWithItsMovies()
         {
             Use(xtream);
