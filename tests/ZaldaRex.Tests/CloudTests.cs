@@ -2,6 +2,9 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net.Http;
+using System.Text;
+using System.Web.Script.Serialization;
 using NUnit.Framework;
 
 namespace SolneVo.Tests
@@ -57,6 +60,19 @@ namespace SolneVo.Tests
             string deviceId = (string)a.Get("/api/state")["deviceId"];
             var devices = L(ProgramHost.Json(a.Http.GetAsync(a.CloudUrl + "/api/v2/admin/devices").Result)["devices"]);
             Assert.That(devices.Select(d => d["deviceId"]), Does.Contain(deviceId));
+        }
+
+        [Test]
+        public void DisabledAccountIsReportedByRecheckAndStateUntilEnabledAgain()
+        {
+            string deviceId = (string)a.Get("/api/state")["deviceId"], support = "https://help.example/disabled";
+            void Admin(object body) => ProgramHost.Json(a.Http.PostAsync(a.CloudUrl + "/api/v2/admin/devices/" + deviceId,
+                new StringContent(new JavaScriptSerializer().Serialize(body), Encoding.UTF8, "application/json")).Result);
+            Admin(new { isDisabled = true, supportUrl = support });
+            foreach (var r in new[] { a.Post("/api/admin/recheck", new { }), a.Get("/api/state") })
+                Assert.That(new[] { r["isAccountDisabled"], r["disabledSupportUrl"] }, Is.EqualTo(new object[] { true, support }));
+            Admin(new { isDisabled = false });
+            Assert.That(a.Post("/api/admin/recheck", new { })["isAccountDisabled"], Is.EqualTo(false));
         }
 
         [Test]
