@@ -3,8 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net.Http;
-using System.Text;
 using System.Web.Script.Serialization;
 using NUnit.Framework;
 
@@ -88,8 +86,7 @@ namespace SolneVo.Tests
         {
             string code = host.NewPairingCode();
             string m3u = host.IptvUrl + "/get.php?username=demo&password=demo&type=m3u_plus&output=ts";
-            string body = new JavaScriptSerializer().Serialize(new { type = "M3U", name = "M3U list", m3uUrl = m3u });
-            host.Http.PostAsync(host.CloudUrl + "/api/v2/pair/submit/" + code, new StringContent(body, Encoding.UTF8, "application/json")).Result.EnsureSuccessStatusCode();
+            host.PostCloud("/api/v2/pair/submit/" + code, new { type = "M3U", name = "M3U list", m3uUrl = m3u });
             Dictionary<string, object> p = null;
             ProgramHost.WaitFor(() => (p = L(host.Get("/api/state")["playlists"]).FirstOrDefault(x => (string)x["type"] == "M3U" && Convert.ToInt64(x["lastSyncedAt"]) > 0)) != null, 90, "M3U sync");
             Assert.That(p["m3uUrl"], Is.EqualTo(m3u));

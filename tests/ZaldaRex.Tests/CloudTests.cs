@@ -2,9 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net.Http;
-using System.Text;
-using System.Web.Script.Serialization;
 using NUnit.Framework;
 
 namespace SolneVo.Tests
@@ -21,19 +18,13 @@ namespace SolneVo.Tests
 
         private static List<Dictionary<string, object>> L(object o) => ((IEnumerable)o).Cast<Dictionary<string, object>>().ToList();
 
-        private static void AddXtream(ProgramHost h, string name)
-        {
-            Assert.That(h.Post("/api/playlist/add-xtream", new { name, serverUrl = h.IptvUrl, username = "demo", password = "demo" })["ok"], Is.EqualTo(true));
-            ProgramHost.WaitFor(() => L(h.Get("/api/state")["playlists"]).Any(p => (string)p["name"] == name && Convert.ToInt32(p["channelCount"]) > 0), 90, "sync of " + name);
-        }
-
         private static string[] Continue(ProgramHost h) => L(h.Get("/api/movies?catId=CONTINUE")["movies"]).Select(m => (string)m["streamId"]).ToArray();
 
         [OneTimeSetUp]
         public void Start()
         {
             a = new ProgramHost();
-            AddXtream(a, "Main");
+            a.AddXtream("Main");
             a.Post("/api/settings", new { aspectRatio = "FILL", defaultSubtitleLanguage = "de" });
             movieId = (string)L(a.Get("/api/movies")["movies"])[0]["streamId"];
             a.Post("/api/watch-progress", new { kind = "MOVIE", streamId = movieId, progressMs = 60000, durationMs = 600000 });
@@ -66,12 +57,10 @@ namespace SolneVo.Tests
         public void DisabledAccountIsReportedByRecheckAndStateUntilEnabledAgain()
         {
             string deviceId = (string)a.Get("/api/state")["deviceId"], support = "https://help.example/disabled";
-            void Admin(object body) => ProgramHost.Json(a.Http.PostAsync(a.CloudUrl + "/api/v2/admin/devices/" + deviceId,
-                new StringContent(new JavaScriptSerializer().Serialize(body), Encoding.UTF8, "application/json")).Result);
-            Admin(new { isDisabled = true, supportUrl = support });
+            a.PostCloud("/api/v2/admin/devices/" + deviceId, new { isDisabled = true, supportUrl = support });
             foreach (var r in new[] { a.Post("/api/admin/recheck", new { }), a.Get("/api/state") })
                 Assert.That(new[] { r["isAccountDisabled"], r["disabledSupportUrl"] }, Is.EqualTo(new object[] { true, support }));
-            Admin(new { isDisabled = false });
+            a.PostCloud("/api/v2/admin/devices/" + deviceId, new { isDisabled = false });
             Assert.That(a.Post("/api/admin/recheck", new { })["isAccountDisabled"], Is.EqualTo(false));
         }
 
@@ -80,7 +69,7 @@ namespace SolneVo.Tests
         {
             using (var c = new ProgramHost(a))
             {
-                AddXtream(c, "Same account");
+                c.AddXtream("Same account");
                 ProgramHost.WaitFor(() => Continue(c).Contains(movieId), 30, "the pulled watch progress");
             }
         }

@@ -21,9 +21,7 @@ namespace SolneVo.Tests
         public void Start()
         {
             host = new ProgramHost();
-            Assert.That(host.Post("/api/playlist/add-xtream", new { name = "Demo", host = host.IptvUrl, username = "demo", password = "demo" })["ok"], Is.True);
-            ProgramHost.WaitFor(() => ((IEnumerable)host.Get("/api/state")["playlists"]).Cast<Dictionary<string, object>>()
-                .Any(p => Convert.ToInt64(p["lastSyncedAt"]) > 0), 90, "playlist sync");
+            host.AddXtream("Demo");
         }
 
         [OneTimeTearDown]

@@ -2,9 +2,11 @@
 // in a fresh home, its .config pointing the bootstrap resolver at the DNS stand-in and the content base at the cloud stand-in,
 // with Debian's ffmpeg linked where the program looks for ffmpeg.exe.
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
@@ -117,8 +119,20 @@ namespace SolneVo.Tests
 
         public Dictionary<string, object> Get(string pathAndQuery) => Json(Http.GetAsync(BaseUrl + pathAndQuery).Result);
 
-        public Dictionary<string, object> Post(string path, object body) =>
-            Json(Http.PostAsync(BaseUrl + path, new StringContent(new JavaScriptSerializer().Serialize(body), Encoding.UTF8, "application/json")).Result);
+        public Dictionary<string, object> Post(string path, object body) => PostTo(BaseUrl + path, body);
+
+        /// <summary>A POST to the cloud stand-in, as its pairing page or its operator sends it.</summary>
+        public Dictionary<string, object> PostCloud(string path, object body) => PostTo(CloudUrl + path, body);
+
+        private Dictionary<string, object> PostTo(string url, object body) =>
+            Json(Http.PostAsync(url, new StringContent(new JavaScriptSerializer().Serialize(body), Encoding.UTF8, "application/json")).Result);
+
+        /// <summary>Adds the provider stand-in's Xtream account under the name and waits until its channels are synced.</summary>
+        public void AddXtream(string name)
+        {
+            Assert.That(Post("/api/playlist/add-xtream", new { name, serverUrl = IptvUrl, username = "demo", password = "demo" })["ok"], Is.EqualTo(true));
+            WaitFor(() => ((IEnumerable)Get("/api/state")["playlists"]).Cast<Dictionary<string, object>>().Any(p => (string)p["name"] == name && Convert.ToInt32(p["channelCount"]) > 0), 90, "sync of " + name);
+        }
 
         public static Dictionary<string, object> Json(HttpResponseMessage r)
         {

@@ -28,8 +28,7 @@ namespace SolneVo.Tests
         private static Dictionary<string, object> AddStalker(ProgramHost host, string portal, string mac)
         {
             string code = host.NewPairingCode();
-            var body = new JavaScriptSerializer().Serialize(new { type = "STALKER", name = "Portal " + mac, serverUrl = portal, macAddress = mac });
-            ProgramHost.Json(host.Http.PostAsync(host.CloudUrl + "/api/v2/pair/submit/" + code, new StringContent(body, Encoding.UTF8, "application/json")).Result);
+            host.PostCloud("/api/v2/pair/submit/" + code, new { type = "STALKER", name = "Portal " + mac, serverUrl = portal, macAddress = mac });
             Dictionary<string, object> pl = null;
             ProgramHost.WaitFor(() =>
             {

@@ -17,18 +17,12 @@ namespace SolneVo.Tests
     [TestFixture]
     public class WebUiTests
     {
-        private static void AddPlaylist(ProgramHost host)
-        {
-            host.Post("/api/playlist/add-xtream", new { name = "Main", serverUrl = host.IptvUrl, username = "demo", password = "demo" });
-            ProgramHost.WaitFor(() => ((IEnumerable)host.Get("/api/state")["playlists"]).Cast<Dictionary<string, object>>().Any(p => Convert.ToInt32(p["channelCount"]) > 0), 90, "playlist sync");
-        }
-
         [Test]
         public void PageListsTheProvidersChannelsAfterAPlaylistIsAdded()
         {
             using (var host = new ProgramHost())
             {
-                AddPlaylist(host);
+                host.AddXtream("Main");
                 var data = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(Path.Combine(ProgramHost.Root, "stubs", "iptv_data.json")));
                 var names = ((IEnumerable)data["live"]).Cast<Dictionary<string, object>>().Select(c => (string)c["name"]).ToList();
                 using (var page = new Page(host, "/#live"))
@@ -44,7 +38,7 @@ namespace SolneVo.Tests
         {
             using (var host = new ProgramHost())
             {
-                AddPlaylist(host);
+                host.AddXtream("Main");
                 using (var page = new Page(host, "/#live"))
                 {
                     string streamId = page.WaitFor("S.live[1]&&(document.querySelectorAll('#live-list .channel')[1].click(),S.live[1].streamId)");
@@ -58,7 +52,7 @@ namespace SolneVo.Tests
         {
             using (var host = new ProgramHost())
             {
-                AddPlaylist(host);
+                host.AddXtream("Main");
                 host.StopApp();
                 string profile = Directory.GetFiles(host.Home, "profile_v2.json", SearchOption.AllDirectories).Single();
                 long past = DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 3600;
@@ -80,7 +74,7 @@ namespace SolneVo.Tests
             using (var a = new ProgramHost())
             using (var b = new ProgramHost(stubsOf: a))
             {
-                AddPlaylist(a);
+                a.AddXtream("Main");
                 using (var pa = new Page(a, "/#acct"))
                 using (var pb = new Page(b, "/#acct"))
                 {
