@@ -115,7 +115,7 @@ $('#verf').onsubmit=async e=>{e.preventDefault();const r=await post('link-verify
 function renderSet(){const s=S.st?.settings||{},f=$('#setf');for(const k of['aspectRatio','bufferProfile','defaultStreamFormat','accentTheme'])if(s[k])f[k].value=s[k];$('#unhide').textContent=`Unhide all (${S.st?.hiddenCount||0})`}
 $('#setf').onsubmit=async e=>{e.preventDefault();const r=await post('settings',Object.fromEntries(new FormData(e.target)));if(S.st)S.st.settings=r.settings;say('Saved')};
 $('#pinf').onsubmit=async e=>{e.preventDefault();const r=await post('pin',Object.fromEntries(new FormData(e.target)));say(r.ok?'PIN changed':r.error)};
-$('#unhide').onclick=async()=>{await post('control',{op:'unhide_all'});await poll();renderSet();say('Hidden items shown again')};
+$('#unhide').onclick=async()=>{await post('control',{op:'unhide_all'});S.cats={};await poll();renderSet();say('Hidden items shown again')};
 
 async function poll(){try{const st=await get('state'),pc=st.activePlaylist?.id!=S.st?.activePlaylist?.id,chg=st.revision!=S.rev||pc;S.st=st;S.rev=st.revision;
 if(G())return gate();if($('nav').hidden){$('#gate').hidden=true;$('nav').hidden=false;return show(location.hash.slice(1))||show(st.activePlaylist?'home':'acct')}

@@ -48,6 +48,26 @@ namespace SolneVo.Tests
         }
 
         [Test]
+        public void CategoryHiddenInThePageIsListedAgainAfterUnhideAll()
+        {
+            using (var host = new ProgramHost())
+            {
+                host.AddXtream("Main");
+                using (var page = new Page(host, "/#live"))
+                {
+                    const string has = "[...$('#livecat').options].some(o=>o.value=='{0}')";
+                    string cat = page.WaitFor("(o=>o&&($('#livecat').value=o.value,$('#livecat').onchange(),o.value))($('#livecat').options[3])");
+                    page.WaitFor("(b=>b&&(b.click(),1))([...$('#livecat').nextElementSibling.children].find(b=>b.textContent=='Hide'))");
+                    page.WaitFor("!" + string.Format(has, cat));
+                    page.Eval("show('set');$('#unhide').click()");
+                    page.WaitFor("$('#msg').textContent.includes('shown again')");
+                    page.Eval("show('live')");
+                    page.WaitFor(string.Format(has, cat));
+                }
+            }
+        }
+
+        [Test]
         public void ExpiredLicenceShowsOnlyTheActivationNotice()
         {
             using (var host = new ProgramHost())
