@@ -352,10 +352,13 @@ namespace SolneVo
             }
         }
 
-        public void BumpRevision() => Interlocked.Increment(ref UnsafeRevisionRef());
+        public void BumpRevision() => UnsafeRevisionRef();
 
         private ref long UnsafeRevisionRef()
         {
+            // The backing counter first catches up with StateRevision, which other code raises
+            // directly, so the revision only moves forward.
+            Interlocked.Exchange(ref _revBacking, StateRevision);
             StateRevision = Interlocked.Increment(ref _revBacking);
             return ref _revBacking;
         }
@@ -498,14 +501,20 @@ namespace SolneVo
                         state.playlists ??= new List<PlaylistEntity>();
                         state.overlays ??= new Dictionary<string, PlaylistUserOverlay>();
                         state.multiViewSlots ??= new List<MultiViewSlotRef>();
-                        // Restores the favourite sets with case-insensitive comparers. An overlay
-                        // key that is absent or null after deserialization is skipped.
+                        // Restores the favourite sets with case-insensitive comparers, and the
+                        // removed-favourite and removed-watch lists as read. An overlay key that is
+                        // absent or null after deserialization is skipped.
                         foreach (var ov in preload)
                         {
                             if (!state.overlays.TryGetValue(ov.Key, out var o) || o == null) continue;
                             if (ov.Value.TryGetValue("favChannels", out var fc)) o.favChannels = new HashSet<string>(fc, StringComparer.OrdinalIgnoreCase);
                             if (ov.Value.TryGetValue("favMovies", out var fm)) o.favMovies = new HashSet<string>(fm, StringComparer.OrdinalIgnoreCase);
                             if (ov.Value.TryGetValue("favSeries", out var fs)) o.favSeries = new HashSet<string>(fs, StringComparer.OrdinalIgnoreCase);
+                            if (ov.Value.TryGetValue("removedFavChannels", out var rfc)) o.removedFavChannels = rfc;
+                            if (ov.Value.TryGetValue("removedFavMovies", out var rfm)) o.removedFavMovies = rfm;
+                            if (ov.Value.TryGetValue("removedFavSeries", out var rfs)) o.removedFavSeries = rfs;
+                            if (ov.Value.TryGetValue("removedMovieWatches", out var rmw)) o.removedMovieWatches = rmw;
+                            if (ov.Value.TryGetValue("removedSeriesWatches", out var rsw)) o.removedSeriesWatches = rsw;
                         }
                         return state;
                     }
@@ -1311,6 +1320,9 @@ public partial class CloudAndIptvManager
 					{
 						string seen = string.IsNullOrEmpty(lastSeenSig) ? "" : "&seen=" + Uri.EscapeDataString(lastSeenSig);
 						string body = await ApiHttp.GetStringAsync($"{ep}/api/v2/pair/poll/{Uri.EscapeDataString(code)}?wait=3{seen}");
+						// A session replaced while this request was in flight leaves its answer
+						// unused.
+						if (ct.IsCancellationRequested) break;
 						var root = NewJson().DeserializeObject(body) as Dictionary<string, object?>;
 						var d = root?.TryGetValue("data", out var dObj) == true ? dObj as Dictionary<string, object?> : null;
 						d ??= root;
@@ -1346,7 +1358,10 @@ public partial class CloudAndIptvManager
 								if (string.IsNullOrEmpty(cid) || _ackedPairCmds.Add(cid))
 								{
 									hadUpdates = true;
-									await ExecutePairingCommandAsync(cOb);
+									// A command that throws is unmarked and not acknowledged, so
+									// it runs again when it next appears.
+									try { await ExecutePairingCommandAsync(cOb); }
+									catch { if (!string.IsNullOrEmpty(cid)) _ackedPairCmds.Remove(cid); continue; }
 									if (!string.IsNullOrEmpty(cid)) ackedNow.Add(cid);
 								}
 							}
@@ -1502,8 +1517,11 @@ public partial class CloudAndIptvManager
 
 		if (pl == null)
 		{
-			// A new playlist's id is the current Unix time in milliseconds.
-			pl = new PlaylistEntity { id = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() };
+			// A new playlist's id is the current Unix time in milliseconds, moved past any id
+			// already in use, so two adds within one millisecond get different ids.
+			long newId = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+			while (State.playlists.Any(x => x.id == newId)) newId++;
+			pl = new PlaylistEntity { id = newId };
 			State.playlists.Add(pl);
 		}
 
@@ -1714,7 +1732,9 @@ public partial class CloudAndIptvManager
                             State.playlists.Add(rp);
                             existing = rp;
                         }
-                        ApplyCloudSyncToOverlay(existing.id, data);
+                        // The backup holds one profile's data, which goes only to the playlist with
+                        // its credentials.
+                        if (DeriveCredentialsProfileKey(existing) == (data.credKey ?? "")) ApplyCloudSyncToOverlay(existing.id, data);
                     }
                     var activeOne = State.playlists.FirstOrDefault(x => x.isActive && x.type != "DEMO") ?? State.playlists.FirstOrDefault(x => x.type != "DEMO") ?? State.playlists[0];
                     State.activePlaylistId = activeOne.id;
@@ -4407,7 +4427,7 @@ public partial class CloudAndIptvManager
                                             ? string.Format("Episode {0}", epList.Count + 1)
                                             : Str(e, "title"),
                                         overview = Str(info, "plot", "overview"),
-                                        stillUrl = lockedSeries ? "" : Str(info, "movie_image"),
+                                        stillUrl = lockedSeries ? "" : NormalizeMediaImageUrl(Str(info, "movie_image")),
                                         durationSecs = Int(Str(info, "duration_secs"), 0),
                                         rating = Double(Str(info, "rating")),
                                         containerExtension = cExt,
@@ -4578,7 +4598,7 @@ public partial class CloudAndIptvManager
             {
                 try
                 {
-                    HttpResponseMessage r = await BulkHttp.GetAsync(ep + "/api/v2/turbo/fast/" + Uri.EscapeDataString(code) + "?section=" + sec);
+                    using HttpResponseMessage r = await BulkHttp.GetAsync(ep + "/api/v2/turbo/fast/" + Uri.EscapeDataString(code) + "?section=" + sec);
                     if (!r.IsSuccessStatusCode)
                     {
                         continue;

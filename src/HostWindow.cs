@@ -317,7 +317,10 @@ namespace SolneVo
                 _webView.CoreWebView2.NewWindowRequested += (_, args) =>
                 {
                     args.Handled = true;
-                    if (!string.IsNullOrEmpty(args.Uri))
+                    // Only web addresses go to the shell; a file or other scheme would start a
+                    // local program.
+                    if (Uri.TryCreate(args.Uri, UriKind.Absolute, out var newWindowUri) &&
+                        (newWindowUri.Scheme == Uri.UriSchemeHttp || newWindowUri.Scheme == Uri.UriSchemeHttps))
                     {
                         try
                         {

@@ -643,9 +643,9 @@ namespace SolneVo
         /// <summary>
         /// Relays an HLS request. It resolves the target and its header values, then fetches the
         /// target with those values. A non-success status is passed straight back. Media content
-        /// types are streamed through unchanged. Any other body is read fully and either served as
-        /// MPEG-TS when it starts with a sync byte or rewritten as a playlist that points back at
-        /// this server.
+        /// types are streamed through unchanged. Any other body is streamed as MPEG-TS when it
+        /// starts with a sync byte, or else read fully and rewritten as a playlist that points
+        /// back at this server.
         /// </summary>
         private async Task HandleHlsProxyAsync(HttpListenerRequest req, HttpListenerResponse resp)
         {
@@ -721,18 +721,35 @@ namespace SolneVo
 
                     // It is a text manifest (.m3u8/.txt/.aac on providers is often MPEG-TS without extension)
                     Uri finalBaseUri = upstreamResp.RequestMessage?.RequestUri ?? new Uri(targetUrl);
-                    byte[] bodyBytes = await upstreamResp.Content.ReadAsByteArrayAsync();
+                    // Only the first byte is read before the sniff, so a live MPEG-TS body of no
+                    // end is relayed as it arrives instead of being buffered whole.
+                    Stream bodyStream = await upstreamResp.Content.ReadAsStreamAsync();
+                    byte[] firstByte = new byte[1];
+                    int firstRead = await bodyStream.ReadAsync(firstByte, 0, 1, _cts.Token);
 
                     // Hard sniff 0x47 (MPEG-TS) sync byte safety fallback guard
-                    if (bodyBytes.Length > 0 && bodyBytes[0] == 0x47)
+                    if (firstRead == 1 && firstByte[0] == 0x47)
                     {
                         resp.StatusCode = 200;
                         resp.ContentType = "video/mp2t";
-                        resp.ContentLength64 = bodyBytes.Length;
-                        await resp.OutputStream.WriteAsync(bodyBytes, 0, bodyBytes.Length, _cts.Token);
+                        resp.SendChunked = !upstreamResp.Content.Headers.ContentLength.HasValue;
+                        if (upstreamResp.Content.Headers.ContentLength.HasValue)
+                            resp.ContentLength64 = upstreamResp.Content.Headers.ContentLength.Value;
+                        try
+                        {
+                            await resp.OutputStream.WriteAsync(firstByte, 0, 1, _cts.Token);
+                            await bodyStream.CopyToAsync(resp.OutputStream, 64 * 1024, _cts.Token);
+                        }
+                        catch
+                        {
+                        }
                         try { resp.Close(); } catch { }
                         return;
                     }
+                    var bodyRest = new MemoryStream();
+                    bodyRest.Write(firstByte, 0, firstRead);
+                    await bodyStream.CopyToAsync(bodyRest);
+                    byte[] bodyBytes = bodyRest.ToArray();
 
                     string manifest = Encoding.UTF8.GetString(bodyBytes);
                     StringBuilder rewritten = new StringBuilder(manifest.Length + 1024);
@@ -1108,7 +1125,7 @@ namespace SolneVo
                     try
                     {
                         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(5));
-                        var json = await _core.ApiHttp.GetStringAsync(gu);
+                        var json = await (await _core.ApiHttp.GetAsync(gu, cts.Token)).EnsureSuccessStatusCode().Content.ReadAsStringAsync();
                         if (NewJson().DeserializeObject(json) is not Dictionary<string, object> geo) continue;
                         city = CloudAndIptvManager.Str(geo, "city");
                         cc = CloudAndIptvManager.Str(geo, "country_code");
@@ -1200,7 +1217,7 @@ namespace SolneVo
                     Uri.EscapeDataString(pl.username) + "&password=" + Uri.EscapeDataString(pl.password ?? "") +
                     "&action=get_simple_data_table&stream_id=" + Uri.EscapeDataString(streamId);
                 using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
-                var body = await _streamHttp.GetStringAsync(url);
+                var body = await (await _streamHttp.GetAsync(url, cts.Token)).EnsureSuccessStatusCode().Content.ReadAsStringAsync();
                 // The length limit is raised because the default serializer cap can reject large
                 // listing replies.
                 var ser = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
@@ -1499,13 +1516,14 @@ namespace SolneVo
 
                 byte[] buf = new byte[2048];
                 int n = 0;
+                bool bodyEnded = false;
                 using (var s = await probeResp.Content.ReadAsStreamAsync()) {
                     // Reads stop at end of stream or once at least 256 bytes are in. For example,
                     // chunks of 100 and then 1400 give n = 1500, so the head can exceed 256 bytes
                     // but never 2048.
                     while (n < buf.Length) {
                         int r = await s.ReadAsync(buf, n, buf.Length - n, probeCts.Token);
-                        if (r <= 0) break;
+                        if (r <= 0) { bodyEnded = true; break; }
                         n += r;
                         if (n >= 256) break; // enough for magic-byte / tag detection
                     }
@@ -1522,10 +1540,13 @@ namespace SolneVo
                 if (!isHlsTag &&
                     (head.IndexOf("#EXTM3U", StringComparison.OrdinalIgnoreCase) >= 0 ||
                      head.IndexOf("[playlist]", StringComparison.OrdinalIgnoreCase) >= 0)) {
-                    // Only lines inside the bytes already read are scanned. The first URL line
-                    // wins and is returned with wasM3u true, its format guessed from the URL
-                    // without a second probe.
-                    foreach (var ln in head.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries)) {
+                    // Only whole lines inside the bytes already read are scanned: unless the whole
+                    // body was read, the text after the last line break may be cut short. The
+                    // first URL line wins and is returned with wasM3u true, its format guessed
+                    // from the URL without a second probe.
+                    bodyEnded |= n >= (probeResp.Content.Headers.ContentRange?.Length ?? probeResp.Content.Headers.ContentLength ?? long.MaxValue);
+                    string whole = bodyEnded ? head : head.Substring(0, head.LastIndexOfAny(new[] { '\r', '\n' }) + 1);
+                    foreach (var ln in whole.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries)) {
                         string l = ln.Trim();
                         // PLS entries look like File1=url, so the prefix is stripped before the
                         // scheme test.
@@ -2842,8 +2863,12 @@ namespace SolneVo
                         string range = req.Headers["Range"];
                         if (!string.IsNullOrEmpty(range) && range.StartsWith("bytes=", StringComparison.OrdinalIgnoreCase)) {
                             var rm = range.Substring(6).Split('-');
-                            if (rm.Length >= 1 && long.TryParse(rm[0], out long parsedStart)) start = Math.Max(0, Math.Min(parsedStart, total - 1));
-                            if (rm.Length >= 2 && long.TryParse(rm[1], out long parsedEnd)) end = Math.Max(start, Math.Min(parsedEnd, total - 1));
+                            // A suffix range such as "bytes=-500" asks for the last 500 bytes.
+                            if (rm.Length >= 2 && rm[0].Length == 0 && long.TryParse(rm[1], out long suffixLen)) start = Math.Max(0, total - suffixLen);
+                            else {
+                                if (rm.Length >= 1 && long.TryParse(rm[0], out long parsedStart)) start = Math.Max(0, Math.Min(parsedStart, total - 1));
+                                if (rm.Length >= 2 && long.TryParse(rm[1], out long parsedEnd)) end = Math.Max(start, Math.Min(parsedEnd, total - 1));
+                            }
                             resp.StatusCode = 206;
                             resp.Headers["Content-Range"] = $"bytes {start}-{end}/{total}";
                         } else {
@@ -3723,7 +3748,9 @@ namespace SolneVo
                     }
                     catch
                     {
-                        // Swallow abort exceptions when upstream closed mid-stream
+                        // Swallow abort exceptions when upstream closed mid-stream; a request that
+                        // failed before its headers arrived answers 502.
+                        if (upstreamResp == null) try { resp.StatusCode = 502; } catch { }
                     }
                     finally
                     {

@@ -170,6 +170,8 @@ namespace SolneVo
         /// allows two restarts, an ended live stream three, and a mini preview two.
         /// </summary>
         private int _retryCount;
+        /// <summary>Set once an ended series item has asked for the next episode; cleared whenever playback reaches Playing.</summary>
+        private bool _nextEpisodeAsked;
         /// <summary>
         /// Last video height seen; 0 means no frame size yet, which keeps the spinner up during
         /// Buffering and forces the resolution chip to refresh on the first frame.
@@ -1574,7 +1576,7 @@ namespace SolneVo
 
             if (state == LibVlcNative.MediaState.Playing)
             {
-                _retryCount = 0; if (_errorCard!.Visibility == Visibility.Visible) _errorCard.Visibility = Visibility.Collapsed;
+                _retryCount = 0; _nextEpisodeAsked = false; if (_errorCard!.Visibility == Visibility.Visible) _errorCard.Visibility = Visibility.Collapsed;
                 // Runs once, only when the length exceeds 5 s, and clamps to 2 s before the end:
                 // pending 600000 on a 300000 ms stream seeks to 298000.
                 if (!_appliedInitialSeek && _pendingStartMs > 1500 && lenMs > 5000) { _appliedInitialSeek = true; long target = Math.Min(_pendingStartMs, lenMs - 2000); if (target > 0) lock (_vlcLock) LibVlcNative.libvlc_media_player_set_time(_mp, target); }
@@ -1634,9 +1636,9 @@ namespace SolneVo
                 else if (state == LibVlcNative.MediaState.Ended)
                 {
                     // A live stream that ends is restarted up to three times; a series item asks
-                    // for the next episode; a movie just stays ended.
+                    // once for the next episode; a movie just stays ended.
                     if (_currentReq.IsLive && !_currentReq.IsCatchup) { if (_retryCount < 3) { _retryCount++; StartMediaOnBackground(_currentReq); } }
-                    else if (_currentReq.IsSeries) SeriesEpisodeDeltaRequested?.Invoke(1);
+                    else if (_currentReq.IsSeries && !_nextEpisodeAsked) { _nextEpisodeAsked = true; SeriesEpisodeDeltaRequested?.Invoke(1); }
                 }
             }
         }

@@ -69,10 +69,10 @@ namespace SolneVo {
                     // part is not a positive long, such as "cat_overlay_abc.json", is skipped.
                     var idPart = Path.GetFileNameWithoutExtension(file).Substring("cat_overlay_".Length);
                     if (!long.TryParse(idPart, out playlistId) || playlistId <= 0) continue;
-                    // The try wraps the whole loop, so a read or parse exception on one file also
-                    // stops the files after it from loading. The constructor itself never throws
-                    // from this step.
-                    var items = json.Deserialize<List<MediaCategoryEntity>>(File.ReadAllText(file, Encoding.UTF8));
+                    // A file that can't be read or parsed is skipped, and the files after it still
+                    // load. The constructor itself never throws from this step.
+                    List<MediaCategoryEntity> items;
+                    try { items = json.Deserialize<List<MediaCategoryEntity>>(File.ReadAllText(file, Encoding.UTF8)); } catch { continue; }
                     // An empty or null list is not loaded, which matches the rule that an empty
                     // overlay means no overlay.
                     if (items != null && items.Count > 0) {
@@ -259,9 +259,9 @@ namespace SolneVo {
                         }
                     }
 
-                    // EpgCount comes from the "epg_count" meta row. Catalogs made by
-                    // BuildLocalSqliteCatalog do not write that row, so they read 0 and are passed
-                    // over at this step.
+                    // EpgCount comes from the "epg_count" meta row, which BuildLocalSqliteCatalog
+                    // writes too; a catalog with no programmes reads 0 and is passed over at this
+                    // step.
                     if (custDb != null && custDb.EpgCount > 0) {
                         return custDb;
                     }
@@ -332,7 +332,7 @@ namespace SolneVo {
             // The file is opened read-only and without SQLite's internal mutex. If the open fails,
             // the method returns null and _openDbs is left unchanged.
             int rc = NativeSqlite.sqlite3_open_v2(NativeSqlite.ToUtf8Null(dbFile), out db, 0x00000001 /*READONLY*/ | 0x00008000 /*NOMUTEX*/, IntPtr.Zero);
-            if (rc != 0) return null;
+            if (rc != 0) { NativeSqlite.sqlite3_close_v2(db); return null; }
 
             // Temporary tables are kept in memory, up to 64 MiB of the file is memory-mapped, and
             // the page cache is set to 16 MiB, since a negative cache_size counts in KiB.
@@ -600,9 +600,13 @@ namespace SolneVo {
                                                     // The threshold starts at -1, so the first message
                                                     // appears at 9% or more, and each later one at least
                                                     // ten points after the last reported value.
-                                                    if (pct >= lastReportedPct + 10) {
-                                                        lastReportedPct = pct;
-                                                        if (onProgress != null) onProgress(String.Format("Turbo Sync: {0}%", pct));
+                                                    // The eight tasks share the threshold, so it is
+                                                    // read, set and reported under one lock.
+                                                    lock (partFiles) {
+                                                        if (pct >= lastReportedPct + 10) {
+                                                            lastReportedPct = pct;
+                                                            if (onProgress != null) onProgress(String.Format("Turbo Sync: {0}%", pct));
+                                                        }
                                                     }
                                                 }
                                             }
@@ -640,8 +644,9 @@ namespace SolneVo {
             }
 
             if (!downloadSucceeded) {
-                // The single stream has 32 seconds in total. A timeout or network error here is
-                // not caught in this method and reaches the caller's catch.
+                // The single stream has 32 seconds to answer with its headers; the body is then
+                // copied without that limit. A timeout or network error here is not caught in
+                // this method and reaches the caller's catch.
                 using (var cts = new System.Threading.CancellationTokenSource(32000)) {
                     using (var req = new HttpRequestMessage(HttpMethod.Get, url)) {
                         req.Headers.TryAddWithoutValidation("User-Agent", "ZaldaRex");
@@ -650,7 +655,7 @@ namespace SolneVo {
                             if (!resp.IsSuccessStatusCode) return false;
                             using (var net = await resp.Content.ReadAsStreamAsync()) {
                                 using (var fs = new FileStream(outFile, FileMode.Create, FileAccess.Write, FileShare.None, 262144)) {
-                                    await net.CopyToAsync(fs, 262144, cts.Token);
+                                    await net.CopyToAsync(fs, 262144);
                                 }
                             }
                             // A body of 512 bytes or less counts as failure, even when the status
@@ -707,8 +712,8 @@ namespace SolneVo {
 
                 long builtAt = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
                 // Version 3 is written so that MountDbFile accepts the file. built_at holds Unix
-                // seconds. No epg_count row is written.
-                NativeSqlite.Exec(db, string.Format("INSERT INTO meta VALUES ('schema_version','3'),('built_at','{0}');", builtAt));
+                // seconds, and epg_count the number of programmes.
+                NativeSqlite.Exec(db, string.Format("INSERT INTO meta VALUES ('schema_version','3'),('built_at','{0}'),('epg_count','{1}');", builtAt, epg.Count));
 
                 // Categories: (kind, categoryId, name, prefix, sortOrder, isAdult, itemCount)
                 var stC = NativeSqlite.Prepare(db, "INSERT INTO categories VALUES (?,?,?,?,?,?,?)");
@@ -1778,7 +1783,7 @@ namespace SolneVo {
                 // the window, so programmes already airing are included.
                 IntPtr stmt = NativeSqlite.Prepare(epgOpened.DbHandle,
                     "SELECT channelEpgId, startEpochSec, endEpochSec, title, description FROM epg_programs " +
-                    "WHERE endEpochSec > ? AND startEpochSec <= ? AND title LIKE ? LIMIT ?");
+                    "WHERE endEpochSec > ? AND startEpochSec <= ? AND title LIKE ? ORDER BY startEpochSec LIMIT ?");
                 if (stmt != IntPtr.Zero) {
                     try {
                         NativeSqlite.sqlite3_bind_int64(stmt, 1, now);
@@ -1803,8 +1808,8 @@ namespace SolneVo {
                     } finally { NativeSqlite.sqlite3_finalize(stmt); }
                 }
             }
-            // The SQL has no ORDER BY, so the fetched rows are sorted here by start time before
-            // they are trimmed to limit.
+            // The SQL picks the earliest rows, which are sorted here by start time before they are
+            // trimmed to limit.
             matches.Sort((a, b) => a.start.CompareTo(b.start));
             if (matches.Count == 0) return results;
 
@@ -3062,10 +3067,11 @@ namespace SolneVo {
             detail.selectedGenre = selGenre;
 
             // The key is built after the tab is resolved, so an invalid tab and its fallback share
-            // one entry. Genre and sort are uppercased here, and adding or removing a media
-            // control changes the count and yields a fresh key.
+            // one entry. Genre is uppercased here; sort keeps its case, because the sort switch
+            // matches it case-sensitively. Adding or removing a media control changes the count
+            // and yields a fresh key.
             string cacheKey = string.Format("{0}|{1}|{2}|{3}|{4}|{5}|{6}",
-                pl.id, plat.platformId, selTab, selGenre.ToUpperInvariant(), (sort ?? "FEATURED").ToUpperInvariant(),
+                pl.id, plat.platformId, selTab, selGenre.ToUpperInvariant(), sort ?? "FEATURED",
                 limit, overlay.mediaControls.Count);
             long nowMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
             (long at, MediaPlatformDetailDto detail) cachedPlatformDetail;
@@ -3669,13 +3675,12 @@ namespace SolneVo {
                     if (!(primary.tmdbId.HasValue && primary.tmdbId > 0)) primary.tmdbId = secondary.tmdbId;
 
                     // Progress comes from the incoming entry if it was watched later, or if the
-                    // kept entry had no progress and this one has some.
-                    if (m.lastWatchedAt > existing.lastWatchedAt || (existing.watchProgressMs <= 0 && m.watchProgressMs > 0))
-                    {
-                        primary.watchProgressMs = m.watchProgressMs;
-                        primary.watchDurationMs = m.watchDurationMs;
-                        primary.lastWatchedAt = Math.Max(existing.lastWatchedAt, m.lastWatchedAt);
-                    }
+                    // kept entry had no progress and this one has some; else from the kept entry,
+                    // even when the incoming one becomes primary.
+                    var watched = m.lastWatchedAt > existing.lastWatchedAt || (existing.watchProgressMs <= 0 && m.watchProgressMs > 0) ? m : existing;
+                    primary.watchProgressMs = watched.watchProgressMs;
+                    primary.watchDurationMs = watched.watchDurationMs;
+                    primary.lastWatchedAt = Math.Max(existing.lastWatchedAt, m.lastWatchedAt);
 
                     // The slot index stays the same, so the indices held in seenCore and seenTmdb
                     // remain valid.
