@@ -206,6 +206,17 @@ namespace SolneVo.Tests
         }
 
         [Test]
+        public void DuplicateMoviesKeepTheProgressOfTheLaterWatchedCopy()
+        {
+            // The copy listed second has the better rating and becomes primary; the first was watched later.
+            var watchedLater = new VodMovieEntity { streamId = "1", name = "Iron Convoy (2022)", tmdbId = 900002, rating = 6, watchProgressMs = 50000, watchDurationMs = 600000, lastWatchedAt = 200 };
+            var betterRated = new VodMovieEntity { streamId = "2", name = "Iron Convoy (2022) FHD", tmdbId = 900002, rating = 8, watchProgressMs = 10000, watchDurationMs = 500000, lastWatchedAt = 100 };
+            var kept = WinSqliteTurboManager.DeduplicateMovies(new List<VodMovieEntity> { watchedLater, betterRated }).Single();
+            Assert.That(new[] { kept.streamId, kept.watchProgressMs.ToString(), kept.watchDurationMs.ToString(), kept.lastWatchedAt.ToString() },
+                Is.EqualTo(new[] { "2", "50000", "600000", "200" }));
+        }
+
+        [Test]
         public void SeriesDetailListsProviderSeasonsAndEpisodes()
         {
             Use(xtream);
