@@ -3,7 +3,11 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
 using NUnit.Framework;
 
 namespace SolneVo.Tests
@@ -16,6 +20,9 @@ namespace SolneVo.Tests
         private string Live(string ext) => host.IptvUrl + "/live/demo/demo/101." + ext;
         private string Movie => host.IptvUrl + "/movie/demo/demo/1001.mp4";
         private string Dl => Path.Combine(host.Home, "Downloads", "ZaldaRex");
+        private TcpListener upstream;
+        private volatile bool serving;
+        private string Up => "http://127.0.0.1:" + ((IPEndPoint)upstream.LocalEndpoint).Port;
 
         [OneTimeSetUp]
         public void Start()
@@ -25,10 +32,58 @@ namespace SolneVo.Tests
             Assert.That(add["ok"], Is.True);
             ProgramHost.WaitFor(() => ((ArrayList)host.Get("/api/state")["playlists"]).Count == 1
                 && ((ArrayList)host.Get("/api/catchup")["channels"]).Count > 0, 120, "playlist sync");
+            upstream = new TcpListener(IPAddress.Loopback, 0);
+            upstream.Start();
+            serving = true;
+            new Thread(() =>
+            {
+                while (serving)
+                {
+                    TcpClient c;
+                    try { c = upstream.AcceptTcpClient(); } catch { return; }
+                    new Thread(() => Answer(c)) { IsBackground = true }.Start();
+                }
+            }) { IsBackground = true }.Start();
         }
 
         [OneTimeTearDown]
-        public void Stop() => host?.Dispose();
+        public void Stop()
+        {
+            serving = false;
+            upstream?.Stop();
+            host?.Dispose();
+        }
+
+        // Serves two fixed playlists and an endless MPEG-TS body labelled text/plain.
+        private void Answer(TcpClient c)
+        {
+            using (c)
+            using (var s = c.GetStream())
+            {
+                try
+                {
+                    var rd = new StreamReader(s, Encoding.ASCII);
+                    string path = rd.ReadLine().Split(' ')[1];
+                    while (!string.IsNullOrEmpty(rd.ReadLine())) { }
+                    if (path == "/live.txt")
+                    {
+                        var head = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: text/plain\r\nConnection: close\r\n\r\n");
+                        s.Write(head, 0, head.Length);
+                        var pkt = new byte[188];
+                        pkt[0] = 0x47;
+                        while (serving) { s.Write(pkt, 0, pkt.Length); Thread.Sleep(20); }
+                        return;
+                    }
+                    string body = path == "/long.m3u"
+                        ? "#EXTM3U\n#EXTINF:-1 tvg-name=\"" + new string('x', 1990) + "\",Long\n" + Live("ts") + "\n"
+                        : "#EXTM3U\n#EXTINF:-1,Short\n" + Live("ts");
+                    var all = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: audio/x-mpegurl\r\nContent-Length: " + body.Length
+                        + "\r\nConnection: close\r\n\r\n" + body);
+                    s.Write(all, 0, all.Length);
+                }
+                catch { }
+            }
+        }
 
         private HttpResponseMessage Send(string pathAndQuery, string range = null)
         {
@@ -78,6 +133,32 @@ namespace SolneVo.Tests
             Assert.That(r.Content.ReadAsByteArrayAsync().Result, Is.EqualTo(Bytes(host.IptvUrl + "/movie/demo/demo/1001_1.ts")));
             Assert.That((int)Send("/proxy/hls?url=" + E(host.IptvUrl + "/live/demo/bad/101.m3u8")).StatusCode, Is.EqualTo(401));
             Assert.That((int)Send("/proxy/hls").StatusCode, Is.EqualTo(400));
+        }
+
+        [Test]
+        public void HlsProxyRelaysEndlessTsServedAsText()
+        {
+            using (var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10)))
+            using (var r = host.Http.GetAsync(host.BaseUrl + "/proxy/hls?url=" + E(Up + "/live.txt"), HttpCompletionOption.ResponseHeadersRead, cts.Token).Result)
+            using (var s = r.Content.ReadAsStreamAsync().Result)
+            {
+                Assert.That(r.Content.Headers.ContentType.MediaType, Is.EqualTo("video/mp2t"));
+                var pkt = new byte[188];
+                int n = 0, k;
+                while (n < pkt.Length && (k = s.Read(pkt, n, pkt.Length - n)) > 0) n += k;
+                Assert.That(n, Is.EqualTo(188));
+                Assert.That(pkt[0], Is.EqualTo(0x47));
+            }
+        }
+
+        [Test]
+        public void ProbeUnwrapsPlaylistOnlyFromWholeLines()
+        {
+            var p = host.Get("/api/player/probe?url=" + E(Up + "/short.m3u"));
+            Assert.That(p["finalUrl"], Is.EqualTo(Live("ts")));
+            Assert.That(p["unwrapped"], Is.True);
+            var l = host.Get("/api/player/probe?url=" + E(Up + "/long.m3u"));
+            Assert.That(l["finalUrl"], Is.EqualTo(Live("ts")).Or.EqualTo(Up + "/long.m3u"));
         }
 
         [Test]
