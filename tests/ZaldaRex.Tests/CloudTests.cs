@@ -1,20 +1,23 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Web.Script.Serialization;
 using NUnit.Framework;
 
 namespace SolneVo.Tests
 {
     /// <summary>
-    /// One device with an Xtream playlist, a changed setting and a watch-progress entry, restarted once;
+    /// One device with an Xtream playlist, a changed setting, a watch-progress entry and a movie removed from
+    /// Continue watching, restarted once;
     /// other devices share its stand-ins (cloud found through the PTR bootstrap, IPTV provider).
     /// </summary>
     [TestFixture]
     public class CloudTests
     {
         private ProgramHost a;
-        private string movieId;
+        private string movieId, removedId;
 
         private static List<Dictionary<string, object>> L(object o) => ((IEnumerable)o).Cast<Dictionary<string, object>>().ToList();
 
@@ -26,8 +29,11 @@ namespace SolneVo.Tests
             a = new ProgramHost();
             a.AddXtream("Main");
             a.Post("/api/settings", new { aspectRatio = "FILL", defaultSubtitleLanguage = "de" });
-            movieId = (string)L(a.Get("/api/movies")["movies"])[0]["streamId"];
-            a.Post("/api/watch-progress", new { kind = "MOVIE", streamId = movieId, progressMs = 60000, durationMs = 600000 });
+            var movies = L(a.Get("/api/movies")["movies"]);
+            (movieId, removedId) = ((string)movies[0]["streamId"], (string)movies[1]["streamId"]);
+            foreach (var id in new[] { movieId, removedId })
+                a.Post("/api/watch-progress", new { kind = "MOVIE", streamId = id, progressMs = 60000, durationMs = 600000 });
+            a.Post("/api/control", new { op = "remove_cw", targetType = "MOVIE", targetId = removedId });
             a.StopApp();
             a.StartApp();
         }
@@ -43,6 +49,12 @@ namespace SolneVo.Tests
             var pl = L(state["playlists"]).Single();
             Assert.That(new[] { pl["name"], pl["serverUrl"], pl["username"] }, Is.EqualTo(new[] { "Main", a.IptvUrl, "demo" }));
             Assert.That(Continue(a), Is.EqualTo(new[] { movieId }));
+
+            // The profile saved after the restart still lists the movie removed from Continue watching.
+            a.Post("/api/settings", new { aspectRatio = "FILL" });
+            string profile = Directory.GetFiles(a.Home, "profile_v2.json", SearchOption.AllDirectories).Single();
+            var overlays = (Dictionary<string, object>)new JavaScriptSerializer { MaxJsonLength = int.MaxValue }.Deserialize<Dictionary<string, object>>(File.ReadAllText(profile))["overlays"];
+            Assert.That(overlays.Values.Cast<Dictionary<string, object>>().SelectMany(o => ((IEnumerable)o["removedMovieWatches"]).Cast<string>()), Does.Contain(removedId));
         }
 
         [Test]
