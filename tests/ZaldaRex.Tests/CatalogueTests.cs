@@ -217,6 +217,19 @@ namespace SolneVo.Tests
         }
 
         [Test]
+        public void GuideSearchListsTheProgrammeAiringNowFirstWhenManyMatch()
+        {
+            // 300 ten-minute programmes, stored latest first; the search fetches only twice its limit.
+            long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            var epg = Enumerable.Range(0, 300).Reverse().Select(i => new EpgProgramEntity { channelEpgId = "ch.test", startEpochSec = now - 60 + i * 600, endEpochSec = now + 540 + i * 600, title = "Match " + i }).ToList();
+            var sqlite = new WinSqliteTurboManager(Path.Combine(host.Home, "epg-search"), null);
+            var channel = new LiveChannelEntity { streamId = "1", name = "Test", categoryId = "1", epgChannelId = "ch.test" };
+            sqlite.BuildLocalSqliteCatalog("cust_epgsearch", new List<MediaCategoryEntity>(), new List<LiveChannelEntity> { channel }, new List<VodMovieEntity>(), new List<SeriesEntity>(), epg);
+            var hits = sqlite.SearchEpgPrograms(new PlaylistEntity { id = 1, customTurboKey = "cust_epgsearch" }, new PlaylistUserOverlay(), "Match", 5);
+            Assert.That(hits.Select(h => h["title"]), Is.EqualTo(new[] { "Match 0", "Match 1", "Match 2", "Match 3", "Match 4" }));
+        }
+
+        [Test]
         public void SeriesDetailListsProviderSeasonsAndEpisodes()
         {
             Use(xtream);
