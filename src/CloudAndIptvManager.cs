@@ -3210,10 +3210,10 @@ public partial class CloudAndIptvManager
 
             // All four downloads start together. Only boot is required; a null VOD, series or EPG
             // result just leaves that list empty.
-            Task<byte[]> tB = DownloadFastTurboBinaryAxonAsync(ck, "boot");
-            Task<byte[]> tV = DownloadFastTurboBinaryAxonAsync(ck, "vod");
-            Task<byte[]> tS = DownloadFastTurboBinaryAxonAsync(ck, "series");
-            Task<byte[]> tE = DownloadFastTurboBinaryAxonAsync(ck, "epg");
+            Task<byte[]> tB = DownloadTurboFastSectionAsync(ck, "boot");
+            Task<byte[]> tV = DownloadTurboFastSectionAsync(ck, "vod");
+            Task<byte[]> tS = DownloadTurboFastSectionAsync(ck, "series");
+            Task<byte[]> tE = DownloadTurboFastSectionAsync(ck, "epg");
 
             await Task.WhenAll(tB, tV, tS, tE);
 
@@ -4592,7 +4592,7 @@ public partial class CloudAndIptvManager
         /// Returns the body of the first successful response. A non-success status or an exception
         /// moves on to the next endpoint, and null comes back when none succeed or there are none.
         /// </summary>
-        private async Task<byte[]> DownloadFastTurboBinaryAxonAsync(string code, string sec)
+        private async Task<byte[]> DownloadTurboFastSectionAsync(string code, string sec)
         {
             foreach (string ep in CloudEndpoints())
             {
@@ -4618,7 +4618,7 @@ public partial class CloudAndIptvManager
         /// then vod, then series entries. A failed request yields "[]", and that kind then
         /// contributes nothing instead of stopping the others.
         /// </summary>
-        private async Task<string> FetchLightTurboAxonApiAsync(string api)
+        private async Task<string> FetchProviderCategoriesJsonAsync(string api)
         {
             List<MediaCategoryEntity> cats = new List<MediaCategoryEntity>();
             JavaScriptSerializer js = NewJson();
