@@ -1715,7 +1715,7 @@ public partial class CloudAndIptvManager
             PlaylistEntity syncAfterLink = null;
             IsSyncing = true;
             SyncMessage = "Restoring cloud profile from Link Key…";
-            long rev = StateRevision; StateRevision++;
+            StateRevision++;
             try
             {
                 var data = await PullCloudBackupKeyAsync(key);
@@ -1754,7 +1754,7 @@ public partial class CloudAndIptvManager
             }
             finally
             {
-                IsSyncing = false; SyncMessage = ""; rev = StateRevision; StateRevision++;
+                IsSyncing = false; SyncMessage = ""; StateRevision++;
                 if (syncAfterLink != null)
                 {
                     var captured = syncAfterLink;
@@ -1873,7 +1873,7 @@ public partial class CloudAndIptvManager
             var data = await PullCloudBackupKeyAsync(primaryKey, credKey);
             if (data == null && !string.IsNullOrEmpty(credKey) && credKey != primaryKey) data = await PullCloudBackupKeyAsync(credKey);
             _lastCloudHydrateUtcSec = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-            if (data != null) { ApplyCloudSyncToOverlay(pl.id, data); SaveState(); long rev = StateRevision; StateRevision++; }
+            if (data != null) { ApplyCloudSyncToOverlay(pl.id, data); SaveState(); StateRevision++; }
             if (pushAfterHydrate) await PushActiveProfileBackupAsync();
         }
 
@@ -4603,8 +4603,7 @@ public partial class CloudAndIptvManager
                     {
                         continue;
                     }
-                    byte[] data = await r.Content.ReadAsByteArrayAsync();
-                    return data;
+                    return await r.Content.ReadAsByteArrayAsync();
                 }
                 catch
                 {
