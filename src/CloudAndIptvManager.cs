@@ -125,7 +125,7 @@ namespace SolneVo
             ServicePointManager.DefaultConnectionLimit = 64;
             ServicePointManager.SecurityProtocol =
                 SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
-            var roamingFolder = Path.Combine(
+            var newFolder = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), DefaultIptvUserAgent);
             var legacyFolder = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TvMates");
@@ -133,9 +133,9 @@ namespace SolneVo
             // legacy one does. Once the new folder exists it wins, even if the legacy folder still
             // holds data. On a fresh install neither exists, so the new folder is chosen and
             // created.
-            AppDataRoot = (!Directory.Exists(roamingFolder) && Directory.Exists(legacyFolder))
+            AppDataRoot = (!Directory.Exists(newFolder) && Directory.Exists(legacyFolder))
                 ? legacyFolder
-                : roamingFolder;
+                : newFolder;
             Directory.CreateDirectory(AppDataRoot);
 
             // API client for short calls: it decompresses gzip and deflate responses and times out
