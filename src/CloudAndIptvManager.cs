@@ -2050,7 +2050,7 @@ public partial class CloudAndIptvManager
                     string tNorm = string.Equals(pl.type, "M3U", StringComparison.OrdinalIgnoreCase) ? "m3u" : "xtream";
                     // The custom fields are added only for keys with the exact uppercase "CUST_"
                     // prefix, so ordinary playlists carry no empty custom fields.
-                    bool isCusto = !string.IsNullOrWhiteSpace(pl.customTurboKey) && pl.customTurboKey.StartsWith("CUST_");
+                    bool isCustom = !string.IsNullOrWhiteSpace(pl.customTurboKey) && pl.customTurboKey.StartsWith("CUST_");
                     var dict = new Dictionary<string, object>
                     {
                         ["name"] = pl.name ?? "",
@@ -2063,7 +2063,7 @@ public partial class CloudAndIptvManager
                         ["epgUrl"] = pl.epgUrl ?? "",
                         ["macAddress"] = pl.macAddress ?? ""
                     };
-                    if (isCusto)
+                    if (isCustom)
                     {
                         dict["customTurboKey"] = pl.customTurboKey ?? "";
                         dict["customTurboBuiltAt"] = pl.customTurboBuiltAt;
