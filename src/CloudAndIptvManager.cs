@@ -2339,8 +2339,8 @@ public partial class CloudAndIptvManager
                 var rp = await AddOrUpdateFromPairedPayloadAsync(activePl?.id ?? 0, ovDict);
                 // If nothing was added or updated, the acknowledgement falls back to the account
                 // key from before the override.
-                string nwAcct = rp != null ? DeriveAccountProfileKey(rp) : oldAcct;
-                await SendAdminCommandAckAsync(ovVer, ovTs, 0, "override", nwAcct);
+                string newAcct = rp != null ? DeriveAccountProfileKey(rp) : oldAcct;
+                await SendAdminCommandAckAsync(ovVer, ovTs, 0, "override", newAcct);
             }
         }
 
