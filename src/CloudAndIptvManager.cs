@@ -1819,8 +1819,8 @@ public partial class CloudAndIptvManager
                 long baseTime = Math.Max(DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 10, 1);
                 for (int idx = 0; idx < data.recentChannelStreamIds.Count; idx++) {
                     var sid = data.recentChannelStreamIds[idx]; if (string.IsNullOrEmpty(sid)) continue;
-                    long ag = baseTime - idx;
-                    if (!overlay.recentChannels.TryGetValue(sid, out var ex2) || ex2 < ag) overlay.recentChannels[sid] = ag;
+                    long watchedAt = baseTime - idx;
+                    if (!overlay.recentChannels.TryGetValue(sid, out var ex2) || ex2 < watchedAt) overlay.recentChannels[sid] = watchedAt;
                 }
             }
 
