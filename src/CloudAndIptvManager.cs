@@ -3374,7 +3374,7 @@ public partial class CloudAndIptvManager
             var series = new List<SeriesEntity>();
             // Keys are built as "LIVE|", "VOD|" or "SERIES|" plus the category id and compared
             // case-insensitively, so ids "Sports" and "sports" of the same kind share one count.
-            var channelCountByCat = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+            var itemCountByCat = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
             void AddCats(string raw, string kind)
             {
                 if (js.DeserializeObject(raw) is object[] arr)
@@ -3401,7 +3401,7 @@ public partial class CloudAndIptvManager
                     var countKey = "LIVE|" + cat;
                     // First item of a category stores 1, and each later item adds one; e.g. three
                     // channels in category "5" leave "LIVE|5" = 3.
-                    channelCountByCat[countKey] = channelCountByCat.TryGetValue(countKey, out var countValue) ? countValue + 1 : 1;
+                    itemCountByCat[countKey] = itemCountByCat.TryGetValue(countKey, out var countValue) ? countValue + 1 : 1;
                     int tv = Int(Str(o, "tv_archive"), 0), days = Int(Str(o, "tv_archive_duration"), 0);
                     // Example: tv_archive "1" with duration "7" gives 7 days; tv_archive "0" with
                     // duration "7", or "1" with "0", gives 0.
@@ -3425,7 +3425,7 @@ public partial class CloudAndIptvManager
                     string sid = Str(o, "stream_id"), name = Str(o, "name"), cat = Str(o, "category_id");
                     if (string.IsNullOrEmpty(sid) || string.IsNullOrEmpty(name)) continue;
                     var countKey = "VOD|" + cat;
-                    channelCountByCat[countKey] = channelCountByCat.TryGetValue(countKey, out var countValue) ? countValue + 1 : 1;
+                    itemCountByCat[countKey] = itemCountByCat.TryGetValue(countKey, out var countValue) ? countValue + 1 : 1;
                     var (clean, year) = CleanTitleAndYear(name);
                     // An empty container_extension defaults to "mp4". The "added" field is stored
                     // through LongStr, and a missing tmdb value becomes 0.
@@ -3447,7 +3447,7 @@ public partial class CloudAndIptvManager
                     string sid = Str(o, "series_id"), name = Str(o, "name"), cat = Str(o, "category_id");
                     if (string.IsNullOrEmpty(sid) || string.IsNullOrEmpty(name)) continue;
                     var countKey = "SERIES|" + cat;
-                    channelCountByCat[countKey] = channelCountByCat.TryGetValue(countKey, out var countValue) ? countValue + 1 : 1;
+                    itemCountByCat[countKey] = itemCountByCat.TryGetValue(countKey, out var countValue) ? countValue + 1 : 1;
                     var (clean, year) = CleanTitleAndYear(name);
                     series.Add(new SeriesEntity
                     {
@@ -3459,7 +3459,7 @@ public partial class CloudAndIptvManager
 
             // Categories with no counted items keep whatever itemCount they already carried.
             foreach (var category in cats)
-                if (channelCountByCat.TryGetValue(category.kind + "|" + category.categoryId, out var categoryCount))
+                if (itemCountByCat.TryGetValue(category.kind + "|" + category.categoryId, out var categoryCount))
                     category.itemCount = categoryCount;
 
             // No EPG programs are supplied on this path.
@@ -3479,7 +3479,7 @@ public partial class CloudAndIptvManager
             var live = new List<LiveChannelEntity>();
             var vod = new List<VodMovieEntity>();
             var series = new List<SeriesEntity>();
-            var channelCountByCat = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+            var itemCountByCat = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
 
             // Defaults used for a URL that has no preceding #EXTINF: group "General" and empty
             // logo, EPG id and name.
@@ -3536,7 +3536,7 @@ public partial class CloudAndIptvManager
                             // share one ordering.
                             if (catKeys.Add("VOD|" + currentGroup)) cats.Add(new MediaCategoryEntity { kind = "VOD", categoryId = currentGroup, name = currentGroup, sortOrder = cats.Count });
                             var countKey = "VOD|" + currentGroup;
-                            channelCountByCat[countKey] = channelCountByCat.TryGetValue(countKey, out var countValue) ? countValue + 1 : 1;
+                            itemCountByCat[countKey] = itemCountByCat.TryGetValue(countKey, out var countValue) ? countValue + 1 : 1;
                             var (clean, year) = CleanTitleAndYear(tmpName);
                             // Stream ids are 1-based positions within each kind, so reordering the
                             // provider's list changes which id a stream gets.
@@ -3549,7 +3549,7 @@ public partial class CloudAndIptvManager
                         {
                             if (catKeys.Add("LIVE|" + currentGroup)) cats.Add(new MediaCategoryEntity { kind = "LIVE", categoryId = currentGroup, name = currentGroup, sortOrder = cats.Count });
                             var countKey = "LIVE|" + currentGroup;
-                            channelCountByCat[countKey] = channelCountByCat.TryGetValue(countKey, out var countValue) ? countValue + 1 : 1;
+                            itemCountByCat[countKey] = itemCountByCat.TryGetValue(countKey, out var countValue) ? countValue + 1 : 1;
                             // Examples: catchup="default" with no days gives catchup on for 3 days
                             // with source "mode:default|". catchup="1" with catchup-days="5" gives
                             // 5 days and the raw catchup-source. catchup="none" with days "7"
@@ -3578,7 +3578,7 @@ public partial class CloudAndIptvManager
                 }
 
                 foreach (var category in cats)
-                    if (channelCountByCat.TryGetValue(category.kind + "|" + category.categoryId, out var categoryCount))
+                    if (itemCountByCat.TryGetValue(category.kind + "|" + category.categoryId, out var categoryCount))
                         category.itemCount = categoryCount;
 
                 Sqlite.BuildLocalSqliteCatalog(WinSqliteTurboManager.DbKeyForPlaylist(pl), cats, live, vod, series, new List<EpgProgramEntity>());
