@@ -4255,7 +4255,7 @@ public partial class CloudAndIptvManager
                 var origSeriesPoster = series.posterUrl ?? "";
                 var sqTitle = !string.IsNullOrWhiteSpace(series.cleanTitle) ? series.cleanTitle : CleanTitleAndYear(series.name).Item1;
                 var sqYear = !string.IsNullOrWhiteSpace(series.year) ? series.year : CleanTitleAndYear(series.name).Item2;
-                bool edgeHit = false;
+                bool enrichedOk = false;
                 try
                 {
                     // Uses the same edge-key scheme as the movie path, with a "tv_" prefix, for
@@ -4271,12 +4271,12 @@ public partial class CloudAndIptvManager
                         if (NewJson().DeserializeObject(body) is Dictionary<string, object?> dict && Int(Str(dict, "tmdbId", "id"), 0) > 0)
                         {
                             ApplyTmdbDictToSeries(series, dict);
-                            edgeHit = true;
+                            enrichedOk = true;
                         }
                     }
                 }
                 catch { }
-                if (!edgeHit)
+                if (!enrichedOk)
                 {
                     foreach (var baseUrl in CloudEndpoints())
                     {
@@ -4292,7 +4292,7 @@ public partial class CloudAndIptvManager
                             if (NewJson().DeserializeObject(raw) is Dictionary<string, object?> d2 && Int(Str(d2, "tmdbId", "id"), 0) > 0)
                             {
                                 ApplyTmdbDictToSeries(series, d2);
-                                edgeHit = true;
+                                enrichedOk = true;
                                 break;
                             }
                         }
@@ -4305,14 +4305,14 @@ public partial class CloudAndIptvManager
                     if (!string.IsNullOrWhiteSpace(imdbPoster))
                     {
                         series.posterUrl = NormalizeMediaImageUrl(imdbPoster);
-                        edgeHit = true;
+                        enrichedOk = true;
                     }
                     else if (!string.IsNullOrWhiteSpace(origSeriesPoster))
                         series.posterUrl = NormalizeMediaImageUrl(origSeriesPoster);
                 }
                 // Caches and saves only after a successful lookup; unlike the movie path,
                 // StateRevision is not bumped here.
-                if (edgeHit)
+                if (enrichedOk)
                 {
                     ov.enrichedSeries[series.seriesId] = series;
                     SaveState();
