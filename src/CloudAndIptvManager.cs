@@ -4767,15 +4767,15 @@ public partial class CloudAndIptvManager
             string body;
             {
                 JavaScriptSerializer js = NewJson();
-                Dictionary<string, object> bod = new Dictionary<string, object>();
+                Dictionary<string, object> payload = new Dictionary<string, object>();
                 // The request caps the name at 180 characters, but the cache key uses the full
                 // name.
-                bod["channelName"] = nm.Length > 180 ? nm.Substring(0, 180) : nm;
-                bod["categoryName"] = (categoryName ?? "").Trim();
-                bod["epgId"] = (epgChannelId ?? "").Trim();
-                bod["pastHours"] = 2;
-                bod["futureHours"] = 24;
-                body = js.Serialize(bod);
+                payload["channelName"] = nm.Length > 180 ? nm.Substring(0, 180) : nm;
+                payload["categoryName"] = (categoryName ?? "").Trim();
+                payload["epgId"] = (epgChannelId ?? "").Trim();
+                payload["pastHours"] = 2;
+                payload["futureHours"] = 24;
+                body = js.Serialize(payload);
             }
             // Programmes are tagged with the trimmed guide id, or "xtream_" plus the stream id
             // when no guide id is given.
