@@ -92,7 +92,7 @@ namespace SolneVo
         private volatile bool _hasPendingCloudBackup;
 
         /// <summary>Cache for cloud EPG lookups.</summary>
-        private readonly ConcurrentDictionary<string, (long Bucket, List<EpgProgramEntity> Items)> _cloudEpgCache =
+        private readonly ConcurrentDictionary<string, (long ExpiresAtMs, List<EpgProgramEntity> Items)> _cloudEpgCache =
             new ConcurrentDictionary<string, (long, List<EpgProgramEntity>)>(StringComparer.OrdinalIgnoreCase);
 
         private long _lastCloudHydrateUtcSec;
