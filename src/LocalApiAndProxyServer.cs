@@ -558,7 +558,7 @@ namespace SolneVo
 
                 if (path.StartsWith("/proxy/stream", StringComparison.OrdinalIgnoreCase))
                 {
-                    await BeginSlotHttpViaResolvedStalker(ctx, req, resp);
+                    await HandleStreamProxyAsync(ctx, req, resp);
                     return;
                 }
 
@@ -3655,7 +3655,7 @@ namespace SolneVo
             }
         }
 
-        private async Task BeginSlotHttpViaResolvedStalker(HttpListenerContext ctx, HttpListenerRequest req, HttpListenerResponse resp)
+        private async Task HandleStreamProxyAsync(HttpListenerContext ctx, HttpListenerRequest req, HttpListenerResponse resp)
         {
 
             string rawTarget = QueryParam(req, "url");
