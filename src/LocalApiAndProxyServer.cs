@@ -1894,7 +1894,7 @@ namespace SolneVo
                     case "/api/home":
                     {
                         if (pl == null) { WriteJson(resp, new { empty = true }); break; }
-                        var js = _core.Sqlite.GetOpened(pl);
+                        var db = _core.Sqlite.GetOpened(pl);
                         var topMovies = _core.Sqlite.QueryMovies(pl, ov, "ALL", "", "TOP_RATED", 36)
                             .Where(m => !m.isHidden).ToList();
                         var recentMovies = _core.Sqlite.QueryMovies(pl, ov, "ALL", "", "NEWEST", 24)
@@ -1903,11 +1903,11 @@ namespace SolneVo
                             .Where(s => !s.isHidden).ToList();
                         var continueWatching = _core.Sqlite.QueryMovies(pl, ov, "CONTINUE", "", "FEATURED", 20)
                             .Where(m => !m.isHidden).ToList();
-                        var favChannels = js != null
-                            ? _core.Sqlite.QueryLiveByIds(pl, js, ov, ov.favChannels)
+                        var favChannels = db != null
+                            ? _core.Sqlite.QueryLiveByIds(pl, db, ov, ov.favChannels)
                                 .Where(c => !c.isHidden).ToList()
                             : new List<LiveChannelEntity>();
-                        if (favChannels.Count == 0 && js != null) {
+                        if (favChannels.Count == 0 && db != null) {
                             favChannels = _core.Sqlite.QueryLiveChannels(pl, ov, "ALL", "", 24)
                                 .Where(c => !c.isHidden).ToList();
                         }
@@ -2201,8 +2201,8 @@ namespace SolneVo
                     {
                         if (pl == null) { WriteJson(resp, new { variants = new object[0] }); break; }
                         string streamId = QueryParam(req, "streamId");
-                        var js = _core.Sqlite.GetOpened(pl);
-                        var primary = _core.Sqlite.QueryMoviesByIds(pl, js, ov, new[] { streamId }).FirstOrDefault();
+                        var db = _core.Sqlite.GetOpened(pl);
+                        var primary = _core.Sqlite.QueryMoviesByIds(pl, db, ov, new[] { streamId }).FirstOrDefault();
                         if (primary == null) { WriteJson(resp, new { variants = new object[0] }); break; }
                         var variants = _core.Sqlite.FindMovieVariants(pl, ov, primary.cleanTitle, primary.tmdbId ?? 0, primary.name, primary.streamId);
                         WriteJson(resp, new { movie = primary, variants = variants });
@@ -2213,8 +2213,8 @@ namespace SolneVo
                     {
                         if (pl == null) { WriteJson(resp, new { error = "No playlist" }); break; }
                         string streamId = QueryParam(req, "streamId");
-                        var js = _core.Sqlite.GetOpened(pl);
-                        var movie = _core.Sqlite.QueryMoviesByIds(pl, js, ov, new[] { streamId }).FirstOrDefault();
+                        var db = _core.Sqlite.GetOpened(pl);
+                        var movie = _core.Sqlite.QueryMoviesByIds(pl, db, ov, new[] { streamId }).FirstOrDefault();
                         if (movie == null) { WriteJson(resp, new { error = "Not found" }); break; }
                         movie = await _core.EnrichMovieDetailAsync(pl, movie);
                         var variants = _core.Sqlite.FindMovieVariants(pl, ov, movie.cleanTitle, movie.tmdbId ?? 0, movie.name, movie.streamId);
@@ -2249,8 +2249,8 @@ namespace SolneVo
                     {
                         if (pl == null) { WriteJson(resp, new { variants = new object[0] }); break; }
                         string seriesId = QueryParam(req, "seriesId");
-                        var js = _core.Sqlite.GetOpened(pl);
-                        var primary = _core.Sqlite.QuerySeriesByIds(pl, js, ov, new[] { seriesId }).FirstOrDefault();
+                        var db = _core.Sqlite.GetOpened(pl);
+                        var primary = _core.Sqlite.QuerySeriesByIds(pl, db, ov, new[] { seriesId }).FirstOrDefault();
                         if (primary == null) { WriteJson(resp, new { variants = new object[0] }); break; }
                         var variants = _core.Sqlite.FindSeriesVariants(pl, ov, primary.cleanTitle, primary.tmdbId ?? 0, primary.name, primary.seriesId);
                         WriteJson(resp, new { series = primary, variants = variants });
@@ -2261,8 +2261,8 @@ namespace SolneVo
                     {
                         if (pl == null) { WriteJson(resp, new { error = "No playlist" }); break; }
                         string seriesId = QueryParam(req, "seriesId");
-                        var js = _core.Sqlite.GetOpened(pl);
-                        var series = _core.Sqlite.QuerySeriesByIds(pl, js, ov, new[] { seriesId }).FirstOrDefault();
+                        var db = _core.Sqlite.GetOpened(pl);
+                        var series = _core.Sqlite.QuerySeriesByIds(pl, db, ov, new[] { seriesId }).FirstOrDefault();
                         if (series == null) { WriteJson(resp, new { error = "Not found" }); break; }
 
                         // Fetch remote details & seasons
@@ -2622,7 +2622,7 @@ namespace SolneVo
                         int seasonNumber = CloudAndIptvManager.Int(CloudAndIptvManager.Str(body, "seasonNumber"), 0);
                         int episodeNumber = CloudAndIptvManager.Int(CloudAndIptvManager.Str(body, "episodeNumber"), 0);
                         string downloadsRoot = GetUserDownloadsRoot();
-                        var js = _core.Sqlite.GetOpened(pl);
+                        var db = _core.Sqlite.GetOpened(pl);
                         int queued = 0;
 
                         if (targetType == "EPISODES" && body.ContainsKey("episodes")) {
@@ -2668,9 +2668,9 @@ namespace SolneVo
                             EnqueueBackgroundDownload(streamUrl, Path.Combine(folder, $"{SafeDownloadSeg(title, "Media")}.{ext}"), title, cat);
                             queued = 1;
                         }
-                        else if (targetType == "MOVIE" && js != null)
+                        else if (targetType == "MOVIE" && db != null)
                         {
-                            var m = _core.Sqlite.QueryMoviesByIds(pl, js, ov, new[] { targetId }).FirstOrDefault();
+                            var m = _core.Sqlite.QueryMoviesByIds(pl, db, ov, new[] { targetId }).FirstOrDefault();
                             if (m != null && !string.IsNullOrEmpty(m.streamUrl)) {
                                 string ext = InferVideoExt(m.streamUrl, m.containerExtension);
                                 string base_name = string.IsNullOrEmpty(m.cleanTitle) ? m.name : m.cleanTitle;
@@ -2694,9 +2694,9 @@ namespace SolneVo
                                 }
                             }
                         }
-                        else if (targetType == "SERIES" && js != null)
+                        else if (targetType == "SERIES" && db != null)
                         {
-                            var s = _core.Sqlite.QuerySeriesByIds(pl, js, ov, new[] { targetId }).FirstOrDefault();
+                            var s = _core.Sqlite.QuerySeriesByIds(pl, db, ov, new[] { targetId }).FirstOrDefault();
                             if (s != null) {
                                 var detail = await _core.FetchSeriesDetailAsync(pl, s);
                                 var episodesList = (seasonNumber > 0 && detail.Item3.TryGetValue(seasonNumber, out var sEps) ? sEps : detail.Item3.Values.SelectMany(v => v)).Take(60).ToList();
@@ -3086,9 +3086,9 @@ namespace SolneVo
                             if (slotRef != null) {
                                 var targetPl = _core.State.playlists.FirstOrDefault(x => x.id == slotRef.playlistId) ?? pl;
                                 if (targetPl != null) {
-                                    var jsPl = _core.Sqlite.GetOpened(targetPl);
+                                    var dbPl = _core.Sqlite.GetOpened(targetPl);
                                     var ovPl = _core.GetOverlay(targetPl.id);
-                                    var chPl = jsPl != null ? _core.Sqlite.QueryLiveByIds(targetPl, jsPl, ovPl, new[] { slotRef.streamId }).FirstOrDefault() : null;
+                                    var chPl = dbPl != null ? _core.Sqlite.QueryLiveByIds(targetPl, dbPl, ovPl, new[] { slotRef.streamId }).FirstOrDefault() : null;
                                     if (chPl != null) mvList[i] = chPl;
                                 }
                             }
@@ -3113,8 +3113,8 @@ namespace SolneVo
                             break;
                         }
 
-                        var js = _core.Sqlite.GetOpened(pl);
-                        var ch = js != null ? _core.Sqlite.QueryLiveByIds(pl, js, ov, new[] { streamId }).FirstOrDefault() : null;
+                        var db = _core.Sqlite.GetOpened(pl);
+                        var ch = db != null ? _core.Sqlite.QueryLiveByIds(pl, db, ov, new[] { streamId }).FirstOrDefault() : null;
                         if (ch == null || !ch.hasCatchup) {
                             WriteJson(resp, new { url = "", error = "Catch-Up archive is not supported on this channel." });
                             break;
@@ -3212,9 +3212,9 @@ namespace SolneVo
 
                             Dictionary<string, LiveChannelEntity> packByStreamId =
                                 new Dictionary<string, LiveChannelEntity>(StringComparer.OrdinalIgnoreCase);
-                            var packJs = _core.Sqlite.GetOpened(pl);
-                            if (packJs != null && matchedIds.Count > 0) {
-                                foreach (var lc in _core.Sqlite.QueryLiveByIds(pl, packJs, ov, matchedIds)) {
+                            var packDb = _core.Sqlite.GetOpened(pl);
+                            if (packDb != null && matchedIds.Count > 0) {
+                                foreach (var lc in _core.Sqlite.QueryLiveByIds(pl, packDb, ov, matchedIds)) {
                                     if (string.IsNullOrEmpty(lc.streamId) || packByStreamId.ContainsKey(lc.streamId))
                                         continue;
                                     packByStreamId[lc.streamId] = lc;
