@@ -3013,13 +3013,13 @@ namespace SolneVo
                     {
                         var body = await ReadBodyDictAsync(req);
                         string mediaUrl = CloudAndIptvManager.Str(body, "url");
-                        string vlcTitle = "ZaldaRex";
+                        string vlcUserAgent = "ZaldaRex";
 
                         if (!string.IsNullOrEmpty(mediaUrl) && mediaUrl.StartsWith("stalker://", StringComparison.OrdinalIgnoreCase)) {
                             var resolved = await _core.ResolveStalkerUriAsync(mediaUrl, _cts.Token);
                             if (resolved != null && !string.IsNullOrWhiteSpace(resolved.Url)) {
                                 mediaUrl = resolved.Url;
-                                vlcTitle = resolved.UserAgent;
+                                vlcUserAgent = resolved.UserAgent;
                             }
                         }
 
@@ -3029,13 +3029,13 @@ namespace SolneVo
                                 if (!string.IsNullOrEmpty(vlcPath)) {
                                     string selAudio = _core.State.settings.defaultAudioLanguage;
                                     string selSub = _core.State.settings.defaultSubtitleLanguage;
-                                    string bkgArgs = "";
-                                    if (!string.IsNullOrEmpty(selAudio) && selAudio != "auto") bkgArgs += $" --audio-language=\"{selAudio.Replace("\"", "")}\"";
-                                    if (!string.IsNullOrEmpty(selSub) && selSub != "auto" && selSub != "off") bkgArgs += $" --sub-language=\"{selSub.Replace("\"", "")}\"";
+                                    string languageArgs = "";
+                                    if (!string.IsNullOrEmpty(selAudio) && selAudio != "auto") languageArgs += $" --audio-language=\"{selAudio.Replace("\"", "")}\"";
+                                    if (!string.IsNullOrEmpty(selSub) && selSub != "auto" && selSub != "off") languageArgs += $" --sub-language=\"{selSub.Replace("\"", "")}\"";
 
                                     var ps = new ProcessStartInfo {
                                         FileName = vlcPath,
-                                        Arguments = $"--http-user-agent=\"{vlcTitle.Replace("\"", "")}\"{bkgArgs} \"{mediaUrl.Replace("\"", "")}\"",
+                                        Arguments = $"--http-user-agent=\"{vlcUserAgent.Replace("\"", "")}\"{languageArgs} \"{mediaUrl.Replace("\"", "")}\"",
                                         UseShellExecute = false
                                     };
                                     Process.Start(ps);
