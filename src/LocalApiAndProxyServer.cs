@@ -3572,9 +3572,9 @@ namespace SolneVo
                 }
                 bool isRelayRtsp = inputUrl.StartsWith("rtsp://", StringComparison.OrdinalIgnoreCase) || inputUrl.StartsWith("rtsps://", StringComparison.OrdinalIgnoreCase);
                 bool isRelayHttpish = inputUrl.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || inputUrl.StartsWith("https://", StringComparison.OrdinalIgnoreCase);
-                string relayExtra = !string.IsNullOrEmpty(referer) && isRelayHttpish ? "-headers \"Referer: " + referer.Replace("\"", "") + "\\r\\n\" " : "";
-                string retryExtra = isRelayRtsp ? "-rtsp_transport tcp -stimeout 10000000 " : (isRelayHttpish ? "-user_agent \"" + QuotedArgText(userAgent) + "\" " + relayExtra + "-reconnect 1 -reconnect_streamed 1 -reconnect_delay_max 4 " : "");
-                string startSrv = relayStartSec >= 2.0 ? ("-ss " + relayStartSec.ToString("0.###", CultureInfo.InvariantCulture) + " ") : "";
+                string refererArg = !string.IsNullOrEmpty(referer) && isRelayHttpish ? "-headers \"Referer: " + referer.Replace("\"", "") + "\\r\\n\" " : "";
+                string retryExtra = isRelayRtsp ? "-rtsp_transport tcp -stimeout 10000000 " : (isRelayHttpish ? "-user_agent \"" + QuotedArgText(userAgent) + "\" " + refererArg + "-reconnect 1 -reconnect_streamed 1 -reconnect_delay_max 4 " : "");
+                string seekArg = relayStartSec >= 2.0 ? ("-ss " + relayStartSec.ToString("0.###", CultureInfo.InvariantCulture) + " ") : "";
                 string alang = ToIso639_2AudioLang(audioLang);
                 // -map 0:a:m:language: picks the audio stream tagged with alang; without alang, take the first audio.
                 string aMap = string.IsNullOrEmpty(alang)
@@ -3583,7 +3583,7 @@ namespace SolneVo
                 string vEnc = relayMode == "compat" ? "-c:v libx264 -preset ultrafast -tune zerolatency -pix_fmt yuv420p -crf 21" : "-c:v copy";
                 string relayArgs = "-hide_banner -loglevel error " +
                                         "-fflags +genpts+discardcorrupt+nobuffer -probesize 1500000 -analyzeduration 1500000 " +
-                                        retryExtra + startSrv + "-i \"" + QuotedArgText(inputUrl) + "\" " +
+                                        retryExtra + seekArg + "-i \"" + QuotedArgText(inputUrl) + "\" " +
                                         aMap + " " + vEnc +
                                         " -c:a aac -b:a 256k -ac 2 -af \"aresample=async=1:min_hard_comp=0.100000:first_pts=0\"" +
                                         " -f mp4 -movflags frag_keyframe+empty_moov+default_base_moof pipe:1";
