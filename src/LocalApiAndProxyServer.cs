@@ -746,10 +746,10 @@ namespace SolneVo
                         try { resp.Close(); } catch { }
                         return;
                     }
-                    var bodyRest = new MemoryStream();
-                    bodyRest.Write(firstByte, 0, firstRead);
-                    await bodyStream.CopyToAsync(bodyRest);
-                    byte[] bodyBytes = bodyRest.ToArray();
+                    var bodyBuffer = new MemoryStream();
+                    bodyBuffer.Write(firstByte, 0, firstRead);
+                    await bodyStream.CopyToAsync(bodyBuffer);
+                    byte[] bodyBytes = bodyBuffer.ToArray();
 
                     string manifest = Encoding.UTF8.GetString(bodyBytes);
                     StringBuilder rewritten = new StringBuilder(manifest.Length + 1024);
