@@ -1455,7 +1455,7 @@ namespace SolneVo
         /// Also resolves one level of M3U/PLS redirect for IPTV radio stations.
         /// Returns a 5-tuple: (format, effectiveUrl, wasM3u, contentType, httpCode).
         /// </summary>
-        private async Task<(string format, string effectiveUrl, bool wasM3u, string ct, int code)>
+        private async Task<(string format, string effectiveUrl, bool wasM3u, string contentType, int code)>
             ProbeStreamFormatAsync(string rawUrl, string ua, string referer, CancellationToken ct)
         {
             var cleanUrl = (rawUrl ?? "").Trim();
