@@ -3663,8 +3663,8 @@ namespace SolneVo
             string uaClient = QueryParam(req, "ua");
             string refClient = QueryParam(req, "ref");
             string rangeHeader = req.Headers["Range"];
-            bool wantReconnect = !string.IsNullOrWhiteSpace(slotId) && string.IsNullOrEmpty(rangeHeader);
-            CancellationTokenSource slotCts = wantReconnect ? BeginSlotStream(slotId) : CancellationTokenSource.CreateLinkedTokenSource(_cts.Token);
+            bool trackSlot = !string.IsNullOrWhiteSpace(slotId) && string.IsNullOrEmpty(rangeHeader);
+            CancellationTokenSource slotCts = trackSlot ? BeginSlotStream(slotId) : CancellationTokenSource.CreateLinkedTokenSource(_cts.Token);
             using (slotCts)
             {
                 CancellationToken slotHttpToken = slotCts.Token;
