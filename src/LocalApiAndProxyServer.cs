@@ -558,7 +558,7 @@ namespace SolneVo
 
                 if (path.StartsWith("/proxy/stream", StringComparison.OrdinalIgnoreCase))
                 {
-                    await BeginSlotHttpViaResolvedStalker(ctx, req, resp);
+                    await HandleStreamProxyAsync(ctx, req, resp);
                     return;
                 }
 
@@ -746,10 +746,10 @@ namespace SolneVo
                         try { resp.Close(); } catch { }
                         return;
                     }
-                    var bodyRest = new MemoryStream();
-                    bodyRest.Write(firstByte, 0, firstRead);
-                    await bodyStream.CopyToAsync(bodyRest);
-                    byte[] bodyBytes = bodyRest.ToArray();
+                    var bodyBuffer = new MemoryStream();
+                    bodyBuffer.Write(firstByte, 0, firstRead);
+                    await bodyStream.CopyToAsync(bodyBuffer);
+                    byte[] bodyBytes = bodyBuffer.ToArray();
 
                     string manifest = Encoding.UTF8.GetString(bodyBytes);
                     StringBuilder rewritten = new StringBuilder(manifest.Length + 1024);
@@ -1455,7 +1455,7 @@ namespace SolneVo
         /// Also resolves one level of M3U/PLS redirect for IPTV radio stations.
         /// Returns a 5-tuple: (format, effectiveUrl, wasM3u, contentType, httpCode).
         /// </summary>
-        private async Task<(string format, string effectiveUrl, bool wasM3u, string ct, int code)>
+        private async Task<(string format, string effectiveUrl, bool wasM3u, string contentType, int code)>
             ProbeStreamFormatAsync(string rawUrl, string ua, string referer, CancellationToken ct)
         {
             var cleanUrl = (rawUrl ?? "").Trim();
@@ -1894,7 +1894,7 @@ namespace SolneVo
                     case "/api/home":
                     {
                         if (pl == null) { WriteJson(resp, new { empty = true }); break; }
-                        var js = _core.Sqlite.GetOpened(pl);
+                        var db = _core.Sqlite.GetOpened(pl);
                         var topMovies = _core.Sqlite.QueryMovies(pl, ov, "ALL", "", "TOP_RATED", 36)
                             .Where(m => !m.isHidden).ToList();
                         var recentMovies = _core.Sqlite.QueryMovies(pl, ov, "ALL", "", "NEWEST", 24)
@@ -1903,11 +1903,11 @@ namespace SolneVo
                             .Where(s => !s.isHidden).ToList();
                         var continueWatching = _core.Sqlite.QueryMovies(pl, ov, "CONTINUE", "", "FEATURED", 20)
                             .Where(m => !m.isHidden).ToList();
-                        var favChannels = js != null
-                            ? _core.Sqlite.QueryLiveByIds(pl, js, ov, ov.favChannels)
+                        var favChannels = db != null
+                            ? _core.Sqlite.QueryLiveByIds(pl, db, ov, ov.favChannels)
                                 .Where(c => !c.isHidden).ToList()
                             : new List<LiveChannelEntity>();
-                        if (favChannels.Count == 0 && js != null) {
+                        if (favChannels.Count == 0 && db != null) {
                             favChannels = _core.Sqlite.QueryLiveChannels(pl, ov, "ALL", "", 24)
                                 .Where(c => !c.isHidden).ToList();
                         }
@@ -2201,8 +2201,8 @@ namespace SolneVo
                     {
                         if (pl == null) { WriteJson(resp, new { variants = new object[0] }); break; }
                         string streamId = QueryParam(req, "streamId");
-                        var js = _core.Sqlite.GetOpened(pl);
-                        var primary = _core.Sqlite.QueryMoviesByIds(pl, js, ov, new[] { streamId }).FirstOrDefault();
+                        var db = _core.Sqlite.GetOpened(pl);
+                        var primary = _core.Sqlite.QueryMoviesByIds(pl, db, ov, new[] { streamId }).FirstOrDefault();
                         if (primary == null) { WriteJson(resp, new { variants = new object[0] }); break; }
                         var variants = _core.Sqlite.FindMovieVariants(pl, ov, primary.cleanTitle, primary.tmdbId ?? 0, primary.name, primary.streamId);
                         WriteJson(resp, new { movie = primary, variants = variants });
@@ -2213,8 +2213,8 @@ namespace SolneVo
                     {
                         if (pl == null) { WriteJson(resp, new { error = "No playlist" }); break; }
                         string streamId = QueryParam(req, "streamId");
-                        var js = _core.Sqlite.GetOpened(pl);
-                        var movie = _core.Sqlite.QueryMoviesByIds(pl, js, ov, new[] { streamId }).FirstOrDefault();
+                        var db = _core.Sqlite.GetOpened(pl);
+                        var movie = _core.Sqlite.QueryMoviesByIds(pl, db, ov, new[] { streamId }).FirstOrDefault();
                         if (movie == null) { WriteJson(resp, new { error = "Not found" }); break; }
                         movie = await _core.EnrichMovieDetailAsync(pl, movie);
                         var variants = _core.Sqlite.FindMovieVariants(pl, ov, movie.cleanTitle, movie.tmdbId ?? 0, movie.name, movie.streamId);
@@ -2249,8 +2249,8 @@ namespace SolneVo
                     {
                         if (pl == null) { WriteJson(resp, new { variants = new object[0] }); break; }
                         string seriesId = QueryParam(req, "seriesId");
-                        var js = _core.Sqlite.GetOpened(pl);
-                        var primary = _core.Sqlite.QuerySeriesByIds(pl, js, ov, new[] { seriesId }).FirstOrDefault();
+                        var db = _core.Sqlite.GetOpened(pl);
+                        var primary = _core.Sqlite.QuerySeriesByIds(pl, db, ov, new[] { seriesId }).FirstOrDefault();
                         if (primary == null) { WriteJson(resp, new { variants = new object[0] }); break; }
                         var variants = _core.Sqlite.FindSeriesVariants(pl, ov, primary.cleanTitle, primary.tmdbId ?? 0, primary.name, primary.seriesId);
                         WriteJson(resp, new { series = primary, variants = variants });
@@ -2261,8 +2261,8 @@ namespace SolneVo
                     {
                         if (pl == null) { WriteJson(resp, new { error = "No playlist" }); break; }
                         string seriesId = QueryParam(req, "seriesId");
-                        var js = _core.Sqlite.GetOpened(pl);
-                        var series = _core.Sqlite.QuerySeriesByIds(pl, js, ov, new[] { seriesId }).FirstOrDefault();
+                        var db = _core.Sqlite.GetOpened(pl);
+                        var series = _core.Sqlite.QuerySeriesByIds(pl, db, ov, new[] { seriesId }).FirstOrDefault();
                         if (series == null) { WriteJson(resp, new { error = "Not found" }); break; }
 
                         // Fetch remote details & seasons
@@ -2622,7 +2622,7 @@ namespace SolneVo
                         int seasonNumber = CloudAndIptvManager.Int(CloudAndIptvManager.Str(body, "seasonNumber"), 0);
                         int episodeNumber = CloudAndIptvManager.Int(CloudAndIptvManager.Str(body, "episodeNumber"), 0);
                         string downloadsRoot = GetUserDownloadsRoot();
-                        var js = _core.Sqlite.GetOpened(pl);
+                        var db = _core.Sqlite.GetOpened(pl);
                         int queued = 0;
 
                         if (targetType == "EPISODES" && body.ContainsKey("episodes")) {
@@ -2668,9 +2668,9 @@ namespace SolneVo
                             EnqueueBackgroundDownload(streamUrl, Path.Combine(folder, $"{SafeDownloadSeg(title, "Media")}.{ext}"), title, cat);
                             queued = 1;
                         }
-                        else if (targetType == "MOVIE" && js != null)
+                        else if (targetType == "MOVIE" && db != null)
                         {
-                            var m = _core.Sqlite.QueryMoviesByIds(pl, js, ov, new[] { targetId }).FirstOrDefault();
+                            var m = _core.Sqlite.QueryMoviesByIds(pl, db, ov, new[] { targetId }).FirstOrDefault();
                             if (m != null && !string.IsNullOrEmpty(m.streamUrl)) {
                                 string ext = InferVideoExt(m.streamUrl, m.containerExtension);
                                 string base_name = string.IsNullOrEmpty(m.cleanTitle) ? m.name : m.cleanTitle;
@@ -2694,9 +2694,9 @@ namespace SolneVo
                                 }
                             }
                         }
-                        else if (targetType == "SERIES" && js != null)
+                        else if (targetType == "SERIES" && db != null)
                         {
-                            var s = _core.Sqlite.QuerySeriesByIds(pl, js, ov, new[] { targetId }).FirstOrDefault();
+                            var s = _core.Sqlite.QuerySeriesByIds(pl, db, ov, new[] { targetId }).FirstOrDefault();
                             if (s != null) {
                                 var detail = await _core.FetchSeriesDetailAsync(pl, s);
                                 var episodesList = (seasonNumber > 0 && detail.Item3.TryGetValue(seasonNumber, out var sEps) ? sEps : detail.Item3.Values.SelectMany(v => v)).Take(60).ToList();
@@ -3013,13 +3013,13 @@ namespace SolneVo
                     {
                         var body = await ReadBodyDictAsync(req);
                         string mediaUrl = CloudAndIptvManager.Str(body, "url");
-                        string vlcTitle = "ZaldaRex";
+                        string vlcUserAgent = "ZaldaRex";
 
                         if (!string.IsNullOrEmpty(mediaUrl) && mediaUrl.StartsWith("stalker://", StringComparison.OrdinalIgnoreCase)) {
                             var resolved = await _core.ResolveStalkerUriAsync(mediaUrl, _cts.Token);
                             if (resolved != null && !string.IsNullOrWhiteSpace(resolved.Url)) {
                                 mediaUrl = resolved.Url;
-                                vlcTitle = resolved.UserAgent;
+                                vlcUserAgent = resolved.UserAgent;
                             }
                         }
 
@@ -3029,13 +3029,13 @@ namespace SolneVo
                                 if (!string.IsNullOrEmpty(vlcPath)) {
                                     string selAudio = _core.State.settings.defaultAudioLanguage;
                                     string selSub = _core.State.settings.defaultSubtitleLanguage;
-                                    string bkgArgs = "";
-                                    if (!string.IsNullOrEmpty(selAudio) && selAudio != "auto") bkgArgs += $" --audio-language=\"{selAudio.Replace("\"", "")}\"";
-                                    if (!string.IsNullOrEmpty(selSub) && selSub != "auto" && selSub != "off") bkgArgs += $" --sub-language=\"{selSub.Replace("\"", "")}\"";
+                                    string languageArgs = "";
+                                    if (!string.IsNullOrEmpty(selAudio) && selAudio != "auto") languageArgs += $" --audio-language=\"{selAudio.Replace("\"", "")}\"";
+                                    if (!string.IsNullOrEmpty(selSub) && selSub != "auto" && selSub != "off") languageArgs += $" --sub-language=\"{selSub.Replace("\"", "")}\"";
 
                                     var ps = new ProcessStartInfo {
                                         FileName = vlcPath,
-                                        Arguments = $"--http-user-agent=\"{vlcTitle.Replace("\"", "")}\"{bkgArgs} \"{mediaUrl.Replace("\"", "")}\"",
+                                        Arguments = $"--http-user-agent=\"{vlcUserAgent.Replace("\"", "")}\"{languageArgs} \"{mediaUrl.Replace("\"", "")}\"",
                                         UseShellExecute = false
                                     };
                                     Process.Start(ps);
@@ -3086,9 +3086,9 @@ namespace SolneVo
                             if (slotRef != null) {
                                 var targetPl = _core.State.playlists.FirstOrDefault(x => x.id == slotRef.playlistId) ?? pl;
                                 if (targetPl != null) {
-                                    var jsPl = _core.Sqlite.GetOpened(targetPl);
+                                    var dbPl = _core.Sqlite.GetOpened(targetPl);
                                     var ovPl = _core.GetOverlay(targetPl.id);
-                                    var chPl = jsPl != null ? _core.Sqlite.QueryLiveByIds(targetPl, jsPl, ovPl, new[] { slotRef.streamId }).FirstOrDefault() : null;
+                                    var chPl = dbPl != null ? _core.Sqlite.QueryLiveByIds(targetPl, dbPl, ovPl, new[] { slotRef.streamId }).FirstOrDefault() : null;
                                     if (chPl != null) mvList[i] = chPl;
                                 }
                             }
@@ -3113,8 +3113,8 @@ namespace SolneVo
                             break;
                         }
 
-                        var js = _core.Sqlite.GetOpened(pl);
-                        var ch = js != null ? _core.Sqlite.QueryLiveByIds(pl, js, ov, new[] { streamId }).FirstOrDefault() : null;
+                        var db = _core.Sqlite.GetOpened(pl);
+                        var ch = db != null ? _core.Sqlite.QueryLiveByIds(pl, db, ov, new[] { streamId }).FirstOrDefault() : null;
                         if (ch == null || !ch.hasCatchup) {
                             WriteJson(resp, new { url = "", error = "Catch-Up archive is not supported on this channel." });
                             break;
@@ -3212,9 +3212,9 @@ namespace SolneVo
 
                             Dictionary<string, LiveChannelEntity> packByStreamId =
                                 new Dictionary<string, LiveChannelEntity>(StringComparer.OrdinalIgnoreCase);
-                            var packJs = _core.Sqlite.GetOpened(pl);
-                            if (packJs != null && matchedIds.Count > 0) {
-                                foreach (var lc in _core.Sqlite.QueryLiveByIds(pl, packJs, ov, matchedIds)) {
+                            var packDb = _core.Sqlite.GetOpened(pl);
+                            if (packDb != null && matchedIds.Count > 0) {
+                                foreach (var lc in _core.Sqlite.QueryLiveByIds(pl, packDb, ov, matchedIds)) {
                                     if (string.IsNullOrEmpty(lc.streamId) || packByStreamId.ContainsKey(lc.streamId))
                                         continue;
                                     packByStreamId[lc.streamId] = lc;
@@ -3572,9 +3572,9 @@ namespace SolneVo
                 }
                 bool isRelayRtsp = inputUrl.StartsWith("rtsp://", StringComparison.OrdinalIgnoreCase) || inputUrl.StartsWith("rtsps://", StringComparison.OrdinalIgnoreCase);
                 bool isRelayHttpish = inputUrl.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || inputUrl.StartsWith("https://", StringComparison.OrdinalIgnoreCase);
-                string relayExtra = !string.IsNullOrEmpty(referer) && isRelayHttpish ? "-headers \"Referer: " + referer.Replace("\"", "") + "\\r\\n\" " : "";
-                string retryExtra = isRelayRtsp ? "-rtsp_transport tcp -stimeout 10000000 " : (isRelayHttpish ? "-user_agent \"" + QuotedArgText(userAgent) + "\" " + relayExtra + "-reconnect 1 -reconnect_streamed 1 -reconnect_delay_max 4 " : "");
-                string startSrv = relayStartSec >= 2.0 ? ("-ss " + relayStartSec.ToString("0.###", CultureInfo.InvariantCulture) + " ") : "";
+                string refererArg = !string.IsNullOrEmpty(referer) && isRelayHttpish ? "-headers \"Referer: " + referer.Replace("\"", "") + "\\r\\n\" " : "";
+                string retryExtra = isRelayRtsp ? "-rtsp_transport tcp -stimeout 10000000 " : (isRelayHttpish ? "-user_agent \"" + QuotedArgText(userAgent) + "\" " + refererArg + "-reconnect 1 -reconnect_streamed 1 -reconnect_delay_max 4 " : "");
+                string seekArg = relayStartSec >= 2.0 ? ("-ss " + relayStartSec.ToString("0.###", CultureInfo.InvariantCulture) + " ") : "";
                 string alang = ToIso639_2AudioLang(audioLang);
                 // -map 0:a:m:language: picks the audio stream tagged with alang; without alang, take the first audio.
                 string aMap = string.IsNullOrEmpty(alang)
@@ -3583,7 +3583,7 @@ namespace SolneVo
                 string vEnc = relayMode == "compat" ? "-c:v libx264 -preset ultrafast -tune zerolatency -pix_fmt yuv420p -crf 21" : "-c:v copy";
                 string relayArgs = "-hide_banner -loglevel error " +
                                         "-fflags +genpts+discardcorrupt+nobuffer -probesize 1500000 -analyzeduration 1500000 " +
-                                        retryExtra + startSrv + "-i \"" + QuotedArgText(inputUrl) + "\" " +
+                                        retryExtra + seekArg + "-i \"" + QuotedArgText(inputUrl) + "\" " +
                                         aMap + " " + vEnc +
                                         " -c:a aac -b:a 256k -ac 2 -af \"aresample=async=1:min_hard_comp=0.100000:first_pts=0\"" +
                                         " -f mp4 -movflags frag_keyframe+empty_moov+default_base_moof pipe:1";
@@ -3655,7 +3655,7 @@ namespace SolneVo
             }
         }
 
-        private async Task BeginSlotHttpViaResolvedStalker(HttpListenerContext ctx, HttpListenerRequest req, HttpListenerResponse resp)
+        private async Task HandleStreamProxyAsync(HttpListenerContext ctx, HttpListenerRequest req, HttpListenerResponse resp)
         {
 
             string rawTarget = QueryParam(req, "url");
@@ -3663,8 +3663,8 @@ namespace SolneVo
             string uaClient = QueryParam(req, "ua");
             string refClient = QueryParam(req, "ref");
             string rangeHeader = req.Headers["Range"];
-            bool wantReconnect = !string.IsNullOrWhiteSpace(slotId) && string.IsNullOrEmpty(rangeHeader);
-            CancellationTokenSource slotCts = wantReconnect ? BeginSlotStream(slotId) : CancellationTokenSource.CreateLinkedTokenSource(_cts.Token);
+            bool trackSlot = !string.IsNullOrWhiteSpace(slotId) && string.IsNullOrEmpty(rangeHeader);
+            CancellationTokenSource slotCts = trackSlot ? BeginSlotStream(slotId) : CancellationTokenSource.CreateLinkedTokenSource(_cts.Token);
             using (slotCts)
             {
                 CancellationToken slotHttpToken = slotCts.Token;
