@@ -347,7 +347,7 @@ namespace SolneVo {
             // SQLite step result 100 means a row is available. When the meta table is missing,
             // Prepare gives IntPtr.Zero and the defaults of 0 remain.
             if (stM != IntPtr.Zero) {
-                while (NativeSqlite.sqlite3_step(stM) == 100) {
+                while (NativeSqlite.sqlite3_step(stM) == NativeSqlite.SQLITE_ROW) {
                     var k = NativeSqlite.ColString(stM, 0);
                     var v = NativeSqlite.ColString(stM, 1);
                     // Unknown keys are ignored. A value that does not parse leaves the field at 0,
@@ -369,7 +369,7 @@ namespace SolneVo {
             var urlDictList = new List<string>();
             var stU = NativeSqlite.Prepare(db, "SELECT id, prefix FROM url_dict ORDER BY id ASC");
             if (stU != IntPtr.Zero) {
-                while (NativeSqlite.sqlite3_step(stU) == 100) {
+                while (NativeSqlite.sqlite3_step(stU) == NativeSqlite.SQLITE_ROW) {
                     int id = NativeSqlite.ColInt(stU, 0);
                     var pre = NativeSqlite.ColString(stU, 1);
                     while (urlDictList.Count <= id) urlDictList.Add("");
@@ -390,7 +390,7 @@ namespace SolneVo {
             // categories
             var stC = NativeSqlite.Prepare(db, "SELECT kind, categoryId, name, prefix, sortOrder, isAdult, itemCount FROM categories ORDER BY sortOrder ASC, name ASC");
             if (stC != IntPtr.Zero) {
-                while (NativeSqlite.sqlite3_step(stC) == 100) {
+                while (NativeSqlite.sqlite3_step(stC) == NativeSqlite.SQLITE_ROW) {
                     var kind = NativeSqlite.ColString(stC, 0);
                     // A row with an empty kind is treated as LIVE. Later on, any kind other than
                     // VOD or SERIES also lands in the live maps.
@@ -2829,7 +2829,7 @@ namespace SolneVo {
                         {
                             // In SQLite, 100 is SQLITE_ROW, so the loop stops at done or on any
                             // error code.
-                            while (NativeSqlite.sqlite3_step(st) == 100)
+                            while (NativeSqlite.sqlite3_step(st) == NativeSqlite.SQLITE_ROW)
                             {
                                 var pfId = NativeSqlite.ColString(st, 0);
                                 var kind = NativeSqlite.ColString(st, 1).ToUpperInvariant();
@@ -3473,7 +3473,7 @@ namespace SolneVo {
                                     NativeSqlite.sqlite3_bind_int64(stmt, liveCatIds.Count + 1, limit);
                                     // 100 is SQLite's row-available code, so the loop stops on
                                     // completion or on any error code.
-                                    while (NativeSqlite.sqlite3_step(stmt) == 100)
+                                    while (NativeSqlite.sqlite3_step(stmt) == NativeSqlite.SQLITE_ROW)
                                     {
                                         string id = NativeSqlite.ColString(stmt, 0);
                                         // Hidden channels are skipped before an entity is built;
