@@ -48,8 +48,7 @@ namespace SolneVo
             var sql = $"SELECT seriesId, name, cleanTitle, year, poster, categoryId, tmdbId, rating10, genres, lastModified FROM tv_series WHERE seriesId IN ({inClause})";
             
             // ملاحظة: allowed is null means show all
-            var res = RunSeriesQuery(pl, opened, overlay, sql, ids, null, new HashSet<string>(), 200);
-            return res;
+            return RunSeriesQuery(pl, opened, overlay, sql, ids, null, new HashSet<string>(), 200);
         }
 
         // ================== البحث الموزع المتقدم ==================
