@@ -999,9 +999,9 @@ namespace SolneVo {
             } else {
                 // With an allow set, disallowed rows are skipped after reading, so six times the
                 // limit is read, capped at 20000. With limit 350 that is 2100 rows.
-                int rarlim = livAllow == null ? limit : Math.Min(20000, limit * 6);
-                if (q.Length == 0) { sql = "SELECT streamId, num, name, logo, categoryId, epgId, catchupDays, relPath FROM live_channels ORDER BY rowid ASC LIMIT ?"; pars.Add(rarlim.ToString(CultureInfo.InvariantCulture)); }
-                else { sql = "SELECT streamId, num, name, logo, categoryId, epgId, catchupDays, relPath FROM live_channels WHERE name LIKE ? ORDER BY rowid ASC LIMIT ?"; pars.Add("%" + q + "%"); pars.Add(rarlim.ToString(CultureInfo.InvariantCulture)); }
+                int readLimit = livAllow == null ? limit : Math.Min(20000, limit * 6);
+                if (q.Length == 0) { sql = "SELECT streamId, num, name, logo, categoryId, epgId, catchupDays, relPath FROM live_channels ORDER BY rowid ASC LIMIT ?"; pars.Add(readLimit.ToString(CultureInfo.InvariantCulture)); }
+                else { sql = "SELECT streamId, num, name, logo, categoryId, epgId, catchupDays, relPath FROM live_channels WHERE name LIKE ? ORDER BY rowid ASC LIMIT ?"; pars.Add("%" + q + "%"); pars.Add(readLimit.ToString(CultureInfo.InvariantCulture)); }
             }
             var res = new List<LiveChannelEntity>();
             // Both category sets are only applied when filterCatLock is true.
@@ -1150,13 +1150,13 @@ namespace SolneVo {
             var livAllow = opened.AllowedCategoryIds("LIVE", pl.allowedPrefixes);
             var hiddenCh = new HashSet<string>(overlay.mediaControls.Where(c => c.targetType == "LIVE_CHANNEL" && c.isHidden).Select(c => c.targetId), StringComparer.OrdinalIgnoreCase);
             var ctrlMap = overlay.mediaControls.Where(c => c.targetType == "LIVE_CHANNEL").GroupBy(c => c.targetId, StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
-            var q0 = (query ?? "").Trim();
+            var q = (query ?? "").Trim();
             if (categoryId == "FAVORITES") {
                 // Keeps favourites that have replay and are not locked. The query matches as a
                 // case-insensitive substring of the channel name or category name, and an empty
                 // query keeps them all.
                 return QueryLiveByIds(pl, opened, overlay, overlay.favChannels, ctrlMap)
-                    .Where(c => c.hasCatchup && !c.isLocked && (q0.Length == 0 || (c.name ?? "").IndexOf(q0, StringComparison.OrdinalIgnoreCase) >= 0 || (c.categoryName ?? "").IndexOf(q0, StringComparison.OrdinalIgnoreCase) >= 0))
+                    .Where(c => c.hasCatchup && !c.isLocked && (q.Length == 0 || (c.name ?? "").IndexOf(q, StringComparison.OrdinalIgnoreCase) >= 0 || (c.categoryName ?? "").IndexOf(q, StringComparison.OrdinalIgnoreCase) >= 0))
                     .Take(limit).ToList();
             }
             // A category outside the allow set returns an empty list before any SQL is built.
@@ -1172,14 +1172,14 @@ namespace SolneVo {
             var catchupExt = format == "m3u8" ? ".ts" : ".m3u8";
             string sql;
             var pars = new List<string>();
-            if (q0.Length == 0) {
+            if (q.Length == 0) {
                 sql = "SELECT streamId, num, name, logo, categoryId, epgId, catchupDays, relPath FROM live_channels WHERE catchupDays > 0 AND categoryId = ? ORDER BY num ASC, rowid ASC LIMIT ?";
                 pars.Add(categoryId);
                 pars.Add(limit.ToString(CultureInfo.InvariantCulture));
             } else {
                 sql = "SELECT streamId, num, name, logo, categoryId, epgId, catchupDays, relPath FROM live_channels WHERE catchupDays > 0 AND categoryId = ? AND name LIKE ? ORDER BY num ASC, rowid ASC LIMIT ?";
                 pars.Add(categoryId);
-                pars.Add("%" + q0 + "%");
+                pars.Add("%" + q + "%");
                 pars.Add(limit.ToString(CultureInfo.InvariantCulture));
             }
             var res = new List<LiveChannelEntity>();
@@ -1370,11 +1370,11 @@ namespace SolneVo {
             // The window runs 64800 seconds, 18 hours, ahead of now.
             long ahead = now + 64800L;
 
-            string inClause2 = string.Join(",", epgIds.Select(_ => "?"));
+            string inClause = string.Join(",", epgIds.Select(_ => "?"));
             // Programs overlap the window when they end after now and start before the horizon;
             // one that ends exactly at now is excluded.
             string sql = "SELECT rowid, channelEpgId, startEpochSec, endEpochSec, title, description FROM epg_programs " +
-                         "WHERE channelEpgId IN (" + inClause2 + ") AND endEpochSec > ? AND startEpochSec < ? ORDER BY startEpochSec ASC";
+                         "WHERE channelEpgId IN (" + inClause + ") AND endEpochSec > ? AND startEpochSec < ? ORDER BY startEpochSec ASC";
 
             var grouped = new Dictionary<string, List<EpgProgramEntity>>(StringComparer.OrdinalIgnoreCase);
             lock (opened.QueryLock)
