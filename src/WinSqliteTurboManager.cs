@@ -1459,7 +1459,7 @@ namespace SolneVo {
             if (opened == null) return new List<VodMovieEntity>();
             // Null means no category restriction applies; a non-null set limits which categories
             // may be shown and widens the over-fetch below.
-            var lockedCats = opened.AllowedCategoryIds("VOD", pl.allowedPrefixes);
+            var allowed = opened.AllowedCategoryIds("VOD", pl.allowedPrefixes);
             var hideSet = new HashSet<string>(overlay.mediaControls.Where(c => c.targetType == "MOVIE" && c.isHidden).Select(c => c.targetId), StringComparer.OrdinalIgnoreCase);
 
             List<VodMovieEntity> movies;
@@ -1481,20 +1481,20 @@ namespace SolneVo {
                 {
                     // With a category restriction more rows are fetched, five times the limit up
                     // to 20000, e.g. 240 becomes 1200.
-                    int recentLimit = lockedCats == null ? limit : Math.Min(20000, limit * 5);
+                    int recentLimit = allowed == null ? limit : Math.Min(20000, limit * 5);
                     if (q.Length == 0) { sql = "SELECT streamId, name, cleanTitle, year, poster, categoryId, ext, tmdbId, rating10, addedAt, relPath FROM vod_movies ORDER BY addedAt DESC, rowid DESC LIMIT ?"; args.Add(recentLimit.ToString(CultureInfo.InvariantCulture)); }
                     else { sql = "SELECT streamId, name, cleanTitle, year, poster, categoryId, ext, tmdbId, rating10, addedAt, relPath FROM vod_movies WHERE name LIKE ? OR cleanTitle LIKE ? ORDER BY addedAt DESC, rowid DESC LIMIT ?"; args.Add("%" + q + "%"); args.Add("%" + q + "%"); args.Add(recentLimit.ToString(CultureInfo.InvariantCulture)); }
                 }
                 else if (!string.IsNullOrEmpty(categoryId) && categoryId != "ALL")
                 {
                     // A category outside the allowed set returns nothing without querying.
-                    if (lockedCats != null && !lockedCats.Contains(categoryId)) return new List<VodMovieEntity>();
+                    if (allowed != null && !allowed.Contains(categoryId)) return new List<VodMovieEntity>();
                     if (q.Length == 0) { sql = "SELECT streamId, name, cleanTitle, year, poster, categoryId, ext, tmdbId, rating10, addedAt, relPath FROM vod_movies WHERE categoryId = ? ORDER BY rowid ASC LIMIT ?"; args.Add(categoryId); args.Add(limit.ToString(CultureInfo.InvariantCulture)); }
                     else { sql = "SELECT streamId, name, cleanTitle, year, poster, categoryId, ext, tmdbId, rating10, addedAt, relPath FROM vod_movies WHERE categoryId = ? AND (name LIKE ? OR cleanTitle LIKE ?) ORDER BY rowid ASC LIMIT ?"; args.Add(categoryId); args.Add("%" + q + "%"); args.Add("%" + q + "%"); args.Add(limit.ToString(CultureInfo.InvariantCulture)); }
                 }
                 else
                 {
-                    int allLimit = lockedCats == null ? limit : Math.Min(20000, limit * 5);
+                    int allLimit = allowed == null ? limit : Math.Min(20000, limit * 5);
                     if (q.Length == 0) { sql = "SELECT streamId, name, cleanTitle, year, poster, categoryId, ext, tmdbId, rating10, addedAt, relPath FROM vod_movies ORDER BY rowid ASC LIMIT ?"; args.Add(allLimit.ToString(CultureInfo.InvariantCulture)); }
                     else { sql = "SELECT streamId, name, cleanTitle, year, poster, categoryId, ext, tmdbId, rating10, addedAt, relPath FROM vod_movies WHERE name LIKE ? OR cleanTitle LIKE ? ORDER BY rowid ASC LIMIT ?"; args.Add("%" + q + "%"); args.Add("%" + q + "%"); args.Add(allLimit.ToString(CultureInfo.InvariantCulture)); }
                 }
@@ -1505,7 +1505,7 @@ namespace SolneVo {
                 // 240 a category query's "240" becomes "720", while an unrestricted ALL or
                 // RECENTLY_ADDED query's "1200" is left unchanged.
                 if (args.Count > 0 && args[args.Count - 1] == limit.ToString(CultureInfo.InvariantCulture)) args[args.Count - 1] = queryLimit.ToString(CultureInfo.InvariantCulture);
-                movies = DeduplicateMovies(RunVodQuery(pl, opened, overlay, sql, args, lockedCats, hideSet, queryLimit, isNeutralCategory), limit);
+                movies = DeduplicateMovies(RunVodQuery(pl, opened, overlay, sql, args, allowed, hideSet, queryLimit, isNeutralCategory), limit);
             }
 
             switch (sort)
@@ -1555,7 +1555,7 @@ namespace SolneVo {
         {
             var opened = GetOpened(pl);
             if (opened == null) return new List<VodMovieEntity>();
-            var lockedCats = opened.AllowedCategoryIds("VOD", pl.allowedPrefixes);
+            var allowed = opened.AllowedCategoryIds("VOD", pl.allowedPrefixes);
             var map = new Dictionary<string, VodMovieEntity>(StringComparer.OrdinalIgnoreCase);
 
             // Variants cached under "playlistId|seedStreamId" seed the map before any database
@@ -1572,7 +1572,7 @@ namespace SolneVo {
             foreach (string title in new[] { cleanTitle, sanitizedCleanTitle }.Where(x => !string.IsNullOrWhiteSpace(x)).Select(x => x.Trim()).Distinct(StringComparer.OrdinalIgnoreCase))
             {
                 const string exactMatchSql = "SELECT streamId, name, cleanTitle, year, poster, categoryId, ext, tmdbId, rating10, addedAt, relPath FROM vod_movies WHERE cleanTitle = ? COLLATE NOCASE LIMIT 100";
-                foreach (var movie in RunVodQuery(pl, opened, overlay, exactMatchSql, new List<string> { title }, lockedCats, new HashSet<string>(), 100, false))
+                foreach (var movie in RunVodQuery(pl, opened, overlay, exactMatchSql, new List<string> { title }, allowed, new HashSet<string>(), 100, false))
                     map[movie.streamId] = movie;
 
                 // Prefix matching, e.g. "Alien%", only runs for titles of three or more characters
@@ -1580,7 +1580,7 @@ namespace SolneVo {
                 if (title.Length >= 3)
                 {
                     const string prefixMatchSql = "SELECT streamId, name, cleanTitle, year, poster, categoryId, ext, tmdbId, rating10, addedAt, relPath FROM vod_movies WHERE cleanTitle LIKE ? COLLATE NOCASE LIMIT 100";
-                    foreach (var movie in RunVodQuery(pl, opened, overlay, prefixMatchSql, new List<string> { title + "%" }, lockedCats, new HashSet<string>(), 100, false))
+                    foreach (var movie in RunVodQuery(pl, opened, overlay, prefixMatchSql, new List<string> { title + "%" }, allowed, new HashSet<string>(), 100, false))
                         map[movie.streamId] = movie;
                 }
             }
@@ -1589,7 +1589,7 @@ namespace SolneVo {
             if (tmdbId > 0)
             {
                 const string tmdbSql = "SELECT streamId, name, cleanTitle, year, poster, categoryId, ext, tmdbId, rating10, addedAt, relPath FROM vod_movies WHERE tmdbId = ? LIMIT 100";
-                foreach (var movie in RunVodQuery(pl, opened, overlay, tmdbSql, new List<string> { tmdbId.ToString(CultureInfo.InvariantCulture) }, lockedCats, new HashSet<string>(), 100, false))
+                foreach (var movie in RunVodQuery(pl, opened, overlay, tmdbSql, new List<string> { tmdbId.ToString(CultureInfo.InvariantCulture) }, allowed, new HashSet<string>(), 100, false))
                     map[movie.streamId] = movie;
             }
 
@@ -1626,14 +1626,14 @@ namespace SolneVo {
             if (corePattern.Length >= 5)
             {
                 const string coreSql = "SELECT streamId, name, cleanTitle, year, poster, categoryId, ext, tmdbId, rating10, addedAt, relPath FROM vod_movies WHERE cleanTitle LIKE ? COLLATE NOCASE LIMIT 140";
-                foreach (var movie in RunVodQuery(pl, opened, overlay, coreSql, new List<string> { corePattern }, lockedCats, new HashSet<string>(), 140, false))
+                foreach (var movie in RunVodQuery(pl, opened, overlay, coreSql, new List<string> { corePattern }, allowed, new HashSet<string>(), 140, false))
                     map[movie.streamId] = movie;
                 // The raw-name search runs only if the cleanTitle pattern still leaves at most one
                 // match.
                 if (alternates().Count <= 1)
                 {
                     const string nameSql = "SELECT streamId, name, cleanTitle, year, poster, categoryId, ext, tmdbId, rating10, addedAt, relPath FROM vod_movies WHERE name LIKE ? LIMIT 140";
-                    foreach (var movie in RunVodQuery(pl, opened, overlay, nameSql, new List<string> { corePattern }, lockedCats, new HashSet<string>(), 140, false))
+                    foreach (var movie in RunVodQuery(pl, opened, overlay, nameSql, new List<string> { corePattern }, allowed, new HashSet<string>(), 140, false))
                         map[movie.streamId] = movie;
                 }
             }
