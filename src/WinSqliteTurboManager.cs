@@ -1693,14 +1693,14 @@ namespace SolneVo {
 
             // Blank titles are removed and the rest are trimmed, deduplicated ignoring case, and
             // capped at 80. Example: [" Heat ", "heat", ""] becomes ["Heat"].
-            var cast = (titles ?? Enumerable.Empty<string>()).Where(x => !string.IsNullOrWhiteSpace(x)).Select(x => x.Trim()).Distinct(StringComparer.OrdinalIgnoreCase).Take(80).ToList();
+            var trimmedTitles = (titles ?? Enumerable.Empty<string>()).Where(x => !string.IsNullOrWhiteSpace(x)).Select(x => x.Trim()).Distinct(StringComparer.OrdinalIgnoreCase).Take(80).ToList();
             // The title pass runs only when the id pass left room and at least one title remains.
-            if (byStreamId.Count < limit && cast.Count > 0) {
-                var placeholders = string.Join(",", cast.Select(_ => "?"));
+            if (byStreamId.Count < limit && trimmedTitles.Count > 0) {
+                var placeholders = string.Join(",", trimmedTitles.Select(_ => "?"));
                 // COLLATE NOCASE makes the cleanTitle comparison ignore ASCII case, in step with
                 // the case-insensitive dedup of the titles.
                 var sql = "SELECT streamId, name, cleanTitle, year, poster, categoryId, ext, tmdbId, rating10, addedAt, relPath FROM vod_movies WHERE cleanTitle COLLATE NOCASE IN (" + placeholders + ") ORDER BY rating10 DESC, addedAt DESC LIMIT 100";
-                foreach (var row in RunVodQuery(pl, opened, overlay, sql, cast, allowed, hiddenIds, 100, excludeLocked: true)) {
+                foreach (var row in RunVodQuery(pl, opened, overlay, sql, trimmedTitles, allowed, hiddenIds, 100, excludeLocked: true)) {
                     if (!byStreamId.ContainsKey(row.streamId)) byStreamId[row.streamId] = row;
                     if (byStreamId.Count >= limit) break;
                 }
@@ -1737,11 +1737,11 @@ namespace SolneVo {
 
             // Titles are cleaned the same way as in the movie lookup: trimmed, deduplicated
             // ignoring case, and capped at 80.
-            var cast = (titles ?? Enumerable.Empty<string>()).Where(x => !string.IsNullOrWhiteSpace(x)).Select(x => x.Trim()).Distinct(StringComparer.OrdinalIgnoreCase).Take(80).ToList();
-            if (byId.Count < limit && cast.Count > 0) {
-                var placeholders = string.Join(",", cast.Select(_ => "?"));
+            var trimmedTitles = (titles ?? Enumerable.Empty<string>()).Where(x => !string.IsNullOrWhiteSpace(x)).Select(x => x.Trim()).Distinct(StringComparer.OrdinalIgnoreCase).Take(80).ToList();
+            if (byId.Count < limit && trimmedTitles.Count > 0) {
+                var placeholders = string.Join(",", trimmedTitles.Select(_ => "?"));
                 var sql = "SELECT seriesId, name, cleanTitle, year, poster, categoryId, tmdbId, rating10, genres, lastModified FROM tv_series WHERE cleanTitle COLLATE NOCASE IN (" + placeholders + ") ORDER BY rating10 DESC, lastModified DESC LIMIT 100";
-                foreach (var row in RunSeriesQuery(pl, opened, overlay, sql, cast, allowed, hiddenIds, 100, excludeLocked: true)) {
+                foreach (var row in RunSeriesQuery(pl, opened, overlay, sql, trimmedTitles, allowed, hiddenIds, 100, excludeLocked: true)) {
                     if (!byId.ContainsKey(row.seriesId)) byId[row.seriesId] = row;
                     if (byId.Count >= limit) break;
                 }
@@ -1887,7 +1887,7 @@ namespace SolneVo {
             var lockedCatIds = GetLockedCategoryIds(opened, "VOD", overlay);
             // Builds one control per targetId, ignoring case; if targetIds repeat, the first
             // control is kept.
-            var controlsByTmdb = overlay.mediaControls
+            var controlsByStreamId = overlay.mediaControls
                 .Where(c => c.targetType == "MOVIE")
                 .GroupBy(c => c.targetId, StringComparer.OrdinalIgnoreCase)
                 .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
@@ -1938,7 +1938,7 @@ namespace SolneVo {
                         catName = opened.VodCatNames.TryGetValue(catId, out catName) ? catName : "Movies";
                         overlay.movieWatches.TryGetValue(streamId, out CloudMovieProgress watch);
                         overlay.enrichedMovies.TryGetValue(streamId, out VodMovieEntity enriched);
-                        controlsByTmdb.TryGetValue(streamId, out UserMediaControlEntity control);
+                        controlsByStreamId.TryGetValue(streamId, out UserMediaControlEntity control);
                         // A movie counts as adult if its category is locked or IsAdultText flags
                         // its name or category name. It is locked if adult or if the user's
                         // control locks it.
@@ -2064,16 +2064,16 @@ namespace SolneVo {
                 // chosen category keeps them.
                 bool isGroupFilter = string.IsNullOrEmpty(categoryId) || categoryId == "ALL" || categoryId == "RECENTLY_ADDED";
                 // Example: limit 240 gives 720; the value is capped at 3600.
-                int scanFactor = Math.Min(3600, limit * 3);
+                int queryLimit = Math.Min(3600, limit * 3);
 
                 // The LIMIT value is always the last bind. If it equals limit, it is raised to
-                // scanFactor: a specific category with limit 240 reads up to 720 rows. A scan size
+                // queryLimit: a specific category with limit 240 reads up to 720 rows. A scan size
                 // already raised, such as 1200, is kept.
                 if (binds.Count > 0 && binds[binds.Count - 1] == limit.ToString(System.Globalization.CultureInfo.InvariantCulture)) {
-                    binds[binds.Count - 1] = scanFactor.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                    binds[binds.Count - 1] = queryLimit.ToString(System.Globalization.CultureInfo.InvariantCulture);
                 }
-                // scanFactor also caps how many rows RunSeriesQuery accepts before deduplication.
-                var raw = RunSeriesQuery(pl, opened, overlay, sql, binds, allowed, hiddenIds, scanFactor, excludeLocked: isGroupFilter);
+                // queryLimit also caps how many rows RunSeriesQuery accepts before deduplication.
+                var raw = RunSeriesQuery(pl, opened, overlay, sql, binds, allowed, hiddenIds, queryLimit, excludeLocked: isGroupFilter);
                 results = DeduplicateSeries(raw, limit);
             }
 
