@@ -2125,17 +2125,17 @@ namespace SolneVo {
 
             // Used only when `isF1` is set, to drop channels whose name or category mentions
             // another racing series. A null or empty input counts as no match.
-            bool IsNonF1Motorsport(string cif)
+            bool IsNonF1Motorsport(string text)
             {
-                if (string.IsNullOrEmpty(cif)) return false;
-                string cifLow = cif.ToLowerInvariant();
-                return cifLow.Contains("motogp")
-                    || cifLow.Contains("moto2")
-                    || cifLow.Contains("moto3")
-                    || cifLow.Contains("nascar")
-                    || cifLow.Contains("indycar")
-                    || cifLow.Contains("superbike")
-                    || cifLow.Contains("rally");
+                if (string.IsNullOrEmpty(text)) return false;
+                string textLow = text.ToLowerInvariant();
+                return textLow.Contains("motogp")
+                    || textLow.Contains("moto2")
+                    || textLow.Contains("moto3")
+                    || textLow.Contains("nascar")
+                    || textLow.Contains("indycar")
+                    || textLow.Contains("superbike")
+                    || textLow.Contains("rally");
             }
 
             // The token lists from `SportTokens` are the team terms used in every name and title comparison
@@ -2206,7 +2206,7 @@ namespace SolneVo {
 
             // Holds channels found only by name, keyed by stream id. Later guide-based hits remove
             // their entries, and whatever remains is scored at the end as loose references.
-            var replayMap = new Dictionary<string, (LiveChannelEntity ch, int score, string tag)>(StringComparer.OrdinalIgnoreCase);
+            var nameMatches = new Dictionary<string, (LiveChannelEntity ch, int score, string tag)>(StringComparer.OrdinalIgnoreCase);
 
             // NATIVE REPLAY DETECTION FOR FINISHED MATCHES
             if (isFinishedMatch)
@@ -2233,7 +2233,7 @@ namespace SolneVo {
                     var epgReplayFbMap = new Dictionary<string, (long s, long e, string title, int score)>(StringComparer.OrdinalIgnoreCase);
                     // A title containing any of these keywords, compared case-insensitively, earns
                     // a 35-point bonus.
-                    string[] replayKw2 = new[] { "replay", "highlights", "highlight", "review", "resumen", "rediffusion", "إعادة", "اعادة", "ملخص" };
+                    string[] replayKeywords = new[] { "replay", "highlights", "highlight", "review", "resumen", "rediffusion", "إعادة", "اعادة", "ملخص" };
 
                     // The statement is prepared, stepped and finalized inside the lock so no other
                     // query interleaves on the same database handle.
@@ -2286,7 +2286,7 @@ namespace SolneVo {
                                     // Both bounds are inclusive, so a programme ending exactly now
                                     // still counts as live.
                                     bool isLiveNow = (s <= nowUtc && e >= nowUtc);
-                                    bool isReplayHint = replayKw2.Any(rw => pTitle.IndexOf(rw, StringComparison.OrdinalIgnoreCase) >= 0);
+                                    bool isReplayHint = replayKeywords.Any(rw => pTitle.IndexOf(rw, StringComparison.OrdinalIgnoreCase) >= 0);
                                     // Example: a programme airing now whose title contains
                                     // "highlights" scores 960 + 35 = 995. A future one without a
                                     // keyword scores 840.
@@ -2455,7 +2455,7 @@ namespace SolneVo {
 
                                 // A later row with the same stream id overwrites an earlier one,
                                 // whatever its score.
-                                if (score > 0) replayMap[ch.streamId] = (ch, score, tag);
+                                if (score > 0) nameMatches[ch.streamId] = (ch, score, tag);
                             }
                         }
                         finally { NativeSqlite.sqlite3_finalize(stmt); }
@@ -2503,7 +2503,7 @@ namespace SolneVo {
                                 // Removing the name-based entry means the final de-duplication
                                 // sees only this verified entry for the stream, even if the name
                                 // tier had scored higher.
-                                replayMap.Remove(ch.streamId); // ให้ verified EPG เป็นคนนำ
+                                nameMatches.Remove(ch.streamId); // ให้ verified EPG เป็นคนนำ
                             }
                         }
                         finally { NativeSqlite.sqlite3_finalize(stmt); }
@@ -2520,8 +2520,8 @@ namespace SolneVo {
             // It runs for live and upcoming matches alike.
             if (epgCatStandard != null && fallbackTerms.Count > 0)
             {
-                long nowUtc2 = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-                long windowEndUtc = nowUtc2 + 6L * 3600L; // Only near current date/time (next 6 hours)
+                long nowUtc = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+                long windowEndUtc = nowUtc + 6L * 3600L; // Only near current date/time (next 6 hours)
                 string titleCond = string.Join(" OR ", fallbackTerms.Select(_ => "title LIKE ?"));
                 string epgSearchQ = "SELECT channelEpgId, startEpochSec, endEpochSec, title FROM epg_programs "
                                   + "WHERE endEpochSec > ? AND startEpochSec < ? AND (" + titleCond + ") "
@@ -2538,14 +2538,14 @@ namespace SolneVo {
                     {
                         try
                         {
-                            NativeSqlite.sqlite3_bind_int64(stmt, 1, nowUtc2);
+                            NativeSqlite.sqlite3_bind_int64(stmt, 1, nowUtc);
                             NativeSqlite.sqlite3_bind_int64(stmt, 2, windowEndUtc);
                             for (int i = 0; i < fallbackTerms.Count; i++) NativeSqlite.BindText(stmt, i + 3, "%" + fallbackTerms[i] + "%");
                             while (NativeSqlite.sqlite3_step(stmt) == NativeSqlite.SQLITE_ROW)
                             {
                                 string epgId = NativeSqlite.ColString(stmt, 0);
                                 long s = NativeSqlite.ColLong(stmt, 1);
-                                long ee = NativeSqlite.ColLong(stmt, 2);
+                                long e = NativeSqlite.ColLong(stmt, 2);
                                 string title = NativeSqlite.ColString(stmt, 3);
                                 if (string.IsNullOrEmpty(epgId) || string.IsNullOrEmpty(title)) continue;
                                 string titleLow = title.ToLowerInvariant();
@@ -2558,7 +2558,7 @@ namespace SolneVo {
                                 // third single-team title would not.
                                 if (!titleMatches.TryGetValue(epgId, out var existing) || (dualHit && !existing.dualHit))
                                 {
-                                    titleMatches[epgId] = (s, ee, title, dualHit);
+                                    titleMatches[epgId] = (s, e, title, dualHit);
                                 }
                             }
                         }
@@ -2594,19 +2594,19 @@ namespace SolneVo {
                                     // for example because of case differences, are skipped.
                                     if (!titleMatches.TryGetValue(ch.epgChannelId ?? "", out var m)) continue;
 
-                                    bool airing = m.s <= nowUtc2 && m.e >= nowUtc2;
+                                    bool airing = m.s <= nowUtc && m.e >= nowUtc;
                                     // Both-team titles outrank single-team ones. An airing dual
                                     // hit (990) tops every other score in the method, while a
                                     // single-team programme not yet airing gets 730.
                                     int score = m.dualHit ? (airing ? 990 : 870) : (airing ? 810 : 730);
                                     string tag = airing ? "LIVE EPG" : "NEXT";
-                                    string isoMetaFb = DateTimeOffset.FromUnixTimeSeconds(m.s).ToLocalTime().ToString("HH:mm")
+                                    string timeText = DateTimeOffset.FromUnixTimeSeconds(m.s).ToLocalTime().ToString("HH:mm")
                                         + " – " + DateTimeOffset.FromUnixTimeSeconds(m.e).ToLocalTime().ToString("HH:mm");
-                                    scored.Add((score, ch, tag, m.title, isoMetaFb));
+                                    scored.Add((score, ch, tag, m.title, timeText));
                                     // The guide hit replaces any name-only entry for the same
                                     // stream, so the channel is represented by its programme
                                     // rather than its name tier.
-                                    replayMap.Remove(ch.streamId); // ให้ EPG Live program เป็นคนนำ
+                                    nameMatches.Remove(ch.streamId); // ให้ EPG Live program เป็นคนนำ
                                 }
                             }
                             finally { NativeSqlite.sqlite3_finalize(stmt); }
@@ -2617,7 +2617,7 @@ namespace SolneVo {
 
             // Only name-matched channels not claimed by a guide stage remain. The best 40 by score
             // are loaded with now/next guide data in one call.
-            var looseRefs = replayMap.Values
+            var looseRefs = nameMatches.Values
                 .OrderByDescending(x => x.score)
                 .Take(40)
                 .Select(x => x.ch)
@@ -2629,16 +2629,16 @@ namespace SolneVo {
                 AttachNowNextEpg(epgCatStandard ?? cat, pl.id, looseRefs);
                 foreach (var looseCh in looseRefs)
                 {
-                    var meta = replayMap[looseCh.streamId];
+                    var meta = nameMatches[looseCh.streamId];
                     // The displayed programme falls back from the current programme to the next
                     // one, then to the category name, then to an empty string. A time window is
                     // shown only when a current programme exists.
                     string matchedProgram = looseCh.nowProgram?.title ?? looseCh.nextProgram?.title ?? looseCh.categoryName ?? "";
-                    string isoMetaFb = looseCh.nowProgram != null
+                    string timeText = looseCh.nowProgram != null
                         ? DateTimeOffset.FromUnixTimeSeconds(looseCh.nowProgram.startEpochSec).ToLocalTime().ToString("HH:mm")
                           + " – " + DateTimeOffset.FromUnixTimeSeconds(looseCh.nowProgram.endEpochSec).ToLocalTime().ToString("HH:mm")
                         : "";
-                    scored.Add((meta.score, looseCh, meta.tag, matchedProgram, isoMetaFb));
+                    scored.Add((meta.score, looseCh, meta.tag, matchedProgram, timeText));
                 }
             }
 
