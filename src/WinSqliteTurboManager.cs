@@ -3043,10 +3043,10 @@ namespace SolneVo {
 
             // Links are narrowed to this platform once and then split by exact Kind strings; a
             // link whose Kind is not exactly VOD, SERIES or LIVE lands in no tab.
-            List<PlatformCatLink> pl0 = LoadTrimmedPlatformLinks(pl, opened, overlay).Where(l => l.PlatformId == platformId).ToList();
-            List<PlatformCatLink> vodCats = pl0.Where(l => l.Kind == "VOD").ToList();
-            List<PlatformCatLink> serCats = pl0.Where(l => l.Kind == "SERIES").ToList();
-            List<PlatformCatLink> livCats = pl0.Where(l => l.Kind == "LIVE").ToList();
+            List<PlatformCatLink> platformLinks = LoadTrimmedPlatformLinks(pl, opened, overlay).Where(l => l.PlatformId == platformId).ToList();
+            List<PlatformCatLink> vodCats = platformLinks.Where(l => l.Kind == "VOD").ToList();
+            List<PlatformCatLink> serCats = platformLinks.Where(l => l.Kind == "SERIES").ToList();
+            List<PlatformCatLink> livCats = platformLinks.Where(l => l.Kind == "LIVE").ToList();
 
             // The tab is trimmed and uppercased, so " movies " resolves to MOVIES.
             string selTab = (tab ?? "").Trim().ToUpperInvariant();
