@@ -2227,10 +2227,10 @@ namespace SolneVo {
                     // One `title LIKE ?` placeholder is generated per term, joined with OR. The
                     // terms are bound as parameters, never spliced into the SQL.
                     string termCond = string.Join(" OR ", terms.Select(_ => "title LIKE ?"));
-                    string epgFbQ = "SELECT channelEpgId, startEpochSec, endEpochSec, title FROM epg_programs "
+                    string replaySql = "SELECT channelEpgId, startEpochSec, endEpochSec, title FROM epg_programs "
                                  + "WHERE endEpochSec > ? AND startEpochSec < ? AND (" + termCond + ") "
                                  + "ORDER BY startEpochSec ASC LIMIT 320";
-                    var epgReplayFbMap = new Dictionary<string, (long s, long e, string title, int score)>(StringComparer.OrdinalIgnoreCase);
+                    var replayByEpgId = new Dictionary<string, (long s, long e, string title, int score)>(StringComparer.OrdinalIgnoreCase);
                     // A title containing any of these keywords, compared case-insensitively, earns
                     // a 35-point bonus.
                     string[] replayKeywords = new[] { "replay", "highlights", "highlight", "review", "resumen", "rediffusion", "إعادة", "اعادة", "ملخص" };
@@ -2241,7 +2241,7 @@ namespace SolneVo {
                     {
                         // A failed prepare (zero handle) silently skips this stage, leaving the
                         // map empty.
-                        nint stmt = NativeSqlite.Prepare(epgCat.DbHandle, epgFbQ);
+                        nint stmt = NativeSqlite.Prepare(epgCat.DbHandle, replaySql);
                         if (stmt != IntPtr.Zero)
                         {
                             try
@@ -2295,8 +2295,8 @@ namespace SolneVo {
                                     // Per guide id, only the highest-scoring programme is kept.
                                     // Ties keep the earlier-starting one because rows arrive
                                     // ordered by start time.
-                                    if (!epgReplayFbMap.TryGetValue(chId, out var existing) || score > existing.score)
-                                        epgReplayFbMap[chId] = (s, e, pTitle, score);
+                                    if (!replayByEpgId.TryGetValue(chId, out var existing) || score > existing.score)
+                                        replayByEpgId[chId] = (s, e, pTitle, score);
                                 }
                             }
                             finally { NativeSqlite.sqlite3_finalize(stmt); }
@@ -2304,11 +2304,11 @@ namespace SolneVo {
                     }
 
 
-                    if (epgReplayFbMap.Count > 0)
+                    if (replayByEpgId.Count > 0)
                     {
                         // At most 120 guide ids are looked up in one statement. Ids are
                         // lower-cased to match the `lower(epgId)` comparison in the query.
-                        var batch = epgReplayFbMap.Keys.Take(120).ToList();
+                        var batch = replayByEpgId.Keys.Take(120).ToList();
                         string inClause = string.Join(",", batch.Select(_ => "?"));
                         string q = "SELECT streamId, num, name, logo, categoryId, epgId, catchupDays, relPath FROM live_channels WHERE lower(epgId) IN (" + inClause + ") LIMIT 260";
                         lock (cat.QueryLock)
@@ -2337,7 +2337,7 @@ namespace SolneVo {
                                         // guide id. The dictionary is case-insensitive, so a case
                                         // difference from the lower-cased SQL match still finds
                                         // it.
-                                        if (epgReplayFbMap.TryGetValue(ch.epgChannelId ?? "", out var m))
+                                        if (replayByEpgId.TryGetValue(ch.epgChannelId ?? "", out var m))
                                         {
                                             string tag = (m.s <= nowUtc && m.e >= nowUtc) ? "REPLAY LIVE" : "REPLAY EPG";
                                             // Starts within 14 hours show only the time. Farther
@@ -2468,10 +2468,10 @@ namespace SolneVo {
             if (verifiedEpgSet.Count > 0)
             {
                 string inClause = string.Join(",", verifiedEpgSet.Select(_ => "?"));
-                string verFbQ = "SELECT streamId, num, name, logo, categoryId, epgId, catchupDays, relPath FROM live_channels WHERE lower(epgId) IN (" + inClause + ") LIMIT 120";
+                string verifiedSql = "SELECT streamId, num, name, logo, categoryId, epgId, catchupDays, relPath FROM live_channels WHERE lower(epgId) IN (" + inClause + ") LIMIT 120";
                 lock (cat.QueryLock)
                 {
-                    nint stmt = NativeSqlite.Prepare(cat.DbHandle, verFbQ);
+                    nint stmt = NativeSqlite.Prepare(cat.DbHandle, verifiedSql);
                     if (stmt != IntPtr.Zero)
                     {
                         try
