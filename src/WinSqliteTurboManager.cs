@@ -347,7 +347,7 @@ namespace SolneVo {
             // SQLite step result 100 means a row is available. When the meta table is missing,
             // Prepare gives IntPtr.Zero and the defaults of 0 remain.
             if (stM != IntPtr.Zero) {
-                while (NativeSqlite.sqlite3_step(stM) == 100) {
+                while (NativeSqlite.sqlite3_step(stM) == NativeSqlite.SQLITE_ROW) {
                     var k = NativeSqlite.ColString(stM, 0);
                     var v = NativeSqlite.ColString(stM, 1);
                     // Unknown keys are ignored. A value that does not parse leaves the field at 0,
@@ -369,7 +369,7 @@ namespace SolneVo {
             var urlDictList = new List<string>();
             var stU = NativeSqlite.Prepare(db, "SELECT id, prefix FROM url_dict ORDER BY id ASC");
             if (stU != IntPtr.Zero) {
-                while (NativeSqlite.sqlite3_step(stU) == 100) {
+                while (NativeSqlite.sqlite3_step(stU) == NativeSqlite.SQLITE_ROW) {
                     int id = NativeSqlite.ColInt(stU, 0);
                     var pre = NativeSqlite.ColString(stU, 1);
                     while (urlDictList.Count <= id) urlDictList.Add("");
@@ -390,7 +390,7 @@ namespace SolneVo {
             // categories
             var stC = NativeSqlite.Prepare(db, "SELECT kind, categoryId, name, prefix, sortOrder, isAdult, itemCount FROM categories ORDER BY sortOrder ASC, name ASC");
             if (stC != IntPtr.Zero) {
-                while (NativeSqlite.sqlite3_step(stC) == 100) {
+                while (NativeSqlite.sqlite3_step(stC) == NativeSqlite.SQLITE_ROW) {
                     var kind = NativeSqlite.ColString(stC, 0);
                     // A row with an empty kind is treated as LIVE. Later on, any kind other than
                     // VOD or SERIES also lands in the live maps.
@@ -999,9 +999,9 @@ namespace SolneVo {
             } else {
                 // With an allow set, disallowed rows are skipped after reading, so six times the
                 // limit is read, capped at 20000. With limit 350 that is 2100 rows.
-                int rarlim = livAllow == null ? limit : Math.Min(20000, limit * 6);
-                if (q.Length == 0) { sql = "SELECT streamId, num, name, logo, categoryId, epgId, catchupDays, relPath FROM live_channels ORDER BY rowid ASC LIMIT ?"; pars.Add(rarlim.ToString(CultureInfo.InvariantCulture)); }
-                else { sql = "SELECT streamId, num, name, logo, categoryId, epgId, catchupDays, relPath FROM live_channels WHERE name LIKE ? ORDER BY rowid ASC LIMIT ?"; pars.Add("%" + q + "%"); pars.Add(rarlim.ToString(CultureInfo.InvariantCulture)); }
+                int readLimit = livAllow == null ? limit : Math.Min(20000, limit * 6);
+                if (q.Length == 0) { sql = "SELECT streamId, num, name, logo, categoryId, epgId, catchupDays, relPath FROM live_channels ORDER BY rowid ASC LIMIT ?"; pars.Add(readLimit.ToString(CultureInfo.InvariantCulture)); }
+                else { sql = "SELECT streamId, num, name, logo, categoryId, epgId, catchupDays, relPath FROM live_channels WHERE name LIKE ? ORDER BY rowid ASC LIMIT ?"; pars.Add("%" + q + "%"); pars.Add(readLimit.ToString(CultureInfo.InvariantCulture)); }
             }
             var res = new List<LiveChannelEntity>();
             // Both category sets are only applied when filterCatLock is true.
@@ -1150,13 +1150,13 @@ namespace SolneVo {
             var livAllow = opened.AllowedCategoryIds("LIVE", pl.allowedPrefixes);
             var hiddenCh = new HashSet<string>(overlay.mediaControls.Where(c => c.targetType == "LIVE_CHANNEL" && c.isHidden).Select(c => c.targetId), StringComparer.OrdinalIgnoreCase);
             var ctrlMap = overlay.mediaControls.Where(c => c.targetType == "LIVE_CHANNEL").GroupBy(c => c.targetId, StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
-            var q0 = (query ?? "").Trim();
+            var q = (query ?? "").Trim();
             if (categoryId == "FAVORITES") {
                 // Keeps favourites that have replay and are not locked. The query matches as a
                 // case-insensitive substring of the channel name or category name, and an empty
                 // query keeps them all.
                 return QueryLiveByIds(pl, opened, overlay, overlay.favChannels, ctrlMap)
-                    .Where(c => c.hasCatchup && !c.isLocked && (q0.Length == 0 || (c.name ?? "").IndexOf(q0, StringComparison.OrdinalIgnoreCase) >= 0 || (c.categoryName ?? "").IndexOf(q0, StringComparison.OrdinalIgnoreCase) >= 0))
+                    .Where(c => c.hasCatchup && !c.isLocked && (q.Length == 0 || (c.name ?? "").IndexOf(q, StringComparison.OrdinalIgnoreCase) >= 0 || (c.categoryName ?? "").IndexOf(q, StringComparison.OrdinalIgnoreCase) >= 0))
                     .Take(limit).ToList();
             }
             // A category outside the allow set returns an empty list before any SQL is built.
@@ -1172,14 +1172,14 @@ namespace SolneVo {
             var catchupExt = format == "m3u8" ? ".ts" : ".m3u8";
             string sql;
             var pars = new List<string>();
-            if (q0.Length == 0) {
+            if (q.Length == 0) {
                 sql = "SELECT streamId, num, name, logo, categoryId, epgId, catchupDays, relPath FROM live_channels WHERE catchupDays > 0 AND categoryId = ? ORDER BY num ASC, rowid ASC LIMIT ?";
                 pars.Add(categoryId);
                 pars.Add(limit.ToString(CultureInfo.InvariantCulture));
             } else {
                 sql = "SELECT streamId, num, name, logo, categoryId, epgId, catchupDays, relPath FROM live_channels WHERE catchupDays > 0 AND categoryId = ? AND name LIKE ? ORDER BY num ASC, rowid ASC LIMIT ?";
                 pars.Add(categoryId);
-                pars.Add("%" + q0 + "%");
+                pars.Add("%" + q + "%");
                 pars.Add(limit.ToString(CultureInfo.InvariantCulture));
             }
             var res = new List<LiveChannelEntity>();
@@ -1370,11 +1370,11 @@ namespace SolneVo {
             // The window runs 64800 seconds, 18 hours, ahead of now.
             long ahead = now + 64800L;
 
-            string inClause2 = string.Join(",", epgIds.Select(_ => "?"));
+            string inClause = string.Join(",", epgIds.Select(_ => "?"));
             // Programs overlap the window when they end after now and start before the horizon;
             // one that ends exactly at now is excluded.
             string sql = "SELECT rowid, channelEpgId, startEpochSec, endEpochSec, title, description FROM epg_programs " +
-                         "WHERE channelEpgId IN (" + inClause2 + ") AND endEpochSec > ? AND startEpochSec < ? ORDER BY startEpochSec ASC";
+                         "WHERE channelEpgId IN (" + inClause + ") AND endEpochSec > ? AND startEpochSec < ? ORDER BY startEpochSec ASC";
 
             var grouped = new Dictionary<string, List<EpgProgramEntity>>(StringComparer.OrdinalIgnoreCase);
             lock (opened.QueryLock)
@@ -1459,7 +1459,7 @@ namespace SolneVo {
             if (opened == null) return new List<VodMovieEntity>();
             // Null means no category restriction applies; a non-null set limits which categories
             // may be shown and widens the over-fetch below.
-            var lockedCats = opened.AllowedCategoryIds("VOD", pl.allowedPrefixes);
+            var allowed = opened.AllowedCategoryIds("VOD", pl.allowedPrefixes);
             var hideSet = new HashSet<string>(overlay.mediaControls.Where(c => c.targetType == "MOVIE" && c.isHidden).Select(c => c.targetId), StringComparer.OrdinalIgnoreCase);
 
             List<VodMovieEntity> movies;
@@ -1481,20 +1481,20 @@ namespace SolneVo {
                 {
                     // With a category restriction more rows are fetched, five times the limit up
                     // to 20000, e.g. 240 becomes 1200.
-                    int recentLimit = lockedCats == null ? limit : Math.Min(20000, limit * 5);
+                    int recentLimit = allowed == null ? limit : Math.Min(20000, limit * 5);
                     if (q.Length == 0) { sql = "SELECT streamId, name, cleanTitle, year, poster, categoryId, ext, tmdbId, rating10, addedAt, relPath FROM vod_movies ORDER BY addedAt DESC, rowid DESC LIMIT ?"; args.Add(recentLimit.ToString(CultureInfo.InvariantCulture)); }
                     else { sql = "SELECT streamId, name, cleanTitle, year, poster, categoryId, ext, tmdbId, rating10, addedAt, relPath FROM vod_movies WHERE name LIKE ? OR cleanTitle LIKE ? ORDER BY addedAt DESC, rowid DESC LIMIT ?"; args.Add("%" + q + "%"); args.Add("%" + q + "%"); args.Add(recentLimit.ToString(CultureInfo.InvariantCulture)); }
                 }
                 else if (!string.IsNullOrEmpty(categoryId) && categoryId != "ALL")
                 {
                     // A category outside the allowed set returns nothing without querying.
-                    if (lockedCats != null && !lockedCats.Contains(categoryId)) return new List<VodMovieEntity>();
+                    if (allowed != null && !allowed.Contains(categoryId)) return new List<VodMovieEntity>();
                     if (q.Length == 0) { sql = "SELECT streamId, name, cleanTitle, year, poster, categoryId, ext, tmdbId, rating10, addedAt, relPath FROM vod_movies WHERE categoryId = ? ORDER BY rowid ASC LIMIT ?"; args.Add(categoryId); args.Add(limit.ToString(CultureInfo.InvariantCulture)); }
                     else { sql = "SELECT streamId, name, cleanTitle, year, poster, categoryId, ext, tmdbId, rating10, addedAt, relPath FROM vod_movies WHERE categoryId = ? AND (name LIKE ? OR cleanTitle LIKE ?) ORDER BY rowid ASC LIMIT ?"; args.Add(categoryId); args.Add("%" + q + "%"); args.Add("%" + q + "%"); args.Add(limit.ToString(CultureInfo.InvariantCulture)); }
                 }
                 else
                 {
-                    int allLimit = lockedCats == null ? limit : Math.Min(20000, limit * 5);
+                    int allLimit = allowed == null ? limit : Math.Min(20000, limit * 5);
                     if (q.Length == 0) { sql = "SELECT streamId, name, cleanTitle, year, poster, categoryId, ext, tmdbId, rating10, addedAt, relPath FROM vod_movies ORDER BY rowid ASC LIMIT ?"; args.Add(allLimit.ToString(CultureInfo.InvariantCulture)); }
                     else { sql = "SELECT streamId, name, cleanTitle, year, poster, categoryId, ext, tmdbId, rating10, addedAt, relPath FROM vod_movies WHERE name LIKE ? OR cleanTitle LIKE ? ORDER BY rowid ASC LIMIT ?"; args.Add("%" + q + "%"); args.Add("%" + q + "%"); args.Add(allLimit.ToString(CultureInfo.InvariantCulture)); }
                 }
@@ -1505,7 +1505,7 @@ namespace SolneVo {
                 // 240 a category query's "240" becomes "720", while an unrestricted ALL or
                 // RECENTLY_ADDED query's "1200" is left unchanged.
                 if (args.Count > 0 && args[args.Count - 1] == limit.ToString(CultureInfo.InvariantCulture)) args[args.Count - 1] = queryLimit.ToString(CultureInfo.InvariantCulture);
-                movies = DeduplicateMovies(RunVodQuery(pl, opened, overlay, sql, args, lockedCats, hideSet, queryLimit, isNeutralCategory), limit);
+                movies = DeduplicateMovies(RunVodQuery(pl, opened, overlay, sql, args, allowed, hideSet, queryLimit, isNeutralCategory), limit);
             }
 
             switch (sort)
@@ -1555,7 +1555,7 @@ namespace SolneVo {
         {
             var opened = GetOpened(pl);
             if (opened == null) return new List<VodMovieEntity>();
-            var lockedCats = opened.AllowedCategoryIds("VOD", pl.allowedPrefixes);
+            var allowed = opened.AllowedCategoryIds("VOD", pl.allowedPrefixes);
             var map = new Dictionary<string, VodMovieEntity>(StringComparer.OrdinalIgnoreCase);
 
             // Variants cached under "playlistId|seedStreamId" seed the map before any database
@@ -1572,7 +1572,7 @@ namespace SolneVo {
             foreach (string title in new[] { cleanTitle, sanitizedCleanTitle }.Where(x => !string.IsNullOrWhiteSpace(x)).Select(x => x.Trim()).Distinct(StringComparer.OrdinalIgnoreCase))
             {
                 const string exactMatchSql = "SELECT streamId, name, cleanTitle, year, poster, categoryId, ext, tmdbId, rating10, addedAt, relPath FROM vod_movies WHERE cleanTitle = ? COLLATE NOCASE LIMIT 100";
-                foreach (var movie in RunVodQuery(pl, opened, overlay, exactMatchSql, new List<string> { title }, lockedCats, new HashSet<string>(), 100, false))
+                foreach (var movie in RunVodQuery(pl, opened, overlay, exactMatchSql, new List<string> { title }, allowed, new HashSet<string>(), 100, false))
                     map[movie.streamId] = movie;
 
                 // Prefix matching, e.g. "Alien%", only runs for titles of three or more characters
@@ -1580,7 +1580,7 @@ namespace SolneVo {
                 if (title.Length >= 3)
                 {
                     const string prefixMatchSql = "SELECT streamId, name, cleanTitle, year, poster, categoryId, ext, tmdbId, rating10, addedAt, relPath FROM vod_movies WHERE cleanTitle LIKE ? COLLATE NOCASE LIMIT 100";
-                    foreach (var movie in RunVodQuery(pl, opened, overlay, prefixMatchSql, new List<string> { title + "%" }, lockedCats, new HashSet<string>(), 100, false))
+                    foreach (var movie in RunVodQuery(pl, opened, overlay, prefixMatchSql, new List<string> { title + "%" }, allowed, new HashSet<string>(), 100, false))
                         map[movie.streamId] = movie;
                 }
             }
@@ -1589,7 +1589,7 @@ namespace SolneVo {
             if (tmdbId > 0)
             {
                 const string tmdbSql = "SELECT streamId, name, cleanTitle, year, poster, categoryId, ext, tmdbId, rating10, addedAt, relPath FROM vod_movies WHERE tmdbId = ? LIMIT 100";
-                foreach (var movie in RunVodQuery(pl, opened, overlay, tmdbSql, new List<string> { tmdbId.ToString(CultureInfo.InvariantCulture) }, lockedCats, new HashSet<string>(), 100, false))
+                foreach (var movie in RunVodQuery(pl, opened, overlay, tmdbSql, new List<string> { tmdbId.ToString(CultureInfo.InvariantCulture) }, allowed, new HashSet<string>(), 100, false))
                     map[movie.streamId] = movie;
             }
 
@@ -1626,14 +1626,14 @@ namespace SolneVo {
             if (corePattern.Length >= 5)
             {
                 const string coreSql = "SELECT streamId, name, cleanTitle, year, poster, categoryId, ext, tmdbId, rating10, addedAt, relPath FROM vod_movies WHERE cleanTitle LIKE ? COLLATE NOCASE LIMIT 140";
-                foreach (var movie in RunVodQuery(pl, opened, overlay, coreSql, new List<string> { corePattern }, lockedCats, new HashSet<string>(), 140, false))
+                foreach (var movie in RunVodQuery(pl, opened, overlay, coreSql, new List<string> { corePattern }, allowed, new HashSet<string>(), 140, false))
                     map[movie.streamId] = movie;
                 // The raw-name search runs only if the cleanTitle pattern still leaves at most one
                 // match.
                 if (alternates().Count <= 1)
                 {
                     const string nameSql = "SELECT streamId, name, cleanTitle, year, poster, categoryId, ext, tmdbId, rating10, addedAt, relPath FROM vod_movies WHERE name LIKE ? LIMIT 140";
-                    foreach (var movie in RunVodQuery(pl, opened, overlay, nameSql, new List<string> { corePattern }, lockedCats, new HashSet<string>(), 140, false))
+                    foreach (var movie in RunVodQuery(pl, opened, overlay, nameSql, new List<string> { corePattern }, allowed, new HashSet<string>(), 140, false))
                         map[movie.streamId] = movie;
                 }
             }
@@ -1693,14 +1693,14 @@ namespace SolneVo {
 
             // Blank titles are removed and the rest are trimmed, deduplicated ignoring case, and
             // capped at 80. Example: [" Heat ", "heat", ""] becomes ["Heat"].
-            var cast = (titles ?? Enumerable.Empty<string>()).Where(x => !string.IsNullOrWhiteSpace(x)).Select(x => x.Trim()).Distinct(StringComparer.OrdinalIgnoreCase).Take(80).ToList();
+            var trimmedTitles = (titles ?? Enumerable.Empty<string>()).Where(x => !string.IsNullOrWhiteSpace(x)).Select(x => x.Trim()).Distinct(StringComparer.OrdinalIgnoreCase).Take(80).ToList();
             // The title pass runs only when the id pass left room and at least one title remains.
-            if (byStreamId.Count < limit && cast.Count > 0) {
-                var placeholders = string.Join(",", cast.Select(_ => "?"));
+            if (byStreamId.Count < limit && trimmedTitles.Count > 0) {
+                var placeholders = string.Join(",", trimmedTitles.Select(_ => "?"));
                 // COLLATE NOCASE makes the cleanTitle comparison ignore ASCII case, in step with
                 // the case-insensitive dedup of the titles.
                 var sql = "SELECT streamId, name, cleanTitle, year, poster, categoryId, ext, tmdbId, rating10, addedAt, relPath FROM vod_movies WHERE cleanTitle COLLATE NOCASE IN (" + placeholders + ") ORDER BY rating10 DESC, addedAt DESC LIMIT 100";
-                foreach (var row in RunVodQuery(pl, opened, overlay, sql, cast, allowed, hiddenIds, 100, excludeLocked: true)) {
+                foreach (var row in RunVodQuery(pl, opened, overlay, sql, trimmedTitles, allowed, hiddenIds, 100, excludeLocked: true)) {
                     if (!byStreamId.ContainsKey(row.streamId)) byStreamId[row.streamId] = row;
                     if (byStreamId.Count >= limit) break;
                 }
@@ -1737,11 +1737,11 @@ namespace SolneVo {
 
             // Titles are cleaned the same way as in the movie lookup: trimmed, deduplicated
             // ignoring case, and capped at 80.
-            var cast = (titles ?? Enumerable.Empty<string>()).Where(x => !string.IsNullOrWhiteSpace(x)).Select(x => x.Trim()).Distinct(StringComparer.OrdinalIgnoreCase).Take(80).ToList();
-            if (byId.Count < limit && cast.Count > 0) {
-                var placeholders = string.Join(",", cast.Select(_ => "?"));
+            var trimmedTitles = (titles ?? Enumerable.Empty<string>()).Where(x => !string.IsNullOrWhiteSpace(x)).Select(x => x.Trim()).Distinct(StringComparer.OrdinalIgnoreCase).Take(80).ToList();
+            if (byId.Count < limit && trimmedTitles.Count > 0) {
+                var placeholders = string.Join(",", trimmedTitles.Select(_ => "?"));
                 var sql = "SELECT seriesId, name, cleanTitle, year, poster, categoryId, tmdbId, rating10, genres, lastModified FROM tv_series WHERE cleanTitle COLLATE NOCASE IN (" + placeholders + ") ORDER BY rating10 DESC, lastModified DESC LIMIT 100";
-                foreach (var row in RunSeriesQuery(pl, opened, overlay, sql, cast, allowed, hiddenIds, 100, excludeLocked: true)) {
+                foreach (var row in RunSeriesQuery(pl, opened, overlay, sql, trimmedTitles, allowed, hiddenIds, 100, excludeLocked: true)) {
                     if (!byId.ContainsKey(row.seriesId)) byId[row.seriesId] = row;
                     if (byId.Count >= limit) break;
                 }
@@ -1887,7 +1887,7 @@ namespace SolneVo {
             var lockedCatIds = GetLockedCategoryIds(opened, "VOD", overlay);
             // Builds one control per targetId, ignoring case; if targetIds repeat, the first
             // control is kept.
-            var controlsByTmdb = overlay.mediaControls
+            var controlsByStreamId = overlay.mediaControls
                 .Where(c => c.targetType == "MOVIE")
                 .GroupBy(c => c.targetId, StringComparer.OrdinalIgnoreCase)
                 .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
@@ -1938,7 +1938,7 @@ namespace SolneVo {
                         catName = opened.VodCatNames.TryGetValue(catId, out catName) ? catName : "Movies";
                         overlay.movieWatches.TryGetValue(streamId, out CloudMovieProgress watch);
                         overlay.enrichedMovies.TryGetValue(streamId, out VodMovieEntity enriched);
-                        controlsByTmdb.TryGetValue(streamId, out UserMediaControlEntity control);
+                        controlsByStreamId.TryGetValue(streamId, out UserMediaControlEntity control);
                         // A movie counts as adult if its category is locked or IsAdultText flags
                         // its name or category name. It is locked if adult or if the user's
                         // control locks it.
@@ -2064,16 +2064,16 @@ namespace SolneVo {
                 // chosen category keeps them.
                 bool isGroupFilter = string.IsNullOrEmpty(categoryId) || categoryId == "ALL" || categoryId == "RECENTLY_ADDED";
                 // Example: limit 240 gives 720; the value is capped at 3600.
-                int scanFactor = Math.Min(3600, limit * 3);
+                int queryLimit = Math.Min(3600, limit * 3);
 
                 // The LIMIT value is always the last bind. If it equals limit, it is raised to
-                // scanFactor: a specific category with limit 240 reads up to 720 rows. A scan size
+                // queryLimit: a specific category with limit 240 reads up to 720 rows. A scan size
                 // already raised, such as 1200, is kept.
                 if (binds.Count > 0 && binds[binds.Count - 1] == limit.ToString(System.Globalization.CultureInfo.InvariantCulture)) {
-                    binds[binds.Count - 1] = scanFactor.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                    binds[binds.Count - 1] = queryLimit.ToString(System.Globalization.CultureInfo.InvariantCulture);
                 }
-                // scanFactor also caps how many rows RunSeriesQuery accepts before deduplication.
-                var raw = RunSeriesQuery(pl, opened, overlay, sql, binds, allowed, hiddenIds, scanFactor, excludeLocked: isGroupFilter);
+                // queryLimit also caps how many rows RunSeriesQuery accepts before deduplication.
+                var raw = RunSeriesQuery(pl, opened, overlay, sql, binds, allowed, hiddenIds, queryLimit, excludeLocked: isGroupFilter);
                 results = DeduplicateSeries(raw, limit);
             }
 
@@ -2125,17 +2125,17 @@ namespace SolneVo {
 
             // Used only when `isF1` is set, to drop channels whose name or category mentions
             // another racing series. A null or empty input counts as no match.
-            bool IsNonF1Motorsport(string cif)
+            bool IsNonF1Motorsport(string text)
             {
-                if (string.IsNullOrEmpty(cif)) return false;
-                string cifLow = cif.ToLowerInvariant();
-                return cifLow.Contains("motogp")
-                    || cifLow.Contains("moto2")
-                    || cifLow.Contains("moto3")
-                    || cifLow.Contains("nascar")
-                    || cifLow.Contains("indycar")
-                    || cifLow.Contains("superbike")
-                    || cifLow.Contains("rally");
+                if (string.IsNullOrEmpty(text)) return false;
+                string textLow = text.ToLowerInvariant();
+                return textLow.Contains("motogp")
+                    || textLow.Contains("moto2")
+                    || textLow.Contains("moto3")
+                    || textLow.Contains("nascar")
+                    || textLow.Contains("indycar")
+                    || textLow.Contains("superbike")
+                    || textLow.Contains("rally");
             }
 
             // The token lists from `SportTokens` are the team terms used in every name and title comparison
@@ -2206,7 +2206,7 @@ namespace SolneVo {
 
             // Holds channels found only by name, keyed by stream id. Later guide-based hits remove
             // their entries, and whatever remains is scored at the end as loose references.
-            var replayMap = new Dictionary<string, (LiveChannelEntity ch, int score, string tag)>(StringComparer.OrdinalIgnoreCase);
+            var nameMatches = new Dictionary<string, (LiveChannelEntity ch, int score, string tag)>(StringComparer.OrdinalIgnoreCase);
 
             // NATIVE REPLAY DETECTION FOR FINISHED MATCHES
             if (isFinishedMatch)
@@ -2227,13 +2227,13 @@ namespace SolneVo {
                     // One `title LIKE ?` placeholder is generated per term, joined with OR. The
                     // terms are bound as parameters, never spliced into the SQL.
                     string termCond = string.Join(" OR ", terms.Select(_ => "title LIKE ?"));
-                    string epgFbQ = "SELECT channelEpgId, startEpochSec, endEpochSec, title FROM epg_programs "
+                    string replaySql = "SELECT channelEpgId, startEpochSec, endEpochSec, title FROM epg_programs "
                                  + "WHERE endEpochSec > ? AND startEpochSec < ? AND (" + termCond + ") "
                                  + "ORDER BY startEpochSec ASC LIMIT 320";
-                    var epgReplayFbMap = new Dictionary<string, (long s, long e, string title, int score)>(StringComparer.OrdinalIgnoreCase);
+                    var replayByEpgId = new Dictionary<string, (long s, long e, string title, int score)>(StringComparer.OrdinalIgnoreCase);
                     // A title containing any of these keywords, compared case-insensitively, earns
                     // a 35-point bonus.
-                    string[] replayKw2 = new[] { "replay", "highlights", "highlight", "review", "resumen", "rediffusion", "إعادة", "اعادة", "ملخص" };
+                    string[] replayKeywords = new[] { "replay", "highlights", "highlight", "review", "resumen", "rediffusion", "إعادة", "اعادة", "ملخص" };
 
                     // The statement is prepared, stepped and finalized inside the lock so no other
                     // query interleaves on the same database handle.
@@ -2241,7 +2241,7 @@ namespace SolneVo {
                     {
                         // A failed prepare (zero handle) silently skips this stage, leaving the
                         // map empty.
-                        nint stmt = NativeSqlite.Prepare(epgCat.DbHandle, epgFbQ);
+                        nint stmt = NativeSqlite.Prepare(epgCat.DbHandle, replaySql);
                         if (stmt != IntPtr.Zero)
                         {
                             try
@@ -2286,7 +2286,7 @@ namespace SolneVo {
                                     // Both bounds are inclusive, so a programme ending exactly now
                                     // still counts as live.
                                     bool isLiveNow = (s <= nowUtc && e >= nowUtc);
-                                    bool isReplayHint = replayKw2.Any(rw => pTitle.IndexOf(rw, StringComparison.OrdinalIgnoreCase) >= 0);
+                                    bool isReplayHint = replayKeywords.Any(rw => pTitle.IndexOf(rw, StringComparison.OrdinalIgnoreCase) >= 0);
                                     // Example: a programme airing now whose title contains
                                     // "highlights" scores 960 + 35 = 995. A future one without a
                                     // keyword scores 840.
@@ -2295,8 +2295,8 @@ namespace SolneVo {
                                     // Per guide id, only the highest-scoring programme is kept.
                                     // Ties keep the earlier-starting one because rows arrive
                                     // ordered by start time.
-                                    if (!epgReplayFbMap.TryGetValue(chId, out var existing) || score > existing.score)
-                                        epgReplayFbMap[chId] = (s, e, pTitle, score);
+                                    if (!replayByEpgId.TryGetValue(chId, out var existing) || score > existing.score)
+                                        replayByEpgId[chId] = (s, e, pTitle, score);
                                 }
                             }
                             finally { NativeSqlite.sqlite3_finalize(stmt); }
@@ -2304,11 +2304,11 @@ namespace SolneVo {
                     }
 
 
-                    if (epgReplayFbMap.Count > 0)
+                    if (replayByEpgId.Count > 0)
                     {
                         // At most 120 guide ids are looked up in one statement. Ids are
                         // lower-cased to match the `lower(epgId)` comparison in the query.
-                        var batch = epgReplayFbMap.Keys.Take(120).ToList();
+                        var batch = replayByEpgId.Keys.Take(120).ToList();
                         string inClause = string.Join(",", batch.Select(_ => "?"));
                         string q = "SELECT streamId, num, name, logo, categoryId, epgId, catchupDays, relPath FROM live_channels WHERE lower(epgId) IN (" + inClause + ") LIMIT 260";
                         lock (cat.QueryLock)
@@ -2337,7 +2337,7 @@ namespace SolneVo {
                                         // guide id. The dictionary is case-insensitive, so a case
                                         // difference from the lower-cased SQL match still finds
                                         // it.
-                                        if (epgReplayFbMap.TryGetValue(ch.epgChannelId ?? "", out var m))
+                                        if (replayByEpgId.TryGetValue(ch.epgChannelId ?? "", out var m))
                                         {
                                             string tag = (m.s <= nowUtc && m.e >= nowUtc) ? "REPLAY LIVE" : "REPLAY EPG";
                                             // Starts within 14 hours show only the time. Farther
@@ -2455,7 +2455,7 @@ namespace SolneVo {
 
                                 // A later row with the same stream id overwrites an earlier one,
                                 // whatever its score.
-                                if (score > 0) replayMap[ch.streamId] = (ch, score, tag);
+                                if (score > 0) nameMatches[ch.streamId] = (ch, score, tag);
                             }
                         }
                         finally { NativeSqlite.sqlite3_finalize(stmt); }
@@ -2468,10 +2468,10 @@ namespace SolneVo {
             if (verifiedEpgSet.Count > 0)
             {
                 string inClause = string.Join(",", verifiedEpgSet.Select(_ => "?"));
-                string verFbQ = "SELECT streamId, num, name, logo, categoryId, epgId, catchupDays, relPath FROM live_channels WHERE lower(epgId) IN (" + inClause + ") LIMIT 120";
+                string verifiedSql = "SELECT streamId, num, name, logo, categoryId, epgId, catchupDays, relPath FROM live_channels WHERE lower(epgId) IN (" + inClause + ") LIMIT 120";
                 lock (cat.QueryLock)
                 {
-                    nint stmt = NativeSqlite.Prepare(cat.DbHandle, verFbQ);
+                    nint stmt = NativeSqlite.Prepare(cat.DbHandle, verifiedSql);
                     if (stmt != IntPtr.Zero)
                     {
                         try
@@ -2503,7 +2503,7 @@ namespace SolneVo {
                                 // Removing the name-based entry means the final de-duplication
                                 // sees only this verified entry for the stream, even if the name
                                 // tier had scored higher.
-                                replayMap.Remove(ch.streamId); // ให้ verified EPG เป็นคนนำ
+                                nameMatches.Remove(ch.streamId); // ให้ verified EPG เป็นคนนำ
                             }
                         }
                         finally { NativeSqlite.sqlite3_finalize(stmt); }
@@ -2520,8 +2520,8 @@ namespace SolneVo {
             // It runs for live and upcoming matches alike.
             if (epgCatStandard != null && fallbackTerms.Count > 0)
             {
-                long nowUtc2 = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-                long windowEndUtc = nowUtc2 + 6L * 3600L; // Only near current date/time (next 6 hours)
+                long nowUtc = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+                long windowEndUtc = nowUtc + 6L * 3600L; // Only near current date/time (next 6 hours)
                 string titleCond = string.Join(" OR ", fallbackTerms.Select(_ => "title LIKE ?"));
                 string epgSearchQ = "SELECT channelEpgId, startEpochSec, endEpochSec, title FROM epg_programs "
                                   + "WHERE endEpochSec > ? AND startEpochSec < ? AND (" + titleCond + ") "
@@ -2538,14 +2538,14 @@ namespace SolneVo {
                     {
                         try
                         {
-                            NativeSqlite.sqlite3_bind_int64(stmt, 1, nowUtc2);
+                            NativeSqlite.sqlite3_bind_int64(stmt, 1, nowUtc);
                             NativeSqlite.sqlite3_bind_int64(stmt, 2, windowEndUtc);
                             for (int i = 0; i < fallbackTerms.Count; i++) NativeSqlite.BindText(stmt, i + 3, "%" + fallbackTerms[i] + "%");
                             while (NativeSqlite.sqlite3_step(stmt) == NativeSqlite.SQLITE_ROW)
                             {
                                 string epgId = NativeSqlite.ColString(stmt, 0);
                                 long s = NativeSqlite.ColLong(stmt, 1);
-                                long ee = NativeSqlite.ColLong(stmt, 2);
+                                long e = NativeSqlite.ColLong(stmt, 2);
                                 string title = NativeSqlite.ColString(stmt, 3);
                                 if (string.IsNullOrEmpty(epgId) || string.IsNullOrEmpty(title)) continue;
                                 string titleLow = title.ToLowerInvariant();
@@ -2558,7 +2558,7 @@ namespace SolneVo {
                                 // third single-team title would not.
                                 if (!titleMatches.TryGetValue(epgId, out var existing) || (dualHit && !existing.dualHit))
                                 {
-                                    titleMatches[epgId] = (s, ee, title, dualHit);
+                                    titleMatches[epgId] = (s, e, title, dualHit);
                                 }
                             }
                         }
@@ -2594,19 +2594,19 @@ namespace SolneVo {
                                     // for example because of case differences, are skipped.
                                     if (!titleMatches.TryGetValue(ch.epgChannelId ?? "", out var m)) continue;
 
-                                    bool airing = m.s <= nowUtc2 && m.e >= nowUtc2;
+                                    bool airing = m.s <= nowUtc && m.e >= nowUtc;
                                     // Both-team titles outrank single-team ones. An airing dual
                                     // hit (990) tops every other score in the method, while a
                                     // single-team programme not yet airing gets 730.
                                     int score = m.dualHit ? (airing ? 990 : 870) : (airing ? 810 : 730);
                                     string tag = airing ? "LIVE EPG" : "NEXT";
-                                    string isoMetaFb = DateTimeOffset.FromUnixTimeSeconds(m.s).ToLocalTime().ToString("HH:mm")
+                                    string timeText = DateTimeOffset.FromUnixTimeSeconds(m.s).ToLocalTime().ToString("HH:mm")
                                         + " – " + DateTimeOffset.FromUnixTimeSeconds(m.e).ToLocalTime().ToString("HH:mm");
-                                    scored.Add((score, ch, tag, m.title, isoMetaFb));
+                                    scored.Add((score, ch, tag, m.title, timeText));
                                     // The guide hit replaces any name-only entry for the same
                                     // stream, so the channel is represented by its programme
                                     // rather than its name tier.
-                                    replayMap.Remove(ch.streamId); // ให้ EPG Live program เป็นคนนำ
+                                    nameMatches.Remove(ch.streamId); // ให้ EPG Live program เป็นคนนำ
                                 }
                             }
                             finally { NativeSqlite.sqlite3_finalize(stmt); }
@@ -2617,7 +2617,7 @@ namespace SolneVo {
 
             // Only name-matched channels not claimed by a guide stage remain. The best 40 by score
             // are loaded with now/next guide data in one call.
-            var looseRefs = replayMap.Values
+            var looseRefs = nameMatches.Values
                 .OrderByDescending(x => x.score)
                 .Take(40)
                 .Select(x => x.ch)
@@ -2629,16 +2629,16 @@ namespace SolneVo {
                 AttachNowNextEpg(epgCatStandard ?? cat, pl.id, looseRefs);
                 foreach (var looseCh in looseRefs)
                 {
-                    var meta = replayMap[looseCh.streamId];
+                    var meta = nameMatches[looseCh.streamId];
                     // The displayed programme falls back from the current programme to the next
                     // one, then to the category name, then to an empty string. A time window is
                     // shown only when a current programme exists.
                     string matchedProgram = looseCh.nowProgram?.title ?? looseCh.nextProgram?.title ?? looseCh.categoryName ?? "";
-                    string isoMetaFb = looseCh.nowProgram != null
+                    string timeText = looseCh.nowProgram != null
                         ? DateTimeOffset.FromUnixTimeSeconds(looseCh.nowProgram.startEpochSec).ToLocalTime().ToString("HH:mm")
                           + " – " + DateTimeOffset.FromUnixTimeSeconds(looseCh.nowProgram.endEpochSec).ToLocalTime().ToString("HH:mm")
                         : "";
-                    scored.Add((meta.score, looseCh, meta.tag, matchedProgram, isoMetaFb));
+                    scored.Add((meta.score, looseCh, meta.tag, matchedProgram, timeText));
                 }
             }
 
@@ -2829,7 +2829,7 @@ namespace SolneVo {
                         {
                             // In SQLite, 100 is SQLITE_ROW, so the loop stops at done or on any
                             // error code.
-                            while (NativeSqlite.sqlite3_step(st) == 100)
+                            while (NativeSqlite.sqlite3_step(st) == NativeSqlite.SQLITE_ROW)
                             {
                                 var pfId = NativeSqlite.ColString(st, 0);
                                 var kind = NativeSqlite.ColString(st, 1).ToUpperInvariant();
@@ -3043,10 +3043,10 @@ namespace SolneVo {
 
             // Links are narrowed to this platform once and then split by exact Kind strings; a
             // link whose Kind is not exactly VOD, SERIES or LIVE lands in no tab.
-            List<PlatformCatLink> pl0 = LoadTrimmedPlatformLinks(pl, opened, overlay).Where(l => l.PlatformId == platformId).ToList();
-            List<PlatformCatLink> vodCats = pl0.Where(l => l.Kind == "VOD").ToList();
-            List<PlatformCatLink> serCats = pl0.Where(l => l.Kind == "SERIES").ToList();
-            List<PlatformCatLink> livCats = pl0.Where(l => l.Kind == "LIVE").ToList();
+            List<PlatformCatLink> platformLinks = LoadTrimmedPlatformLinks(pl, opened, overlay).Where(l => l.PlatformId == platformId).ToList();
+            List<PlatformCatLink> vodCats = platformLinks.Where(l => l.Kind == "VOD").ToList();
+            List<PlatformCatLink> serCats = platformLinks.Where(l => l.Kind == "SERIES").ToList();
+            List<PlatformCatLink> livCats = platformLinks.Where(l => l.Kind == "LIVE").ToList();
 
             // The tab is trimmed and uppercased, so " movies " resolves to MOVIES.
             string selTab = (tab ?? "").Trim().ToUpperInvariant();
@@ -3473,7 +3473,7 @@ namespace SolneVo {
                                     NativeSqlite.sqlite3_bind_int64(stmt, liveCatIds.Count + 1, limit);
                                     // 100 is SQLite's row-available code, so the loop stops on
                                     // completion or on any error code.
-                                    while (NativeSqlite.sqlite3_step(stmt) == 100)
+                                    while (NativeSqlite.sqlite3_step(stmt) == NativeSqlite.SQLITE_ROW)
                                     {
                                         string id = NativeSqlite.ColString(stmt, 0);
                                         // Hidden channels are skipped before an entity is built;
