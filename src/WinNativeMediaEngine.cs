@@ -1871,13 +1871,13 @@ namespace SolneVo
             // FILL and RATIO_16_9 both force a 16:9 aspect; ZOOM crops to 16:9 instead of
             // stretching.
             if (_aspectMode == "FILL" || _aspectMode == "RATIO_16_9")
-                { nint a = LibVlcNative.ToUtf8Ptr("16:9"); try { LibVlcNative.libvlc_video_set_aspect_ratio(_mp, a); } finally { Marshal.FreeHGlobal(a); } }
+                { nint aspectPtr = LibVlcNative.ToUtf8Ptr("16:9"); try { LibVlcNative.libvlc_video_set_aspect_ratio(_mp, aspectPtr); } finally { Marshal.FreeHGlobal(aspectPtr); } }
             else if (_aspectMode == "ZOOM")
-                { nint c = LibVlcNative.ToUtf8Ptr("16:9"); try { LibVlcNative.libvlc_video_set_crop_geometry(_mp, c); } finally { Marshal.FreeHGlobal(c); } }
+                { nint cropPtr = LibVlcNative.ToUtf8Ptr("16:9"); try { LibVlcNative.libvlc_video_set_crop_geometry(_mp, cropPtr); } finally { Marshal.FreeHGlobal(cropPtr); } }
             else if (_aspectMode == "RATIO_4_3")
-                { nint s = LibVlcNative.ToUtf8Ptr("4:3"); try { LibVlcNative.libvlc_video_set_aspect_ratio(_mp, s); } finally { Marshal.FreeHGlobal(s); } }
+                { nint aspectPtr = LibVlcNative.ToUtf8Ptr("4:3"); try { LibVlcNative.libvlc_video_set_aspect_ratio(_mp, aspectPtr); } finally { Marshal.FreeHGlobal(aspectPtr); } }
             else if (_aspectMode == "21:9")
-                { nint u = LibVlcNative.ToUtf8Ptr("21:9"); try { LibVlcNative.libvlc_video_set_aspect_ratio(_mp, u); } finally { Marshal.FreeHGlobal(u); } }
+                { nint aspectPtr = LibVlcNative.ToUtf8Ptr("21:9"); try { LibVlcNative.libvlc_video_set_aspect_ratio(_mp, aspectPtr); } finally { Marshal.FreeHGlobal(aspectPtr); } }
         }
 
         /// <summary>
