@@ -1889,10 +1889,10 @@ namespace SolneVo
             var options = new[] { ("FIT", "Fit Screen", "Original cinema aspect ratio without cropping"), ("FILL", "Stretch Fill", "Fills 16:9 widescreen display"), ("ZOOM", "Cinema Crop", "Zooms to remove top & bottom black bars"), ("RATIO_16_9", "16:9 Widescreen", "Standard HDTV widescreen framing"), ("RATIO_4_3", "4:3 Classic", "Classic broadcast television framing") };
             foreach (var opt in options)
             {
-                string mid = opt.Item1; bool isSel = _aspectMode == mid;
-                // mid and opt are per-iteration copies, so each row's handler applies its own
+                string modeId = opt.Item1; bool isSel = _aspectMode == modeId;
+                // modeId and opt are per-iteration copies, so each row's handler applies its own
                 // mode.
-                _sheetContent.Children.Add(MakeSheetOptionRow(opt.Item2, opt.Item3, isSel, () => { _aspectMode = mid; _pillAspectLbl!.Text = AspectDisplayLabel(mid); ApplyCurrentAspectToVlc(); PlayerSettingChanged?.Invoke("aspectRatio", mid); CloseSheet(); ShowHudToast("Aspect Ratio: " + opt.Item2); }));
+                _sheetContent.Children.Add(MakeSheetOptionRow(opt.Item2, opt.Item3, isSel, () => { _aspectMode = modeId; _pillAspectLbl!.Text = AspectDisplayLabel(modeId); ApplyCurrentAspectToVlc(); PlayerSettingChanged?.Invoke("aspectRatio", modeId); CloseSheet(); ShowHudToast("Aspect Ratio: " + opt.Item2); }));
             }
             _sheetBackdrop!.Visibility = Visibility.Visible;
         }
@@ -1908,9 +1908,9 @@ namespace SolneVo
             var options = new[] { ("INSTANT_ZAP", "Instant Zap (Ultra-Fast)", "0.7s low-latency buffer for rapid channel switching"), ("BALANCED", "Balanced Pro (Recommended)", "1.3s smooth buffer for daily Live TV & HD cinema"), ("CINEMA_MAX", "Cinema Anti-Freeze (4K Max)", "3.0s deep buffer for high-bitrate 4K REMUX & weak Wi-Fi") };
             foreach (var opt in options)
             {
-                string pid = opt.Item1; bool isSel = _bufferProfile == pid;
+                string profileId = opt.Item1; bool isSel = _bufferProfile == profileId;
                 _sheetContent.Children.Add(MakeSheetOptionRow(opt.Item2, opt.Item3, isSel, () => {
-                    _bufferProfile = pid; _pillBufferLbl!.Text = BufferProfileDisplayLabel(pid); PlayerSettingChanged?.Invoke("bufferProfile", pid); CloseSheet(); ShowHudToast("Buffer: " + BufferProfileDisplayLabel(pid));
+                    _bufferProfile = profileId; _pillBufferLbl!.Text = BufferProfileDisplayLabel(profileId); PlayerSettingChanged?.Invoke("bufferProfile", profileId); CloseSheet(); ShowHudToast("Buffer: " + BufferProfileDisplayLabel(profileId));
                     long savedTimeMs = 0; if (!_currentReq.IsLive || _currentReq.IsCatchup) { lock (_vlcLock) { if (_mp != IntPtr.Zero) savedTimeMs = LibVlcNative.libvlc_media_player_get_time(_mp); } if (savedTimeMs > 1500) { _pendingStartMs = savedTimeMs; _appliedInitialSeek = false; } }
                     StartMediaOnBackground(_currentReq);
                 }));
