@@ -2126,8 +2126,8 @@ namespace SolneVo
         /// </summary>
         public static string FindFfmpegPath()
         {
-            string[] p = { System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ffmpeg.exe"), System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ZaldaRex", "engine", "ffmpeg.exe") };
-            return p.FirstOrDefault(File.Exists) ?? "";
+            string[] candidates = { System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ffmpeg.exe"), System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ZaldaRex", "engine", "ffmpeg.exe") };
+            return candidates.FirstOrDefault(File.Exists) ?? "";
         }
         /// <summary>
         /// Only the LibVLC and ffmpeg entries are actually probed; every other field is a constant.
