@@ -294,7 +294,7 @@ namespace SolneVo
                 }
                 catch { }
 
-                string args = "--autoplay-policy=no-user-gesture-required " +
+                string browserArgs = "--autoplay-policy=no-user-gesture-required " +
                               "--disk-cache-size=1 " +
                               "--media-cache-size=1 " +
                               "--enable-gpu-rasterization " +
@@ -303,7 +303,7 @@ namespace SolneVo
                               "MediaFoundationClearPlayback,MediaFoundationD3D11VideoCapture,D3D11VideoDecoder " +
                               "--disable-features=msWebOOUI,msPdfOOUI,HardwareMediaKeyHandling";
 
-                var options = new CoreWebView2EnvironmentOptions(args);
+                var options = new CoreWebView2EnvironmentOptions(browserArgs);
                 var environment = await CoreWebView2Environment.CreateAsync(null, dataFolder, options);
                 await _webView.EnsureCoreWebView2Async(environment);
 
