@@ -52,18 +52,18 @@ namespace SolneVo
         }
 
         /// <summary>Splits "stalker://kind|playlistId|episode|cmd"; kind is itv, vod or series.</summary>
-        public static bool TryParseStalkerUri(string raw, out string kind, out long psId, out string cmd, out string eps)
+        public static bool TryParseStalkerUri(string raw, out string kind, out long playlistId, out string cmd, out string eps)
         {
-            kind = cmd = eps = ""; psId = 0;
+            kind = cmd = eps = ""; playlistId = 0;
             if (raw == null || !raw.StartsWith("stalker://", StringComparison.OrdinalIgnoreCase)) return false;
             var parts = raw.Substring(10).Split(new[] { '|' }, 4);
-            if (parts.Length < 4 || !long.TryParse(parts[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out psId)) return false;
+            if (parts.Length < 4 || !long.TryParse(parts[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out playlistId)) return false;
             kind = parts[0].ToLowerInvariant(); eps = parts[2]; cmd = Uri.UnescapeDataString(parts[3]);
             return cmd.Length > 0;
         }
 
-        private static string BuildUri(string kind, long psId, string eps, string cmd) =>
-            "stalker://" + kind + "|" + psId.ToString(CultureInfo.InvariantCulture) + "|" + eps + "|" + Uri.EscapeDataString(cmd ?? "");
+        private static string BuildUri(string kind, long playlistId, string eps, string cmd) =>
+            "stalker://" + kind + "|" + playlistId.ToString(CultureInfo.InvariantCulture) + "|" + eps + "|" + Uri.EscapeDataString(cmd ?? "");
 
         /// <summary>
         /// Returns the cached session for this portal and MAC unless forceNew, else handshakes (trying
