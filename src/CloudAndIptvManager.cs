@@ -3600,12 +3600,12 @@ public partial class CloudAndIptvManager
         /// <summary>Resolves <c>stalker://</c> channel/vod/series URLs through the playlist's portal.</summary>
         public async Task<StalkerResolvedStream> ResolveStalkerUriAsync(string rawUrl, CancellationToken ct = default)
         {
-            if (!StalkerPortalClient.TryParseStalkerUri(rawUrl, out var kind, out var psId, out var cmd, out var eps))
+            if (!StalkerPortalClient.TryParseStalkerUri(rawUrl, out var kind, out var playlistId, out var cmd, out var eps))
                 return null;
 
             // The playlist id from the URL is used first. If it is zero or unknown, the active
             // playlist is used when it is STALKER, and otherwise the first STALKER playlist.
-            var pl = psId > 0 ? State.playlists.FirstOrDefault(p => p.id == psId) : null;
+            var pl = playlistId > 0 ? State.playlists.FirstOrDefault(p => p.id == playlistId) : null;
             if (pl == null) pl = State.playlists.FirstOrDefault(p => p.id == State.activePlaylistId && p.type == "STALKER") ?? State.playlists.FirstOrDefault(p => p.type == "STALKER");
             // Returns null when no matching playlist exists or it has no portal address.
             if (pl == null || string.IsNullOrWhiteSpace(pl.serverUrl)) return null;
