@@ -1631,7 +1631,7 @@ namespace SolneVo
             _downloadHttp.Dispose();
         }
 
-        /// <summary>One live download task. Kept across polls so /downloads/start is async.</summary>
+        /// <summary>One live download task. Kept across polls so /api/download is async.</summary>
         private class ActiveDownloadTask {
             public string Id;
             public string Title;
