@@ -122,9 +122,6 @@ namespace SolneVo
         // استعلام SQLite مع تعبئة كيانات المسلسلات مباشرة
         private List<SeriesEntity> RunSeriesQuery(PlaylistEntity pl, OpenedCatalogDb opened, PlaylistUserOverlay overlay, string sql, List<string> binds, HashSet<string> allowed, HashSet<string> hiddenIds, int limit, bool excludeLocked = false)
         {
-            // 100 is the SQLITE_ROW code from sqlite3_step. SQLITE_DONE or any error code ends the
-            // row loop.
-            const int SqliteRow = 100;
             var lockedIds = GetLockedCategoryIds(opened, "SERIES", overlay);
             // Controls are grouped by targetId case-insensitively. When one id has several
             // controls, the first one wins.
@@ -146,7 +143,7 @@ namespace SolneVo
 
                     // Rows skipped by the filters below don't count toward the limit. Only added
                     // entities do.
-                    while (NativeSqlite.sqlite3_step(hStmt) == SqliteRow && items.Count < limit)
+                    while (NativeSqlite.sqlite3_step(hStmt) == NativeSqlite.SQLITE_ROW && items.Count < limit)
                     {
                         var id = NativeSqlite.ColString(hStmt, 0);
                         var catId = NativeSqlite.ColString(hStmt, 5);
